@@ -1,6 +1,6 @@
 namespace UniMag_pin
 {
-    partial class IDTech_pin
+    public partial class IDTech_pin
     {
 		public IDTech_pin()
 		{

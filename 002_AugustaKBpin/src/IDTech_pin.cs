@@ -1,6 +1,6 @@
 namespace Augusta_KB_pin
 {
-  partial class IDTech_pin
+  public partial class IDTech_pin
   {
     /// <summary>
     /// Shared lock object; static, so one instance serves every IDTech_pin object.

@@ -2,7 +2,7 @@ using System;
 
 namespace UniPay_pin
 {
-    partial class IDTech_pin
+    public partial class IDTech_pin
     {
         public IDTech_pin() { }
 

@@ -14,7 +14,7 @@ namespace VendIII_ctls
     /// length and data fields one byte to the right (devoffset = 1). The status byte is at 11 +
     /// devoffset, and data starts at 14 + devoffset.
     /// </summary>
-    class IDTech_ctls
+    public class IDTech_ctls
     {
         public static string DLL_Version()
         {

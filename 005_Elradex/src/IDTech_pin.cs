@@ -1,9 +1,8 @@
 using System;
-using IDTech;
 
 namespace Elradex
 {
-    internal partial class IDTech_pin
+    public partial class IDTech_pin
     {
         public IDTech_pin()
         {

@@ -18,7 +18,7 @@ namespace NEO2_ws
     using System.Xml.XPath;
     using System.IO.Ports;
 
-    class IDTech_ws
+    public class IDTech_ws
     {
         public static string DLL_Version()
         {

@@ -2,7 +2,7 @@ using IDTechSDK;
 
 namespace UniPayI_V_pin
 {
-    partial class IDTech_pin
+    public partial class IDTech_pin
     {
         public IDTech_pin()
         {

@@ -5,7 +5,7 @@ using System.Dynamic;
 
 namespace ZenneRio
 {
-    partial class IDTech_pin
+    public partial class IDTech_pin
     {
         //constructors
         public IDTech_pin()

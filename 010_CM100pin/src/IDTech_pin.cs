@@ -1,9 +1,5 @@
-using IDTech.SharedLibrary.Messages;
-using CommonSDK.IDTech;
 using System.CodeDom.Compiler;
 using System.Security.Policy;
-using CommonSDK;
-using IDTech.SharedLibrary;
 using System.Reflection.Emit;
 using IDTechSDK;
 using System.Runtime;
@@ -11,7 +7,7 @@ using System.Security.Cryptography;
 
 namespace CM100_pin
 {
-    partial class IDTech_pin
+    public partial class IDTech_pin
     {
         /// <summary>
         /// Record of one secure on-screen prompt; fields are public and unchecked, so minLen not

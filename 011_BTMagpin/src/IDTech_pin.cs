@@ -1,9 +1,8 @@
-using IDT_M00114;
 using System;
 
 namespace BTMag_pin
 {
-    partial class IDTech_pin
+    public partial class IDTech_pin
     {
         public IDTech_pin()
         {

@@ -1,6 +1,6 @@
 namespace KioskIII_pin
 {
-    internal partial class IDTech_pin
+    public partial class IDTech_pin
     {
         /// <summary>
         /// Static, so one lock object is shared by every IDTech_pin instance.

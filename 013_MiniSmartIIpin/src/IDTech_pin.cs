@@ -5,7 +5,7 @@ using IDTechSDK;
 
 namespace MiniSmartII_pin
 {
-    internal partial class IDTech_pin
+    public partial class IDTech_pin
     {
         public IDTech_pin()
         {

@@ -9,7 +9,7 @@ namespace NEO2_icc
     /// transport failure, a NAK or a bad response onto RETURN_CODE, and fills its ref outputs only
     /// on success.
     /// </summary>
-    class IDTech_icc
+    public class IDTech_icc
     {
         /// <summary>
         /// Retrive the product name, version from the library.

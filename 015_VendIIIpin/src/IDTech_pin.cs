@@ -5,7 +5,7 @@ using System.Media;
 
 namespace VendIII_pin
 {
-    partial class IDTech_pin
+    public partial class IDTech_pin
     {
         public IDTech_pin()
         {

@@ -3,7 +3,7 @@ using IDTechSDK;
 
 namespace L100_pin
 {
-    partial class IDTech_pin
+    public partial class IDTech_pin
     {
         #region static variable
         /// <summary>

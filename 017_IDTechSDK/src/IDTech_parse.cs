@@ -475,6 +475,169 @@ namespace IDTechSDK
             }
         }
 
+        /// <summary>
+        /// An enhanced encrypted MSR frame led by its card encode type as attribute byte (built by
+        /// Common.parserEnhancedEncryptionMSRFormat) has the UniPay encrypted layout.
+        /// </summary>
+        internal void parserEnhancedMSRFormat(IDTTransactionData cData, byte[] attributedData)
+        {
+            parserUniPayEncryptionMSRFormat(cData, attributedData);
+        }
+
+        #endregion
+
+        #region process received data
+        /// <summary>
+        /// Hands data the reader sent on to the parsers: a notification; an IDG frame, whose payload
+        /// is a swipe while one is armed on the link and EMV tags otherwise; an NGA result body
+        /// (06 RespCode(2) Attribution TLV) or NAK; an NGA swipe frame (02 LenL LenH …), plaintext or,
+        /// with the encode type's 0x80 bit, enhanced encrypted. The result reaches the swipe
+        /// callbacks of the link or the application's callback.
+        /// </summary>
+        public void processReceivedData(IDT_DEVICE_Types type, byte[] data, IDTechComm comm)
+        {
+            if (data == null || data.Length <= 1)
+            {
+                return;
+            }
+            string ip = comm == null ? "" : comm.IP;
+            if (processNotification(data, ip))
+            {
+                return;
+            }
+
+            IDTTransactionData cData = new IDTTransactionData();
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            byte[] tlv = null;
+            bool swipe = false;
+
+            if (data[0] == 0x56 && data.Length >= 14)
+            {
+                int adj = (data[8] == 0x33 || data[8] == 0x34) ? 1 : 0;
+                byte[] payload = data.Length > 14 + adj ? Common.SubArray(data, 14 + adj, data.Length - 14 - adj) : new byte[0];
+                if (data[11 + adj] != 0x00)
+                {
+                    rc = Common.getIDGError(data[9], data[11 + adj]);
+                }
+                else if (comm != null && comm.cardSwiped && payload.Length > 1)
+                {
+                    swipe = true;
+                    if ((payload[0] & (byte)ATTRIBUTE_BYTE_Types._128_IPAD_MASK) == (byte)ATTRIBUTE_BYTE_Types._128_IPAD_MASK)
+                    {
+                        parserUniPayEncryptionMSRFormat(cData, payload);
+                    }
+                    else
+                    {
+                        parserUniPayPlaintextMSRFormat(cData, payload);
+                    }
+                }
+                else
+                {
+                    tlv = payload;
+                }
+            }
+            else if (data[0] == 0x06 || data[0] == 0x15)
+            {
+                if (data[0] == 0x15 || data.Length < 4)
+                {
+                    rc = data.Length >= 3 ? (RETURN_CODE)((data[1] << 8) + data[2]) : RETURN_CODE.RETURN_CODE_FAILED;
+                }
+                else
+                {
+                    rc = (RETURN_CODE)((data[1] << 8) + data[2]);
+                    attributeByte = data[3];
+                    tlv = Common.SubArray(data, 4, data.Length - 4);
+                }
+            }
+            else if (data[0] == 0x02 && data.Length >= 6)
+            {
+                swipe = true;
+                if ((data[3] & 0x80) == 0x80)
+                {
+                    Common.parserEnhancedEncryptionMSRFormat(cData, data, false);
+                }
+                else
+                {
+                    parserPlaintextNGAMSRFormat(cData, data);
+                }
+            }
+            else
+            {
+                return;
+            }
+
+            if (swipe)
+            {
+                deliverSwipe(cData, comm);
+                return;
+            }
+
+            if (tlv != null)
+            {
+                if (IDT_Device.allowEncrypt)
+                {
+                    for (int i = 0; i < tlv.Length; i++)
+                    {
+                        tlv[i] ^= 0x55;
+                    }
+                }
+                Common.processTLVStream(tlv, ref cData, true);
+                cData.Event = EVENT_TRANSACTION_DATA_Types.EVENT_TRANSACTION_DATA_EMV_DATA;
+                cData.emv_resultCode = rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS ? EMV_RESULT_CODE.SuccessfulICC : EMV_RESULT_CODE.Failed;
+                if (comm != null && processFastEMV(ref cData, comm))
+                {
+                    return;
+                }
+                IDT_Device.sendCallback(DeviceState.TransactionData, null, cData, null, rc, ip);
+            }
+            else
+            {
+                IDT_Device.sendCallback(DeviceState.TransactionFailed, data, null, null, rc, ip);
+            }
+            if (comm != null)
+            {
+                comm.emvEvent = false;
+                comm.processingEMV = false;
+            }
+        }
+
+        /// <summary>
+        /// A swipe awaited by a fast EMV fallback is merged there; any other reaches the link's
+        /// swipe callback, or its decode-error callback when no track could be read.
+        /// </summary>
+        void deliverSwipe(IDTTransactionData cData, IDTechComm comm)
+        {
+            if (comm == null)
+            {
+                return;
+            }
+            comm.cardSwiped = false;
+            if (_captureSwipe)
+            {
+                _captureSwipe = false;
+                _swipeCaptured = true;
+                processFastEMV(ref cData, comm);
+                return;
+            }
+            if (cData.msr_track1 == null && cData.msr_track2 == null && cData.msr_track3 == null &&
+                cData.msr_encTrack1 == null && cData.msr_encTrack2 == null && cData.msr_encTrack3 == null)
+            {
+                if (comm.msrDecodeErrorCallback != null)
+                {
+                    comm.msrDecodeErrorCallback(RETURN_CODE.PARSE_ERROR, cData);
+                }
+                return;
+            }
+            if (comm.msrCallback != null)
+            {
+                comm.msrCallback(cData);
+            }
+            else
+            {
+                IDT_Device.sendCallback(DeviceState.TransactionData, null, cData, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS, comm.IP);
+            }
+        }
+
         #endregion
 
         #region process notification
@@ -579,6 +742,7 @@ namespace IDTechSDK
         /// </summary>
         bool processFastEMV(ref IDTTransactionData cData, IDTechComm comm)
         {
+            RETURN_CODE ret;
             if (cData != null &&
                 cData.emv_resultCode == EMV_RESULT_CODE.RequestForManualCapture)
             {
@@ -600,7 +764,7 @@ namespace IDTechSDK
                 }
 
                 //check for offline tag values
-                RETURN_CODE ret = RETURN_CODE.SDK_BUSY_1005;
+                ret = RETURN_CODE.SDK_BUSY_1005;
                 int count = 0;
                 // Up to 30 tries one second apart. Leaving the loop with count below 30 is the
                 // only sign that the tags were read.
@@ -723,7 +887,7 @@ namespace IDTechSDK
                 return false;
             }
 
-            RETURN_CODE ret = RETURN_CODE.INVALID_FORMAT_6;
+            ret = RETURN_CODE.INVALID_FORMAT_6;
             if (!_swipeCaptured)
             {
                 _cardTLV = new IDTTransactionData();

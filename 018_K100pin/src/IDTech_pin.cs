@@ -1,10 +1,8 @@
 namespace K100_pin
 {
-    using DeviceModel;
-    using IDTech_Sims;
     using IDTechSDK;
 
-    internal partial class IDTech_pin
+    public partial class IDTech_pin
     {
         /// <summary>
         /// Static, so one lock object is shared by every IDTech_pin instance.

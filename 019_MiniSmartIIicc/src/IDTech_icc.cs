@@ -5,7 +5,7 @@ using System.Reflection;
 using IDTechSDK;
 
 namespace MiniSmartII_icc {
-    class IDTech_icc {
+    public class IDTech_icc {
 
         private const byte ACK = 0x06;
         private const byte NAK = 0x15;

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace MiniSmartII_msr
 {
-    class IDTech_msr
+    public class IDTech_msr
     {
         private static Dictionary<String, IDTech_msr> _classDict;
         private static object dictLock = new object();

@@ -14,7 +14,7 @@ namespace NEO2_lcd
     /// One instance per connection key. Each public static method resolves the connection, then
     /// hands the work to the instance stored in classDict under the same key.
     /// </summary>
-    internal class IDTech_lcd
+    public class IDTech_lcd
     {
         private static Dictionary<string, IDTech_lcd> _classDict;
         /// <summary>

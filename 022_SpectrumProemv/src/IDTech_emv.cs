@@ -15,7 +15,7 @@ namespace SpectrumPro_emv
     /// starting with 0x06 is an acknowledgement. A reply starting with 0x15 carries an error code
     /// in the two bytes after it.
     /// </summary>
-    class IDTech_emv
+    public class IDTech_emv
     {
         private static int tempCounter = 0;
         /// <summary>

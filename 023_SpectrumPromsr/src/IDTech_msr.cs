@@ -10,7 +10,7 @@ namespace SpectrumPro_msr
     /// Holds one IDTech_msr instance per device key. The static entry points look up the instance
     /// and forward to it, so each device's swipe state goes through a single object.
     /// </summary>
-    class IDTech_msr
+    public class IDTech_msr
     {
         /// <summary>
         /// Guards both the lazy creation of the dictionary and the check-then-add below. Without

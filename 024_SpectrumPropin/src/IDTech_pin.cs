@@ -3,7 +3,7 @@ using System.Timers;
 
 namespace SpectrumPro_pin
 {
-    partial class IDTech_pin
+    public partial class IDTech_pin
     {
         public IDTech_pin()
         {

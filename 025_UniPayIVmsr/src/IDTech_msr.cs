@@ -6,7 +6,7 @@ using IDTechSDK;
 
 namespace UniPayI_V_msr
 {
-    class IDTech_msr
+    public class IDTech_msr
     {
         private static Object dictLock = new Object();
         private static Dictionary<String, IDTech_msr> _classDict;

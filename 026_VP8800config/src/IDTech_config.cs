@@ -12,7 +12,7 @@ namespace VP8800_config
     /// Holds one instance per device address, so the instance methods below can be reached for each
     /// connected device.
     /// </summary>
-    internal class IDTech_config
+    public class IDTech_config
     {
         static object dictLock = new object();
         static Dictionary<string, IDTech_config> _classDict;

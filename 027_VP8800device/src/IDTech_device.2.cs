@@ -5,7 +5,7 @@ using IDTechSDK;//Add reference to the SDK IDTechSDK.dll
 
 namespace VP8800_device
 {
-    partial class IDTech_device
+    public partial class IDTech_device
     {
         public static RETURN_CODE device_sendVivoCommandP4_ext(byte command, byte subCommand, byte[] data, ref byte[] response, int timeout, bool noResponse)
         {

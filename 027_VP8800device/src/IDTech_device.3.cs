@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace VP8800_device
 {
-    partial class IDTech_device
+    public partial class IDTech_device
     {
         public static IDTechSDK.RETURN_CODE device_getDrlReaderRiskPara(byte index, ref byte[] tlv)
         {

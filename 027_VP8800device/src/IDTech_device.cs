@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Text;
 using System.Threading.Tasks;
@@ -8,7 +9,7 @@ using IDTechSDK;
 
 namespace VP8800_device
 {
-    partial class IDTech_device
+    public partial class IDTech_device
     {
         public static RETURN_CODE device_pollCardReader(ref byte[] status)
         {
@@ -1114,5 +1115,78 @@ namespace VP8800_device
             return rt;
         }
 
+        private static Dictionary<string, IDTech_device> _classDict;
+        private static object dictLock = new object();
+        private static byte[] _file;
+        private static string _fileName;
+        private static double _amount;
+        private static double _amtOther;
+        private static int _exponent;
+        private static int _type;
+        private static int _timeout;
+        private static byte[] _tags;
+
+        /// <summary>
+        /// Returns the instance for this address and creates it on first use. Null or empty
+        /// addresses share the "N/A" entry; in single-instance mode every address maps to "SINGLE".
+        /// </summary>
+        public static IDTech_device classDict(string ip)
+        {
+            lock (dictLock)
+            {
+                if (IDT_Device.singleClassInstance)
+                    ip = "SINGLE";
+
+                if (ip == null || ip.Length == 0)
+                    ip = "N/A";
+
+                if (_classDict == null)
+                    _classDict = new Dictionary<string, IDTech_device>();
+
+                if (!_classDict.ContainsKey(ip))
+                {
+                    IDTech_device obj = new IDTech_device();
+
+                    _classDict.Add(ip, obj);
+                    return obj;
+                }
+                else
+                    return _classDict[ip];
+            }
+        }
+
+        /// <summary>
+        /// Turns burst mode on (mode 1) or off (mode 0) with IDG 04-00 and the burst-mode tag FFF7.
+        /// </summary>
+        public static RETURN_CODE device_setBurstMode(byte mode)
+        {
+            return setReaderMode(Common.grsiP2Command(0x04, 0x00, new byte[] { 0xFF, 0xF7, 0x01, mode }), c => c.burstMode = mode != 0);
+        }
+
+        /// <summary>
+        /// Sets the poll mode with IDG 01-01: 0 is auto poll, 1 is poll on demand.
+        /// </summary>
+        public static RETURN_CODE device_setPollMode(byte mode)
+        {
+            return setReaderMode(Common.grsiP2Command(0x01, 0x01, new byte[] { mode }), c => c.autoPoll = mode == 0);
+        }
+
+        private static RETURN_CODE setReaderMode(byte[] command, Action<IDTechComm> apply)
+        {
+            IDTechComm comm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType(), "");
+            if (comm == null)
+                return RETURN_CODE.RETURN_CODE_ERR_DISCONNECT;
+            byte[] response = new byte[1];
+            RETURN_CODE rt = comm.executeCommand(command, ref response, true, 3000);
+            if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                return rt;
+            int indexAdj = (response.Length > 8 && (response[8] == 0x33 || response[8] == 0x34)) ? 1 : 0;
+            if (response.Length < 14 + indexAdj)
+                return RETURN_CODE.RETURN_CODE_BAD_RESPONSE;
+            if (response[11 + indexAdj] != 0x00)
+                return Common.getIDGError(response[9], response[11 + indexAdj]);
+            apply(comm);
+            return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+        }
     }
 }

@@ -18,7 +18,7 @@ namespace VP8800_emv
     /// Common.getIDGError together with byte 9. The data length is big-endian at 12..13 + offset,
     /// and data starts at 14 + offset. A one-byte reply of 0x00 is reported as COMMAND_ERR.
     /// </summary>
-    class IDTech_emv
+    public class IDTech_emv
     {
         /// <summary>
         /// Set to DateTime.Now whenever the authenticate or complete command passes the transport.

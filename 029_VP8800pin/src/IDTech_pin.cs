@@ -1,9 +1,8 @@
-using iDTech;
 using System;
 using System.Runtime.CompilerServices;
 
 namespace VP8800_pin {
-    partial class IDTech_pin {
+    public partial class IDTech_pin {
         public IDTech_pin() {
         }
         /// <summary>

@@ -1,0 +1,10 @@
+// A prompt the reader sends during an EMV transaction (LCD, PIN or MSR request).
+namespace IDTechSDK
+{
+    public class EMV_Callback
+    {
+        public int callbackType;
+        public EMV_LCD_DISPLAY_MODE lcd_displayMode;
+        public byte[] data;
+    }
+}

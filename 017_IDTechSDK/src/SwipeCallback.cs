@@ -1,0 +1,5 @@
+// Receives a swiped card.
+namespace IDTechSDK
+{
+    public delegate void SwipeCallback(IDTTransactionData cardData);
+}
