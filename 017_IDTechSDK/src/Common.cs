@@ -346,7 +346,10 @@ namespace IDTechSDK
                 int tagStart = pos;
                 if ((tlv[pos++] & 0x1F) == 0x1F)
                 {
-                    while (pos < tlv.Length && (tlv[pos] & 0x80) == 0x80)
+                    // The readers' own tags FFE0 to FFFF are two bytes long, but for FFEE and FFEF,
+                    // which go on like DFEE and DFEF.
+                    while (pos < tlv.Length && (tlv[pos] & 0x80) == 0x80 &&
+                           !(pos == tagStart + 1 && tlv[tagStart] == 0xFF && tlv[pos] >= 0xE0 && tlv[pos] != 0xEE && tlv[pos] != 0xEF))
                     {
                         pos++;
                     }
