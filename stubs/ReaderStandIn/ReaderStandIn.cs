@@ -43,6 +43,7 @@ namespace ReaderStandIn
         {
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             idgCommands[0x1801] = data => new byte[0];
             idgCommands[0x1201] = data => Encoding.ASCII.GetBytes(SerialNumber);
             idgCommands[0x0240] = data => { swipeLater(); return null; };
@@ -51,10 +52,7 @@ namespace ReaderStandIn
             accept.Start();
         }
 
-        public int Port
-        {
-            get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
-        }
+        public readonly int Port;
 
         public string Address
         {
