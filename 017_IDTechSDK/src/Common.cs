@@ -184,6 +184,14 @@ namespace IDTechSDK
         }
 
         /// <summary>
+        /// IDG protocol-4 command: the protocol-3 layout with '4' at byte 8.
+        /// </summary>
+        public static byte[] grsiP4Command(byte command, byte subCommand, byte[] data = null)
+        {
+            return idgFrame((byte)'4', new byte[] { command, subCommand, 0x00 }, data);
+        }
+
+        /// <summary>
         /// NGA frame: 02, length LSB MSB, body, LRC (XOR of the body), SUM (8-bit sum), 03.
         /// </summary>
         public static byte[] makeCommand(byte[] body)

@@ -11,6 +11,7 @@ namespace VP8800_device
         {
             RETURN_CODE rc = 0;
             byte[] commandBytes = new byte[] { 0x00 };
+            commandBytes = Common.grsiP4Command(command, subCommand, data);
             if (commandBytes == null || commandBytes.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             if (noResponse)
@@ -151,6 +152,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = new byte[] { 0x75, 0x46, 0x01, 0x01, (byte)(turnOn ? 0x01 : 0x00) };
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             rc = IDTechComm.sendCommand(command, ref response, true);
@@ -181,6 +183,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.getByteArray("75460102" + index.ToString("X2") + Common.getHexStringFromBytes(Common.EncodeStringToBytes(frequency.ToString("X4") + duration.ToString("X4"))));
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
 
@@ -207,6 +210,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.getByteArray("75460103" + controlMode.ToString("X2") + interval.ToString("X4"));
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             
@@ -233,6 +237,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.getByteArray("78460A");
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             rc = IDTechComm.sendCommand(command, ref response, true);
@@ -256,6 +261,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };   
             byte[] command = new byte[] { 0x00 };
+            command = Common.getByteArray("78460B");
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             rc = IDTechComm.sendCommand(command, ref response, true);
@@ -285,6 +291,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.getByteArray("784625");
 
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -338,6 +345,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.getByteArray("78467201");
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             rc = IDTechComm.sendCommand(command, ref response, true);
@@ -358,6 +366,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.getByteArray("784671" + time.ToString("X4"));
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             rc = IDTechComm.sendCommand(command, ref response, true);
@@ -437,9 +446,9 @@ namespace VP8800_device
             if (protocol < 0 || protocol > 4)
                 return RETURN_CODE.RETURN_CODE_ERR_INVALID_PARAMETER;
             if (protocol == 1)
-                Common.makeCommand(cmd);
+                cmd = Common.makeCommand(cmd);
             if (protocol == 2)
-                Common.makeCommandITP(cmd);
+                cmd = Common.makeCommandITP(cmd);
             return device_sendDataCommand_ext(cmd, false, ref response, timeout, noResponse);
         }
 
@@ -537,6 +546,10 @@ namespace VP8800_device
             Array.Copy(functionID, 0, commandData, 2, functionID.Length);
             
             bool lrc = true;
+            command = Common.getByteArray(Common.getHexStringFromBytes(commandData) + Common.getHexStringFromBytes(data));
+            // A MAC'd command ends with the CRC-16 of the rest as its check value.
+            if (macData)
+                command = Common.getByteArray(Common.getHexStringFromBytes(command) + Common.crc16(command, 0, command.Length).ToString("X4"));
 
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -670,6 +683,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.grsiP2Command(0x09, 0x01);
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             rc = IDTechComm.sendCommand(command, ref response, true);
@@ -705,6 +719,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.grsiP2Command(0x09, 0x02);
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             rc = IDTechComm.sendCommand(command, ref response, true);
@@ -735,6 +750,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.grsiP2Command(0x09, 0x14);
 
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -785,6 +801,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.grsiP2Command(0x29, 0x17);
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             rc = IDTechComm.sendCommand(command, ref response, true);
@@ -873,6 +890,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.grsiP2Command(0x29, 0x04);
 
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -912,16 +930,24 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.getByteArray("78520101");
 
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             rc = IDTechComm.sendCommand(command, ref response, true);
 
-            // Only a timeout is detected here. The timeout argument is never written.
             if (response.Length == 1 && response[0] == 0x00)
             {
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
+            // The review reply is 06 78 01 01 02 TH TL: the timeout is big-endian at 5 and 6.
+            if (response[0] != 0x06 || response.Length < 7)
+            {
+                if ((response.Length == 3 || response.Length == 6) && response[0] == 0x15)
+                    return (RETURN_CODE)((response[1] << 8) + response[2]);
+                return RETURN_CODE.RETURN_CODE_BAD_RESPONSE;
+            }
+            timeout = response[5] * 256 + response[6];
 
             return rc;
         }
@@ -931,6 +957,7 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
+            command = Common.grsiP2Command(0x03, 0x10);
             if (command == null || command.Length < 2)
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             rc = IDTechComm.sendCommand(command, ref response, true);

@@ -11,6 +11,7 @@ namespace VP8800_device
         {
             byte[] dataRead = new byte[1];
             byte[] cmdIo = new byte[1];
+            cmdIo = Common.grsiP2Command(0x03, 0x0E, new byte[] { index });
             if (index < 0x01 || index > 0x04)
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_ERR_INVALID_PARAMETER;
@@ -165,6 +166,7 @@ namespace VP8800_device
         {
             byte[] cmdIo = new byte[1];
             byte[] dataRead = new byte[1];
+            cmdIo = Common.getByteArray("72520120");
             if (cmdIo.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_PARAM_SIZE_ERR;
@@ -204,6 +206,7 @@ namespace VP8800_device
         {
             byte[] cmdIo = new byte[1];
             byte[] dataRead = new byte[1];
+            cmdIo = Common.getByteArray("724624");
             if (cmdIo.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_PARAM_SIZE_ERR;
@@ -465,6 +468,19 @@ namespace VP8800_device
             {
                 return recode;
             }
+            // In wait-for-insert mode the start parameters are kept and the reader is polled until
+            // a card is seated; waitForInsert then starts the transaction with them.
+            if (waitForCardInsert && comm != null)
+            {
+                _amount = amount;
+                _amtOther = amtOther;
+                _exponent = exponent;
+                _type = type;
+                _timeout = timeout;
+                _tags = tags;
+                comm.cardSwiped = true;
+                System.Threading.Tasks.Task.Factory.StartNew(() => waitForInsert(isFastEMV));
+            }
             IDTechSDK.IDTechComm comm2 = IDTechComm.currentComm("");
             // emvEvent is set only when the transaction was not started in wait-for-insert mode.
             if (comm2 != null && waitForCardInsert == false)
@@ -517,6 +533,7 @@ namespace VP8800_device
         public static IDTechSDK.RETURN_CODE device_disBlueLED()
         {
             byte[] cmdIo = new byte[1];
+            cmdIo = Common.grsiP2Command(0xF0, 0xF8);
             byte[] dataRead = new byte[1];
 
             if (cmdIo.Length < 2)
@@ -545,6 +562,7 @@ namespace VP8800_device
         public static IDTechSDK.RETURN_CODE device_enaBlueLED(byte[] dataCmd)
         {
             byte[] cmdIo = new byte[1];
+            cmdIo = Common.grsiP2Command(0xF0, 0xF9, dataCmd);
             byte[] dataRead = new byte[1];
 
             if (cmdIo.Length < 2)
@@ -574,6 +592,7 @@ namespace VP8800_device
         public static IDTechSDK.RETURN_CODE device_onYellowLED()
         {
             byte[] cmdIo = new byte[1];
+            cmdIo = Common.grsiP2Command(0xF0, 0xFB);
             byte[] dataRead = new byte[1];
 
             if (cmdIo.Length < 2)
@@ -602,6 +621,7 @@ namespace VP8800_device
         public static IDTechSDK.RETURN_CODE device_offYellowLED()
         {
             byte[] cmdIo = new byte[1];
+            cmdIo = Common.grsiP2Command(0xF0, 0xFA);
             byte[] dataRead = new byte[1];
 
             if (cmdIo.Length < 2)
@@ -630,6 +650,7 @@ namespace VP8800_device
         public static IDTechSDK.RETURN_CODE device_buzzerOnOff()
         {
             byte[] cmdIo = new byte[1];
+            cmdIo = Common.grsiP2Command(0xF0, 0xFE);
             byte[] dataRead = new byte[1];
 
             if (cmdIo.Length < 2)
@@ -679,6 +700,7 @@ namespace VP8800_device
         private IDTechSDK.RETURN_CODE device_getLightSensorVal(ref ushort lightVal, string ip, IDTechComm comm)
         {
             byte[] cmdIo = new byte[1];
+            cmdIo = Common.grsiP2Command(0x83, 0x50);
             byte[] dataRead = new byte[1];
 
             if (cmdIo.Length < 2)

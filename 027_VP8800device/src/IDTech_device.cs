@@ -17,6 +17,7 @@ namespace VP8800_device
             byte[] commandOut = new byte[1];
 
             //	CMD
+            commandOut = Common.getByteArray("784631");
             if (commandOut.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_INVALID_ARGUMENTS;
@@ -62,6 +63,7 @@ namespace VP8800_device
             byte[] commandOut = new byte[1];
 
             //	CMD
+            commandOut = Common.getByteArray("784630");
             if (commandOut.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_INVALID_ARGUMENTS;
@@ -116,6 +118,7 @@ namespace VP8800_device
             byte[] commandOut = new byte[1];
 
             //	CMD
+            commandOut = Common.getByteArray("78520150");
             if (commandOut.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_INVALID_ARGUMENTS;
@@ -154,6 +157,8 @@ namespace VP8800_device
             byte[] commandOut = new byte[1];
 
             //	CMD
+            DateTime now = DateTime.Now;
+            commandOut = new byte[] { 0x78, 0x53, 0x01, 0x50, 0x06, Common.DecToBcd(now.Year % 100), Common.DecToBcd(now.Month), Common.DecToBcd(now.Day), Common.DecToBcd(now.Hour), Common.DecToBcd(now.Minute), Common.DecToBcd(now.Second) };
             if (commandOut.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_INVALID_ARGUMENTS;
@@ -966,6 +971,7 @@ namespace VP8800_device
         {
             byte[] recvBuffer = new byte[1];
             byte[] commandOut = new byte[1];
+            commandOut = Common.grsiP2Command(0xF0, 0x04, new byte[] { (byte)(stopMode ? 0x01 : 0x00), (byte)(wakeOnTrans ? 0x01 : 0x00) });
 
             if (commandOut.Length < 2)
             {
@@ -1104,9 +1110,10 @@ namespace VP8800_device
             {
                 return Common.getIDGError(data[9],data[11+indexAdj]);
             }
-            // response is filled only for replies longer than 16 bytes, taking everything from
-            // byte 14 (shifted by indexAdj) onward. Otherwise it keeps its previous value.
-            if (data.Length > 16)
+            // response is filled only for replies that carry data (the transport has removed the
+            // CRC), taking everything from byte 14 (shifted by indexAdj) onward. Otherwise it keeps
+            // its previous value.
+            if (data.Length > 14 + indexAdj)
             {
                 response = new byte[data.Length - (14 + indexAdj)];
                 Array.Copy(data, 14 + indexAdj, response, 0, response.Length);

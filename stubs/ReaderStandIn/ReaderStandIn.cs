@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,19 +10,24 @@ using System.Threading;
 
 namespace ReaderStandIn
 {
-    public class ReaderStandIn : IDisposable
+    public partial class ReaderStandIn : IDisposable
     {
         /// <summary>
         /// NAK codes (15 E1 E2) and IDG statuses of refused commands.
         /// </summary>
         public const ushort NakUnknownCommand = 0xF201;
         public const ushort NakNoValue = 0xF202;
+        public const ushort NakBadData = 0xF203;
         public const byte StatusUnknownCommand = 0x04;
+        public const byte StatusBadData = 0x0A;
+        public const byte StatusNotFound = 0x0B;
 
-        public string SerialNumber = "";
-        public string Track1 = "";
-        public string Track2 = "";
-        public string Track3 = "";
+        /// <summary>
+        /// What the reader was given: its identity ("serial", "firmware", "model", …), readings
+        /// ("battery", "light", …) and the card it presents ("track1", "track2", "track3", …). The
+        /// command line's "--name value" pairs fill it.
+        /// </summary>
+        public readonly Dictionary<string, string> Given = new Dictionary<string, string>();
 
         /// <summary>
         /// While set, the reader answers nothing, as a reader that has hung.
@@ -33,26 +39,31 @@ namespace ReaderStandIn
         /// </summary>
         public int SwipeDelayMs = 1000;
 
+        public readonly int Port;
+
         readonly TcpListener listener;
         readonly List<NetworkStream> clients = new List<NetworkStream>();
+        readonly List<string> received = new List<string>();
         readonly Dictionary<string, byte[]> settings = new Dictionary<string, byte[]>();
-        readonly object stateLock = new object();
         readonly Dictionary<int, Func<byte[], byte[]>> idgCommands = new Dictionary<int, Func<byte[], byte[]>>();
+        readonly Dictionary<string, Func<byte[], byte[]>> ngaCommands = new Dictionary<string, Func<byte[], byte[]>>();
+        readonly object stateLock = new object();
 
         public ReaderStandIn(int port)
         {
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            idgCommands[0x1801] = data => new byte[0];
-            idgCommands[0x1201] = data => Encoding.ASCII.GetBytes(SerialNumber);
-            idgCommands[0x0240] = data => { swipeLater(); return null; };
+            onIdg(0x18, 0x01, data => new byte[0]);
+            onIdg(0x12, 0x01, data => ascii(given("serial")));
+            onIdg(0x02, 0x40, data => { swipeLater(); return null; });
+            teachVP8800();
             Thread accept = new Thread(acceptLoop);
             accept.IsBackground = true;
             accept.Start();
         }
 
-        public readonly int Port;
+        partial void teachVP8800();
 
         public string Address
         {
@@ -63,19 +74,13 @@ namespace ReaderStandIn
         {
             if (args.Length < 1)
             {
-                Console.WriteLine("usage: ReaderStandIn.exe PORT [--serial S] [--track1 T] [--track2 T] [--track3 T]");
+                Console.WriteLine("usage: ReaderStandIn.exe PORT [--serial S] [--track1 T] [--track2 T] [--NAME VALUE]…");
                 return;
             }
             ReaderStandIn reader = new ReaderStandIn(int.Parse(args[0]));
             for (int i = 1; i + 1 < args.Length; i += 2)
             {
-                switch (args[i])
-                {
-                    case "--serial": reader.SerialNumber = args[i + 1]; break;
-                    case "--track1": reader.Track1 = args[i + 1]; break;
-                    case "--track2": reader.Track2 = args[i + 1]; break;
-                    case "--track3": reader.Track3 = args[i + 1]; break;
-                }
+                reader.Given[args[i].TrimStart('-')] = args[i + 1];
             }
             Console.WriteLine("Reader stand-in listening on " + reader.Address);
             Thread.Sleep(Timeout.Infinite);
@@ -84,6 +89,11 @@ namespace ReaderStandIn
         public void Dispose()
         {
             listener.Stop();
+            dropClients();
+        }
+
+        void dropClients()
+        {
             lock (clients)
             {
                 foreach (NetworkStream client in clients)
@@ -114,6 +124,35 @@ namespace ReaderStandIn
             }
         }
 
+        /// <summary>
+        /// The last command received whose hex text (IDG: command, sub-command and data; NGA: the
+        /// body) starts with prefix, or null.
+        /// </summary>
+        public string LastReceived(string prefix)
+        {
+            lock (received)
+            {
+                return received.LastOrDefault(r => r.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        /// <summary>
+        /// Stores a setting as the NGA set command TT 53 01 FF LL value would.
+        /// </summary>
+        public void SetSetting(byte task, byte function, byte[] value)
+        {
+            lock (stateLock)
+            {
+                settings[task.ToString("X2") + function.ToString("X2")] = value;
+            }
+        }
+
+        string given(string name)
+        {
+            string value;
+            return Given.TryGetValue(name, out value) ? value : "";
+        }
+
         #region frames
 
         public static ushort Crc16(byte[] data, int offset, int len)
@@ -131,23 +170,26 @@ namespace ReaderStandIn
         }
 
         /// <summary>
-        /// An IDG protocol-2 reply: "ViVOtech2\0", command, status, length MSB LSB, data, CRC MSB
-        /// first.
+        /// An IDG reply: "ViVOtech2\0", command, status, length MSB LSB, data, CRC MSB first. In
+        /// protocol 3 or 4 the sub-command stands before the status.
         /// </summary>
-        public static byte[] IdgReply(byte command, byte status, byte[] data)
+        public static byte[] IdgReply(byte command, byte status, byte[] data, char version = '2', byte subCommand = 0)
         {
             data = data ?? new byte[0];
-            byte[] frame = new byte[16 + data.Length];
-            Encoding.ASCII.GetBytes("ViVOtech2").CopyTo(frame, 0);
-            frame[10] = command;
-            frame[11] = status;
-            frame[12] = (byte)(data.Length >> 8);
-            frame[13] = (byte)data.Length;
-            data.CopyTo(frame, 14);
-            ushort crc = Crc16(frame, 0, frame.Length - 2);
-            frame[frame.Length - 2] = (byte)(crc >> 8);
-            frame[frame.Length - 1] = (byte)crc;
-            return frame;
+            List<byte> frame = new List<byte>(Encoding.ASCII.GetBytes("ViVOtech" + version + "\0"));
+            frame.Add(command);
+            if (version != '2')
+            {
+                frame.Add(subCommand);
+            }
+            frame.Add(status);
+            frame.Add((byte)(data.Length >> 8));
+            frame.Add((byte)data.Length);
+            frame.AddRange(data);
+            ushort crc = Crc16(frame.ToArray(), 0, frame.Count);
+            frame.Add((byte)(crc >> 8));
+            frame.Add((byte)crc);
+            return frame.ToArray();
         }
 
         /// <summary>
@@ -174,14 +216,14 @@ namespace ReaderStandIn
             return new byte[] { 0x15, (byte)(code >> 8), (byte)code };
         }
 
+        static byte[] ack(params byte[][] parts)
+        {
+            return concat(new byte[] { 0x06 }, concat(parts));
+        }
+
         static byte[] concat(params byte[][] parts)
         {
-            List<byte> all = new List<byte>();
-            foreach (byte[] part in parts)
-            {
-                all.AddRange(part);
-            }
-            return all.ToArray();
+            return parts.SelectMany(p => p).ToArray();
         }
 
         static byte[] sub(byte[] data, int offset, int len)
@@ -189,6 +231,173 @@ namespace ReaderStandIn
             byte[] result = new byte[len];
             Array.Copy(data, offset, result, 0, len);
             return result;
+        }
+
+        static byte[] ascii(string text)
+        {
+            return Encoding.ASCII.GetBytes(text);
+        }
+
+        static byte[] hex(string text)
+        {
+            byte[] result = new byte[text.Length / 2];
+            for (int i = 0; i < result.Length; i++)
+            {
+                result[i] = Convert.ToByte(text.Substring(2 * i, 2), 16);
+            }
+            return result;
+        }
+
+        static string hex(byte[] data)
+        {
+            return BitConverter.ToString(data).Replace("-", "");
+        }
+
+        /// <summary>
+        /// A BER-TLV item with a one-byte length.
+        /// </summary>
+        static byte[] tlv(string tag, byte[] value)
+        {
+            return concat(hex(tag), new byte[] { (byte)value.Length }, value);
+        }
+
+        /// <summary>
+        /// The NUL-terminated texts at the start of data.
+        /// </summary>
+        static string[] cStrings(byte[] data)
+        {
+            return Encoding.ASCII.GetString(data).Split('\0');
+        }
+
+        #endregion
+
+        #region commands
+
+        /// <summary>
+        /// Thrown by a command's handler to refuse it with an IDG status or NAK code.
+        /// </summary>
+        class Refused : Exception
+        {
+            public readonly ushort Code;
+
+            public Refused(ushort code)
+            {
+                Code = code;
+            }
+        }
+
+        /// <summary>
+        /// Teaches an IDG command; the handler gives the reply data (status 00), or null for no
+        /// reply, or throws Refused.
+        /// </summary>
+        void onIdg(byte command, byte subCommand, Func<byte[], byte[]> handler)
+        {
+            idgCommands[(command << 8) | subCommand] = handler;
+        }
+
+        /// <summary>
+        /// Teaches the NGA commands whose body starts with prefix (hex); the handler gives the
+        /// reply body, or null for no reply, or throws Refused.
+        /// </summary>
+        void onNga(string prefix, Func<byte[], byte[]> handler)
+        {
+            ngaCommands[prefix] = handler;
+        }
+
+        byte[] answerIdg(char version, byte command, byte subCommand, byte[] data)
+        {
+            lock (received)
+            {
+                received.Add(command.ToString("X2") + subCommand.ToString("X2") + hex(data));
+            }
+            Func<byte[], byte[]> handler;
+            if (!idgCommands.TryGetValue((command << 8) | subCommand, out handler))
+            {
+                return IdgReply(command, StatusUnknownCommand, null, version, subCommand);
+            }
+            try
+            {
+                byte[] replyData;
+                lock (stateLock)
+                {
+                    replyData = handler(data);
+                }
+                return replyData == null ? null : IdgReply(command, 0x00, replyData, version, subCommand);
+            }
+            catch (Refused refused)
+            {
+                return IdgReply(command, (byte)refused.Code, null, version, subCommand);
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is OverflowException)
+            {
+                return IdgReply(command, StatusBadData, null, version, subCommand);
+            }
+        }
+
+        /// <summary>
+        /// The reply body to an NGA command body. Besides the taught commands, a setting is
+        /// stored by TT 53 01 FF LL value and read back by TT 52 01 FF as 06 TT 01 FF LL value.
+        /// </summary>
+        byte[] answerNga(byte[] body)
+        {
+            string text = hex(body);
+            lock (received)
+            {
+                received.Add(text);
+            }
+            string prefix = ngaCommands.Keys.Where(k => text.StartsWith(k)).OrderByDescending(k => k.Length).FirstOrDefault();
+            try
+            {
+                lock (stateLock)
+                {
+                    if (prefix != null)
+                    {
+                        return ngaCommands[prefix](body);
+                    }
+                    if (body.Length >= 5 && body[1] == 0x53 && body[2] == 0x01 && body.Length == 5 + body[4])
+                    {
+                        settings[text.Substring(0, 2) + text.Substring(6, 2)] = sub(body, 5, body[4]);
+                        return ack();
+                    }
+                    if (body.Length == 4 && body[1] == 0x52 && body[2] == 0x01)
+                    {
+                        byte[] value;
+                        if (!settings.TryGetValue(text.Substring(0, 2) + text.Substring(6, 2), out value))
+                        {
+                            return nak(NakNoValue);
+                        }
+                        return ack(concat(new byte[] { body[0], 0x01, body[3], (byte)value.Length }, value));
+                    }
+                }
+            }
+            catch (Refused refused)
+            {
+                return nak(refused.Code);
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is OverflowException)
+            {
+                return nak(NakBadData);
+            }
+            return nak(NakUnknownCommand);
+        }
+
+        /// <summary>
+        /// Swipes the card SwipeDelayMs after a start-swipe command: an IDG 02-40 frame whose data
+        /// is the attribute byte 00 and the track texts.
+        /// </summary>
+        void swipeLater()
+        {
+            later(SwipeDelayMs, () => Send(IdgReply(0x02, 0x00, concat(new byte[] { 0x00 }, ascii(given("track1") + given("track2") + given("track3"))))));
+        }
+
+        static void later(int ms, Action action)
+        {
+            Timer timer = null;
+            timer = new Timer(o =>
+            {
+                timer.Dispose();
+                action();
+            }, null, ms, Timeout.Infinite);
         }
 
         #endregion
@@ -229,10 +438,7 @@ namespace ReaderStandIn
                 int n;
                 while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
                 {
-                    for (int i = 0; i < n; i++)
-                    {
-                        buffer.Add(chunk[i]);
-                    }
+                    buffer.AddRange(chunk.Take(n));
                     byte[] answer;
                     while ((answer = takeCommand(buffer)) != null)
                     {
@@ -254,13 +460,14 @@ namespace ReaderStandIn
 
         /// <summary>
         /// Takes one whole command off the buffer and gives the bytes to answer it with (empty for
-        /// none); null while the command is incomplete.
+        /// none); null while the command is incomplete. An IDG frame's CRC is accepted in either
+        /// byte order.
         /// </summary>
         byte[] takeCommand(List<byte> buffer)
         {
             if (buffer.Count >= 14 && buffer[0] == 0x56)
             {
-                int adj = buffer[8] == 0x33 ? 1 : 0;
+                int adj = (buffer[8] == '3' || buffer[8] == '4') ? 1 : 0;
                 if (buffer.Count < 14 + adj)
                 {
                     return null;
@@ -279,8 +486,7 @@ namespace ReaderStandIn
                 {
                     return new byte[0];
                 }
-                byte[] reply = answerIdg(frame[10], frame[11], sub(frame, 14 + adj, total - 16 - adj));
-                return reply ?? new byte[0];
+                return answerIdg((char)frame[8], frame[10], frame[11], sub(frame, 14 + adj, total - 16 - adj)) ?? new byte[0];
             }
             if (buffer.Count >= 3 && buffer[0] == 0x02)
             {
@@ -300,67 +506,6 @@ namespace ReaderStandIn
                 return NgaFrame(nak(NakUnknownCommand));
             }
             return null;
-        }
-
-        #endregion
-
-        #region commands
-
-        /// <summary>
-        /// The reply frame to an IDG command, or null for none.
-        /// </summary>
-        byte[] answerIdg(byte command, byte subCommand, byte[] data)
-        {
-            Func<byte[], byte[]> handler;
-            if (!idgCommands.TryGetValue((command << 8) | subCommand, out handler))
-            {
-                return IdgReply(command, StatusUnknownCommand, null);
-            }
-            byte[] replyData = handler(data);
-            return replyData == null ? null : IdgReply(command, 0x00, replyData);
-        }
-
-        /// <summary>
-        /// The reply body to an NGA command body: a setting is stored by TT 53 01 FF LL value and
-        /// read back by TT 52 01 FF as 06 TT 01 FF LL value.
-        /// </summary>
-        byte[] answerNga(byte[] body)
-        {
-            if (body.Length >= 5 && body[1] == 0x53 && body[2] == 0x01 && body.Length >= 5 + body[4])
-            {
-                lock (stateLock)
-                {
-                    settings[body[0].ToString("X2") + body[3].ToString("X2")] = sub(body, 5, body[4]);
-                }
-                return new byte[] { 0x06 };
-            }
-            if (body.Length == 4 && body[1] == 0x52 && body[2] == 0x01)
-            {
-                byte[] value;
-                lock (stateLock)
-                {
-                    if (!settings.TryGetValue(body[0].ToString("X2") + body[3].ToString("X2"), out value))
-                    {
-                        return nak(NakNoValue);
-                    }
-                }
-                return concat(new byte[] { 0x06, body[0], 0x01, body[3], (byte)value.Length }, value);
-            }
-            return nak(NakUnknownCommand);
-        }
-
-        /// <summary>
-        /// Swipes the card SwipeDelayMs after a start-swipe command: an IDG 02-40 frame whose data
-        /// is the attribute byte 00 and the track texts.
-        /// </summary>
-        void swipeLater()
-        {
-            Timer timer = null;
-            timer = new Timer(o =>
-            {
-                Send(IdgReply(0x02, 0x00, concat(new byte[] { 0x00 }, Encoding.ASCII.GetBytes(Track1 + Track2 + Track3))));
-                timer.Dispose();
-            }, null, SwipeDelayMs, Timeout.Infinite);
         }
 
         #endregion

@@ -38,8 +38,8 @@ namespace IDTechSDK.Tests
         [Fact]
         public void UnsolicitedSwipeReachesTheSwipeCallbackWithItsTracks()
         {
-            reader.Track1 = "%B4111111111111111^TEST/CARD^2512101?";
-            reader.Track2 = ";4111111111111111=2512101?";
+            reader.Given["track1"] = "%B4111111111111111^TEST/CARD^2512101?";
+            reader.Given["track2"] = ";4111111111111111=2512101?";
             reader.SwipeDelayMs = 800;
             IDTTransactionData card = null;
             ManualResetEvent swiped = new ManualResetEvent(false);
@@ -48,8 +48,8 @@ namespace IDTechSDK.Tests
 
             Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, rt);
             Assert.True(swiped.WaitOne(5000));
-            Assert.Equal(reader.Track1, card.msr_track1);
-            Assert.Equal(reader.Track2, card.msr_track2);
+            Assert.Equal(reader.Given["track1"], card.msr_track1);
+            Assert.Equal(reader.Given["track2"], card.msr_track2);
         }
 
         [Fact]
