@@ -69,10 +69,21 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = Common.getByteArray("784620");
             bool gotResponse = true;
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
             RETURN_CODE ret = IDTechComm.sendCommand(commandBytes, ref response, gotResponse);
+            if (ret != RETURN_CODE.SUCCESS)
+                return ret;
+            // The reply is the ACK and the model number in ASCII.
+            if (response[0] != 6)
+            {
+                if (response.Length == 3 && response[0] == 0x15)
+                    return (RETURN_CODE)((response[1] << 8) + response[2]);
+                return RETURN_CODE.PARSE_ERROR;
+            }
+            mNumber = Encoding.ASCII.GetString(response, 1, response.Length - 1);
             return ret;
         }
         /// <summary>
@@ -392,6 +403,7 @@ namespace VP8800_config
                 Array.Copy(namebytes, 0, query, count, namebytes.Length);
                 count += namebytes.Length;
             }
+            commandBytes = Common.grsiP2Command((byte)0x77, (byte)0x81, query);
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
             // This call allows 8000 ms, longer than the 2000 ms used by the other network
@@ -470,6 +482,7 @@ namespace VP8800_config
             // address, subnet, gateway.
             String query = mode + "\0" + ssid + "\0" + password + "\0" + address
                     + "\0" + subnet + "\0" + gateway + "\0";
+            commandBytes = Common.grsiP2Command((byte)0xD1, (byte)0x12, Encoding.ASCII.GetBytes(query));
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
             RETURN_CODE ret = IDTechComm.sendCommand(commandBytes, ref response, true, 2000);
@@ -490,6 +503,7 @@ namespace VP8800_config
                 ref string address, ref string subnet,ref string gateway) {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = Common.grsiP2Command((byte)0xD1, (byte)0x14);
 
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
@@ -559,6 +573,7 @@ namespace VP8800_config
         public static RETURN_CODE config_setWirelessWorkMode(string mode) {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = Common.grsiP2Command((byte)0xD1, (byte)0x10, Encoding.ASCII.GetBytes(mode));
 
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
@@ -579,6 +594,7 @@ namespace VP8800_config
         public static RETURN_CODE config_getWirelessWorkMode(ref byte mode) {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = Common.grsiP2Command((byte)0xD1, (byte)0x17);
 
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
@@ -677,6 +693,7 @@ namespace VP8800_config
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
             bool gotResponse = true;
+            commandBytes = Common.grsiP2Command((byte)0x12, (byte)0x00, new byte[] { 0x00 });
 
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
@@ -810,6 +827,7 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = new byte[] { 0x78, 0x53, 0x01, 0x60, 0x02, (byte)(firmwareControlMSRLED ? 0x00 : 0x01), (byte)(firmwareControlICCLED ? 0x00 : 0x01) };
             bool gotResponse = true;
 
             if (commandBytes.Length < 2)
@@ -841,6 +859,7 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = Common.getByteArray("78520160");
             bool gotResponse = true;
 
             if (commandBytes.Length < 2)
@@ -881,6 +900,7 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = new byte[] { 0x78, 0x53, 0x01, 0x61, 0x01, (byte)(firmwareControlBeeper ? 0x00 : 0x01) };
             bool gotResponse = true;
 
             if (commandBytes.Length < 2)
@@ -909,6 +929,7 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = Common.getByteArray("78520161");
             bool gotResponse = true;
 
             if (commandBytes.Length < 2)
@@ -942,6 +963,7 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = new byte[] { 0x78, 0x53, 0x01, 0x62, 0x01, (byte)((msr ? 0x01 : 0x00) | (icc ? 0x02 : 0x00)) };
 
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
@@ -968,6 +990,7 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = Common.getByteArray("78520162");
 
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
@@ -1016,6 +1039,7 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = new byte[] { 0x70, 0x53, 0x01, 0x41, 0x01, (byte)(0x30 + baud) };
 
             IDT_DEVICE_Types mode = IDT_Device.getDeviceType();
             DEVICE_PROTOCOL_Types prot = IDT_Device.getProtocolType();
@@ -1071,6 +1095,7 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = Common.getByteArray("70520141");
 
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
@@ -1089,9 +1114,10 @@ namespace VP8800_config
                 return RETURN_CODE.PARSE_ERROR;
             }
 
-            // The setting is one ASCII digit at byte 4. For example, '9' (0x39) gives 9, the same
-            // code that config_setBaudRate maps to 115200.
-            baud = response[4] - 0x30;
+            // The review reply is 06 70 01 41 01 <digit>: the setting is one ASCII digit at byte 5.
+            // For example, '9' (0x39) gives 9, the same code that config_setBaudRate maps to
+            // 115200.
+            baud = response[5] - 0x30;
 
             return ret;
         }
@@ -1100,6 +1126,7 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = Common.grsiP2Command(0xF0, 0x10, new byte[] { swipeVal, doneVal, delay });
 
             // Swipe and done flags must be 0 or 1. Delay must be 0..30.
             if (swipeVal != 0 && swipeVal != 1)
@@ -1122,6 +1149,7 @@ namespace VP8800_config
         {
             byte[] response = new byte[1];
             byte[] commandBytes = new byte[1];
+            commandBytes = Common.grsiP2Command(0xF0, 0x11);
 
             if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;

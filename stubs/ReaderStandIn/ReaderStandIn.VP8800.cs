@@ -22,9 +22,10 @@ namespace ReaderStandIn
         readonly Dictionary<string, List<byte>> transfers = new Dictionary<string, List<byte>>();
 
         /// <summary>
-        /// Keys loaded: key index, slot (little endian) and status, 4 bytes each.
+        /// Keys loaded: key index, slot (little endian) and status, 4 bytes each; the command
+        /// line gives them as "--keys 05100001,…".
         /// </summary>
-        readonly List<byte[]> keys = new List<byte[]>();
+        public readonly List<byte[]> Keys = new List<byte[]>();
         bool transactionRunning;
 
         partial void teachVP8800()
@@ -185,12 +186,8 @@ namespace ReaderStandIn
         /// </summary>
         void teachKeys()
         {
-            foreach (string key in given("keys").Split(',').Where(k => k.Length == 8))
-            {
-                keys.Add(hex(key));
-            }
-            onNga("78460B", body => ack(Enumerable.Range(2, 6).Select(i => (byte)(keys.Any(k => k[0] == i && k[3] == 1) ? 1 : 0)).ToArray()));
-            onNga("784625", body => ack(new byte[] { (byte)keys.Count, 0x00 }, keys.SelectMany(k => k).ToArray()));
+            onNga("78460B", body => ack(Enumerable.Range(2, 6).Select(i => (byte)(Keys.Any(k => k[0] == i && k[3] == 1) ? 1 : 0)).ToArray()));
+            onNga("784625", body => ack(new byte[] { (byte)Keys.Count, 0x00 }, Keys.SelectMany(k => k).ToArray()));
             onIdg(0x92, 0x00, data => hex(given("cert")));
             onNga("7632", body => ack(hex("763200"), BitConverter.GetBytes((ushort)hex(given("cert")).Length), hex(given("cert"))));
             onIdg(0x92, 0x03, data => { setKey(fields(data, 6)); return new byte[0]; });
@@ -218,8 +215,8 @@ namespace ReaderStandIn
         void setKey(byte[][] keyFields)
         {
             byte[] name = keyFields[0];
-            keys.RemoveAll(k => k[0] == name[0]);
-            keys.Add(new byte[] { name[0], name[2], name[1], 0x01 });
+            Keys.RemoveAll(k => k[0] == name[0]);
+            Keys.Add(new byte[] { name[0], name[2], name[1], 0x01 });
         }
 
         byte[] verification(byte[] hostNonce)

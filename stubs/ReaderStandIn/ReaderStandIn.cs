@@ -58,12 +58,15 @@ namespace ReaderStandIn
             onIdg(0x12, 0x01, data => ascii(given("serial")));
             onIdg(0x02, 0x40, data => { swipeLater(); return null; });
             teachVP8800();
+            teachVP8800Config();
             Thread accept = new Thread(acceptLoop);
             accept.IsBackground = true;
             accept.Start();
         }
 
         partial void teachVP8800();
+
+        partial void teachVP8800Config();
 
         public string Address
         {
@@ -81,6 +84,10 @@ namespace ReaderStandIn
             for (int i = 1; i + 1 < args.Length; i += 2)
             {
                 reader.Given[args[i].TrimStart('-')] = args[i + 1];
+            }
+            foreach (string key in reader.given("keys").Split(',').Where(k => k.Length == 8))
+            {
+                reader.Keys.Add(hex(key));
             }
             Console.WriteLine("Reader stand-in listening on " + reader.Address);
             Thread.Sleep(Timeout.Infinite);
