@@ -389,11 +389,11 @@ namespace IDTechSDK
         }
 
         /// <summary>
-        /// Puts the TLV stream of a transaction result into the card's unencrypted tags.
+        /// Puts a copy of the TLV stream of a transaction result into the card's unencrypted tags.
         /// </summary>
         public static void processTLVStream(byte[] tlv, ref IDTTransactionData data, bool flag)
         {
-            data.emv_unencryptedTags = tlv;
+            data.emv_unencryptedTags = (byte[])tlv.Clone();
         }
 
         /// <summary>

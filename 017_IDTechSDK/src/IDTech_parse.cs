@@ -572,6 +572,9 @@ namespace IDTechSDK
                 return;
             }
 
+            // The result of a start (no authentication under way) goes on to authentication by
+            // itself when the application asked for that.
+            bool authenticate = IDT_Device._autoAuthenticate && comm != null && !comm.processingEMV && rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             if (tlv != null)
             {
                 if (IDT_Device.allowEncrypt)
@@ -598,6 +601,12 @@ namespace IDTechSDK
             {
                 comm.emvEvent = false;
                 comm.processingEMV = false;
+            }
+            if (authenticate && tlv != null)
+            {
+                System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
+                worker.DoWork += _threadAuthenticate;
+                worker.RunWorkerAsync();
             }
         }
 

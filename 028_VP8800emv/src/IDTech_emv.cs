@@ -46,6 +46,7 @@ namespace VP8800_emv
         {
             byte[] returnValue = new byte[1];
             byte[] command = new byte[1];
+            command = Common.getByteArray("724687010000");
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
@@ -456,6 +457,7 @@ namespace VP8800_emv
 
             byte[] returnValue = new byte[1];
             byte[] command = new byte[1];
+            command = Common.getByteArray("724601040000");
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
 
@@ -674,6 +676,7 @@ namespace VP8800_emv
 
             byte[] returnValue = new byte[1];
             byte[] command = new byte[1];
+            IDT_Device.sharedController.commandLength(Common.getByteArray("72468703"), Encoding.ASCII.GetBytes(terminalID), ref command);
 
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
@@ -703,10 +706,26 @@ namespace VP8800_emv
         {
             byte[] returnValue = new byte[1];
             byte[] command = new byte[1];
+            command = Common.getByteArray("724688010000");
 
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
+            if (rt != 0) return rt;
+
+            if (returnValue[0] != 0x06 || returnValue.Length < 8)
+            {
+                if (returnValue.Length == 3 || returnValue.Length == 6 || returnValue.Length == 7) //NACK {21+ErrorCode}
+                {
+                    if (returnValue[0] == 0x15)
+                    {
+                        return (RETURN_CODE)((Int32)((returnValue[1] << 8) + (returnValue[2])));
+                    }
+                }
+                return RETURN_CODE.ICC_DEAD;
+            }
+            // Byte 7 is an ASCII digit; '5' (0x35) gives 5.
+            configuration = returnValue[7] - 0x30;
             return rt;
         }
 
@@ -725,6 +744,7 @@ namespace VP8800_emv
 
             byte[] returnValue = command_val;
             byte[] command = new byte[1];
+            IDT_Device.sharedController.commandLength(Common.getByteArray("72468803"), new byte[] { 0x01, 0x00, (byte)(0x30 + configuration) }, ref command);
 
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
@@ -1318,7 +1338,7 @@ namespace VP8800_emv
         static RETURN_CODE emv_setCAPKIDG(byte[] key)
         {
             if (key == null) return RETURN_CODE.VALUE_ERR;
-            if (key.Length < 33) return RETURN_CODE.VALUE_ERR;
+            if (key.Length < 34) return RETURN_CODE.VALUE_ERR;
 
             byte[] returnValue = new byte[1];
             byte[] command = new byte[1];
@@ -2342,12 +2362,13 @@ namespace VP8800_emv
             // The first payload byte is 01 for a communication error and 00 otherwise.
             commErrorStr = (commError == true ? ("01") : ("00"));
             // Payload order is fixed: the error byte, then the 8A element, then the 91 element,
-            // then the scripts exactly as given.
+            // then the scripts exactly as given, then the additional tags.
             returnValue = Common.getByteArray(
                        commErrorStr +
                        authRespCodeString +
                        iadString +
-                       tlvScriptszString
+                       tlvScriptszString +
+                       tlvStr
 
                        );
             command = Common.grsiP2Command(0x02, 0x06, returnValue);

@@ -1,4 +1,4 @@
-// The stand-in reader's VP8800 device commands: identity, status, files, keys and transaction start, all answered from its state.
+// The stand-in reader's VP8800 device commands: identity, status, files and keys, all answered from its state.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +26,6 @@ namespace ReaderStandIn
         /// line gives them as "--keys 05100001,…".
         /// </summary>
         public readonly List<byte[]> Keys = new List<byte[]>();
-        bool transactionRunning;
 
         partial void teachVP8800()
         {
@@ -53,21 +52,6 @@ namespace ReaderStandIn
             teachFiles();
             teachKeys();
 
-            // A transaction start answers 63 (in progress); the result follows unless the start
-            // waits for a card to be inserted.
-            onIdg(0x02, 0x05, data =>
-            {
-                if (data.Length >= 6 && data[5] == 0x01)
-                {
-                    return new byte[0];
-                }
-                transactionRunning = true;
-                byte[] tags = sub(data, 6, data.Length - 6);
-                later(300, () => sendTransactionResult(tags));
-                throw new Refused(0x63);
-            });
-            onIdg(0x05, 0x01, data => { transactionRunning = false; return new byte[0]; });
-
             onNga("784631", body => ack(hex("7846310600"), new byte[] { (byte)(CardSeated ? 0x01 : 0x00), 0, 0, 0, 0, 0 }));
             onNga("784630", body => ack(ascii("0" + given("battery"))));
             onNga("75460101", body => ack());
@@ -88,23 +72,6 @@ namespace ReaderStandIn
             });
             DateTime now = DateTime.Now;
             SetSetting(0x78, 0x50, new[] { now.Year % 100, now.Month, now.Day, now.Hour, now.Minute, now.Second }.Select(v => (byte)(v / 10 * 16 + v % 10)).ToArray());
-        }
-
-        /// <summary>
-        /// The result of a contact transaction: an IDG 02 frame with the card's tags (given as
-        /// "emv") and the tags of the start command, the amount among them.
-        /// </summary>
-        void sendTransactionResult(byte[] startTags)
-        {
-            lock (stateLock)
-            {
-                if (!transactionRunning)
-                {
-                    return;
-                }
-                transactionRunning = false;
-            }
-            Send(IdgReply(0x02, 0x00, concat(hex(given("emv")), startTags)));
         }
 
         /// <summary>

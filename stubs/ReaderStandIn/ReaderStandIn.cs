@@ -59,6 +59,7 @@ namespace ReaderStandIn
             onIdg(0x02, 0x40, data => { swipeLater(); return null; });
             teachVP8800();
             teachVP8800Config();
+            teachEmv();
             Thread accept = new Thread(acceptLoop);
             accept.IsBackground = true;
             accept.Start();
@@ -67,6 +68,8 @@ namespace ReaderStandIn
         partial void teachVP8800();
 
         partial void teachVP8800Config();
+
+        partial void teachEmv();
 
         public string Address
         {
@@ -335,7 +338,7 @@ namespace ReaderStandIn
             {
                 return IdgReply(command, (byte)refused.Code, null, version, subCommand);
             }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is OverflowException)
+            catch (Exception)
             {
                 return IdgReply(command, StatusBadData, null, version, subCommand);
             }
@@ -381,7 +384,7 @@ namespace ReaderStandIn
             {
                 return nak(refused.Code);
             }
-            catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is OverflowException)
+            catch (Exception)
             {
                 return nak(NakBadData);
             }

@@ -19,44 +19,6 @@ namespace IDTechSDK.Tests
         {
         }
 
-        /// <summary>
-        /// Collects what reaches the application's callback.
-        /// </summary>
-        class Callbacks
-        {
-            readonly List<Tuple<DeviceState, byte[], IDTTransactionData, RETURN_CODE>> seen = new List<Tuple<DeviceState, byte[], IDTTransactionData, RETURN_CODE>>();
-
-            public Callbacks()
-            {
-                IDT_Device.setCallback((type, state, data, card, emv, rc, ip) =>
-                {
-                    lock (seen)
-                    {
-                        seen.Add(Tuple.Create(state, data, card, rc));
-                    }
-                });
-            }
-
-            public Tuple<DeviceState, byte[], IDTTransactionData, RETURN_CODE> WaitFor(DeviceState state, Func<RETURN_CODE, bool> rc = null, int ms = 5000)
-            {
-                DateTime end = DateTime.Now.AddMilliseconds(ms);
-                while (DateTime.Now < end)
-                {
-                    lock (seen)
-                    {
-                        var found = seen.FirstOrDefault(s => s.Item1 == state && (rc == null || rc(s.Item4)));
-                        if (found != null)
-                        {
-                            seen.Remove(found);
-                            return found;
-                        }
-                    }
-                    Thread.Sleep(20);
-                }
-                return null;
-            }
-        }
-
         static string hex(byte[] data)
         {
             return Common.getHexStringFromBytes(data);
@@ -187,7 +149,7 @@ namespace IDTechSDK.Tests
 
             Assert.Equal(OK, IDTech_device.device_createDirectory("logs"));
             Assert.Equal(OK, IDTech_device.device_transferFile("logs/a.bin", file, ""));
-            Assert.NotNull(callbacks.WaitFor(DeviceState.FileTransfer, rc => rc == RETURN_CODE.RETURN_CODE_FILE_TRANSFER_BLOCK_COMPLETE_FINAL));
+            Assert.NotNull(callbacks.WaitFor(DeviceState.FileTransfer, 5000, rc => rc == RETURN_CODE.RETURN_CODE_FILE_TRANSFER_BLOCK_COMPLETE_FINAL));
             Assert.Equal(file, reader.Files["logs/a.bin"]);
             Assert.Equal(OK, IDTech_device.device_listDirectory("logs", false, false, ref listing, ""));
             Assert.Equal("logs/a.bin 4500", listing);
@@ -252,7 +214,7 @@ namespace IDTechSDK.Tests
 
             Assert.Equal(OK, IDTech_device.device_startTransaction(1.00, 0, 2, 0, 30, null, null));
             Assert.Equal(OK, IDTech_device.device_cancelTransaction());
-            Assert.Null(callbacks.WaitFor(DeviceState.TransactionData, null, 800));
+            Assert.Null(callbacks.WaitFor(DeviceState.TransactionData, 800));
         }
 
         [Fact]
@@ -263,7 +225,7 @@ namespace IDTechSDK.Tests
             byte status = 0xFF;
 
             Assert.Equal(OK, IDTech_device.device_startTransaction(7.50, 0, 2, 0, 30, null, new byte[] { 0x07, 0x00, 0x00, 0x01 }));
-            Assert.Null(callbacks.WaitFor(DeviceState.TransactionData, null, 1000));
+            Assert.Null(callbacks.WaitFor(DeviceState.TransactionData, 1000));
             reader.CardSeated = true;
             var result = callbacks.WaitFor(DeviceState.TransactionData);
 
