@@ -79,6 +79,7 @@ namespace SpectrumPro_emv
             Array.Copy(res, 9, resultTlv, 0, resultTlv.Length);
             // The ID bytes are read as UTF-8 text.
             response = Encoding.UTF8.GetString(resultTlv);
+            response = Encoding.UTF8.GetString(resultTlv);
 
             return err;
         }
@@ -299,6 +300,7 @@ namespace SpectrumPro_emv
 
             byte[] res = new byte[1];
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0xD0, 0x24, Common.getByteArray("02" + Common.getHexStringFromBytes(capk)));
             if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
@@ -448,6 +450,7 @@ namespace SpectrumPro_emv
         {
             byte[] res = new byte[1];
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x60, 0x0F);
 
             if (command.Length < 2)
             {
@@ -1083,6 +1086,7 @@ namespace SpectrumPro_emv
 
             byte[] res = new byte[1];
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x84, 0x09, exception);
 
             if (command.Length < 2)
             {
@@ -1122,6 +1126,7 @@ namespace SpectrumPro_emv
 
             byte[] res = new byte[1];
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x84, 0x0A, exception);
             if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
@@ -1155,6 +1160,7 @@ namespace SpectrumPro_emv
         {
             byte[] res = new byte[1];
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x84, 0x0B);
             if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
@@ -1229,6 +1235,7 @@ namespace SpectrumPro_emv
         {
             byte[] res = { 0x30, 0x00, 0x00, 0x00 };
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x84, 0x0C, res);
 
             if (command.Length < 2)
             {
@@ -1318,6 +1325,7 @@ namespace SpectrumPro_emv
         {
             byte[] res = { 0x1, 0x80 };
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x84, 0x02, res);
 
             if (command.Length < 2)
             {
@@ -1365,6 +1373,7 @@ namespace SpectrumPro_emv
         {
             byte[] res = new byte[1];
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x84, 0x03);
 
             if (command.Length < 2)
             {
@@ -1403,6 +1412,7 @@ namespace SpectrumPro_emv
         {
             byte[] res = new byte[1];
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x84, 0x00);
 
             if (command.Length < 2)
             {
@@ -1439,6 +1449,7 @@ namespace SpectrumPro_emv
         {
             byte[] res = new byte[1];
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x84, 0x08);
 
             if (command.Length < 2)
             {
@@ -2111,6 +2122,7 @@ namespace SpectrumPro_emv
             //response:
             if (res[0] != 0x06)
             {
+                Profile.resumeListen(comm);
                 //Check for header and NAK error, as error may not conform to spec.
                 if (res.Length == 3 || res.Length == 6 || res.Length == 7)
                 {
@@ -2174,6 +2186,7 @@ namespace SpectrumPro_emv
                 // in all.
                 res = new byte[9] { (byte)result, pinblock[0], pinblock[1], pinblock[2], pinblock[3], pinblock[4], pinblock[5], pinblock[6], pinblock[7] };
             }
+            command = Common.grsiP2Command(0x02, 0x07, res);
             if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;

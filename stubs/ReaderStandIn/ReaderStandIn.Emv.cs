@@ -67,19 +67,63 @@ namespace ReaderStandIn
 
             // CA public keys by RID and index: D0-23 sets (02 RID idx key), D0-21 gives the key
             // back, D0-24 removes one, D0-25 all, D0-26 lists the RIDs, D0-27 a RID's indexes.
-            onIdg(0xD0, 0x23, data => { caKeys[hex(sub(data, 1, 6))] = sub(data, 7, data.Length - 7); return new byte[0]; });
-            onIdg(0xD0, 0x21, data => storedOrRefused(caKeys, hex(sub(data, 1, 6))));
+            onIdg(0xD0, 0x23, data => { caKeys[hex(sub(data, 1, 6))] = sub(data, 1, data.Length - 1); return new byte[0]; });
+            onIdg(0xD0, 0x21, data => { byte[] key = storedOrRefused(caKeys, hex(sub(data, 1, 6))); return sub(key, 6, key.Length - 6); });
             onIdg(0xD0, 0x24, data => { removeOrRefuse(caKeys, hex(sub(data, 1, 6))); return new byte[0]; });
             onIdg(0xD0, 0x25, data => { caKeys.Clear(); return new byte[0]; });
             onIdg(0xD0, 0x26, data => concat(caKeys.Keys.Select(k => k.Substring(0, 10)).Distinct().Select(hex).ToArray()));
             onIdg(0xD0, 0x27, data => concat(sub(data, 1, 5), caKeys.Keys.Where(k => k.StartsWith(hex(sub(data, 1, 5)))).Select(k => hex(k.Substring(10))).SelectMany(b => b).ToArray()));
 
-            // Terminal ID and major configuration: NGA 72 46 87 / 72 46 88, 03 sets and 01 gets;
-            // the reply to a get echoes the command, then the value.
+            // Terminal ID and major configuration: NGA 72 46 87 / 72 46 88, 03 sets and 01 gets.
             onNga("72468703", body => { terminalID = Encoding.ASCII.GetString(body, 6, body.Length - 6); return ack(); });
-            onNga("724687010000", body => ack(sub(body, 0, 6), BitConverter.GetBytes((ushort)(terminalID ?? "").Length), ascii(terminalID ?? "")));
+            onNga("724687010000", body => ngaGet(body, ascii(terminalID ?? "")));
             onNga("72468803", body => { majorConfiguration = body[body.Length - 1]; return ack(); });
-            onNga("724688010000", body => ack(sub(body, 0, 6), new[] { majorConfiguration }));
+            onNga("724688010000", body => ack(sub(body, 0, 4), BitConverter.GetBytes((ushort)1), new[] { majorConfiguration }));
+            teachEmvConfigurationNga();
+        }
+
+        /// <summary>
+        /// The same configuration through the NGA 72 46 commands: kernel version (08 02) and
+        /// check values (09 01, 09 02); AIDs (01 01 get, 01 02 remove, 01 03 set with a name, 03 01
+        /// list); terminal data (02 01 get, 02 02 remove, 02 03 set); CA keys (04 01 get, 04 02
+        /// remove, 04 03 set, 04 04 remove all, 04 05 list); revocation list (85 01 list, 85 02
+        /// remove, 85 03 set, 85 04 remove all); the transaction log (0A 02 clears).
+        /// </summary>
+        void teachEmvConfigurationNga()
+        {
+            onNga("724608020000", body => ngaGet(body, ascii(given("kernel"))));
+            onNga("724609010000", body => ngaGet(body, checkValue(ascii(given("kernel")))));
+            onNga("724609020000", body => ngaGet(body, checkValue(concat(terminalData ?? new byte[0], concat(applications.Values.ToArray()), concat(caKeys.Values.ToArray())))));
+            onNga("72460101", body => ngaGet(body, storedOrRefused(applications, hex(sub(body, 8, body[6])))));
+            onNga("72460102", body => { removeOrRefuse(applications, hex(sub(body, 8, body[6]))); return ack(); });
+            onNga("72460103", body =>
+            {
+                byte[] app = sub(body, 8 + body[6] + 2, body.Length - 10 - body[6]);
+                applications[hex(tlvValue(app, "9F06"))] = app;
+                return ack();
+            });
+            onNga("724603010000", body => ngaGet(body, concat(BitConverter.GetBytes((ushort)applications.Count), concat(applications.Values.Select(app => tlvValue(app, "9F06")).Select(aid => concat(new[] { (byte)aid.Length, (byte)0x00 }, aid)).ToArray()))));
+            onNga("72460203", body => { terminalData = sub(body, 8, body.Length - 8); return ack(); });
+            onNga("724602010000", body => ngaGet(body, noTerminalData()));
+            onNga("724602020000", body => { noTerminalData(); terminalData = null; return ack(); });
+            onNga("724604010600", body => ack(sub(body, 0, 4), BitConverter.GetBytes((ushort)storedOrRefused(caKeys, hex(sub(body, 6, 6))).Length), caKeys[hex(sub(body, 6, 6))]));
+            onNga("72460402", body => { removeOrRefuse(caKeys, hex(sub(body, 6, 6))); return ack(); });
+            onNga("72460403", body => { caKeys[hex(sub(body, 6, 6))] = sub(body, 6, body.Length - 6); return ack(); });
+            onNga("724604040000", body => { caKeys.Clear(); return ack(); });
+            onNga("724604050000", body => ngaGet(body, concat(caKeys.Keys.Select(hex).ToArray())));
+            onNga("724685010000", body => ngaGet(body, concat(revocations.ToArray())));
+            onNga("72468502", body => { removeEntries(revocations, r => r.SequenceEqual(sub(body, 8, 9))); return ack(); });
+            onNga("72468503", body =>
+            {
+                for (int pos = 8; pos + 9 <= body.Length; pos += 9)
+                {
+                    revocations.Add(sub(body, pos, 9));
+                }
+                listVersion++;
+                return ack();
+            });
+            onNga("724685040000", body => { revocations.Clear(); listVersion++; return ack(); });
+            onNga("72460A020000", body => { transactionLog.Clear(); return ack(); });
         }
 
         byte[] noTerminalData()
@@ -166,13 +210,15 @@ namespace ReaderStandIn
         }
 
         /// <summary>
-        /// A contact transaction. 02-05 starts it (answer 63) with the card's tags (given as
-        /// "emv") and the start's; the prompts given as "prompts" (lcd, pin, msr) go out one by one
-        /// as NGA 49 72 frames and each waits for its answer (61-01, 61-02, 60-11); then the
-        /// result follows as an IDG 02 frame. 02-10 authenticates (9F27 80, go online) with
-        /// the tags it carries, 02-06 completes (8A, 91, 9F27 40 approved for "00"/"3030" else
-        /// 00) and logs the transaction, 02-07 continues after the cardholder verification. 60-13
-        /// gives the requested tags of the last transaction. 05-01 cancels.
+        /// A contact transaction, over IDG or NGA. A start (IDG 02-05, answered 63; NGA 72 46 05 01)
+        /// takes the card's tags (given as "emv") and the start's; the prompts given as "prompts"
+        /// (lcd, pin, msr) go out one by one as NGA 49 72 frames, each waiting for its answer;
+        /// then the result follows (IDG: an 02 frame; NGA: 06 0000 00 TLV). Authentication (02-10,
+        /// 72 46 05 02) adds 9F27 80 (go online) and the tags it carries; completion (02-06,
+        /// 72 46 05 03) adds 8A, 91, the other tags and 9F27 40 (approved, for an answered host
+        /// with authorisation code "00"/"3030") or 00, and logs the transaction; 02-07 continues
+        /// after the cardholder verification (9F34). A request for the last result (60-13,
+        /// 72 46 07 01) gives the tags asked for. A cancel (05-01, 72 46 06) ends it.
         /// </summary>
         void teachEmvTransaction()
         {
@@ -182,61 +228,56 @@ namespace ReaderStandIn
                 {
                     return new byte[0];
                 }
-                transaction = new Dictionary<string, byte[]>();
-                addTags(transaction, hex(given("emv")));
-                addTags(transaction, sub(data, 6, data.Length - 6));
-                prompts.Clear();
-                foreach (string prompt in given("prompts").Split(',').Where(p => p.Length > 0))
-                {
-                    prompts.Enqueue(prompt);
-                }
-                later(300, nextStep);
+                startTransaction(sub(data, 6, data.Length - 6), false);
                 throw new Refused(0x63);
             });
             onIdg(0x61, 0x01, data => { nextStep(); return null; });
             onIdg(0x61, 0x02, data => { nextStep(); return null; });
-            onIdg(0x60, 0x11, data =>
-            {
-                Dictionary<string, byte[]> swiped = transaction ?? new Dictionary<string, byte[]>();
-                swiped["DFEE23"] = sub(data, 6, data.Length - 6);
-                transaction = null;
-                return encodeTags(swiped);
-            });
-            onIdg(0x02, 0x10, data =>
-            {
-                Dictionary<string, byte[]> running = runningTransaction();
-                addTags(running, data);
-                running["9F27"] = new byte[] { 0x80 };
-                later(300, () => Send(IdgReply(0x02, 0x00, encodeTags(running))));
-                return new byte[0];
-            });
-            onIdg(0x02, 0x06, data =>
-            {
-                Dictionary<string, byte[]> running = runningTransaction();
-                addTags(running, sub(data, 1, data.Length - 1));
-                byte[] authCode;
-                bool approved = data[0] == 0x00 && running.TryGetValue("8A", out authCode) && (hex(authCode) == "3030" || hex(authCode) == "00");
-                running["9F27"] = new byte[] { (byte)(approved ? 0x40 : 0x00) };
-                byte[] result = encodeTags(running);
-                transactionLog.Add(result);
-                byte[] amount;
-                amountLog.Add(running.TryGetValue("9F02", out amount) ? hex(amount) : "");
-                lastTransaction = running;
-                transaction = null;
-                return result;
-            });
+            onIdg(0x60, 0x11, data => swipeAnswer(sub(data, 6, data.Length - 6)));
+            onIdg(0x02, 0x10, data => { authenticate(data); return new byte[0]; });
+            onIdg(0x02, 0x06, data => complete(data[0] == 0x00, sub(data, 1, data.Length - 1)));
             onIdg(0x02, 0x07, data =>
             {
                 Dictionary<string, byte[]> running = runningTransaction();
                 running["9F34"] = new byte[] { data[0], (byte)(data.Length > 1 ? 0x01 : 0x00), 0x02 };
                 return encodeTags(running);
             });
-            onIdg(0x60, 0x13, data =>
-            {
-                List<string> found = tagList(data).Where(lastTransaction.ContainsKey).ToList();
-                return concat(new[] { (byte)found.Count }, concat(found.Select(t => tlv(t, lastTransaction[t])).ToArray()));
-            });
+            onIdg(0x60, 0x13, data => lastResult(data));
             onIdg(0x05, 0x01, data => { transaction = null; prompts.Clear(); return new byte[0]; });
+
+            onNga("72460501", body => { startTransaction(sub(body, 13, body.Length - 13), true); return ack(); });
+            onNga("067246B0", body => { nextStep(); return null; });
+            onNga("72490206", body => { nextStep(); return null; });
+            onNga("72490306", body => ack(new byte[] { 0x00, 0x00, 0x00 }, swipeAnswer(sub(body, 6, body.Length - 6))));
+            onNga("72460502", body => { authenticate(sub(body, 11, body.Length - 11)); return ack(); });
+            onNga("72460503", body =>
+            {
+                byte[] result = complete(body[6] == 0x01, sub(body, 7, body.Length - 7));
+                later(300, () => Send(NgaFrame(ack(new byte[] { 0x00, 0x00, 0x00 }, result))));
+                return ack();
+            });
+            onNga("72460701", body =>
+            {
+                byte[] found = lastResult(sub(body, 8, body.Length - 8));
+                return ngaGet(body, sub(found, 1, found.Length - 1));
+            });
+            onNga("7246060000", body => { transaction = null; prompts.Clear(); return ack(); });
+        }
+
+        bool ngaTransaction;
+
+        void startTransaction(byte[] startTags, bool nga)
+        {
+            transaction = new Dictionary<string, byte[]>();
+            ngaTransaction = nga;
+            addTags(transaction, hex(given("emv")));
+            addTags(transaction, startTags);
+            prompts.Clear();
+            foreach (string prompt in given("prompts").Split(',').Where(p => p.Length > 0))
+            {
+                prompts.Enqueue(prompt);
+            }
+            later(300, nextStep);
         }
 
         Dictionary<string, byte[]> runningTransaction()
@@ -246,6 +287,50 @@ namespace ReaderStandIn
                 throw new Refused(StatusNotFound);
             }
             return transaction;
+        }
+
+        /// <summary>
+        /// The answer to an MSR prompt: the result, with the swiped data as DFEE23.
+        /// </summary>
+        byte[] swipeAnswer(byte[] swiped)
+        {
+            Dictionary<string, byte[]> result = transaction ?? new Dictionary<string, byte[]>();
+            result["DFEE23"] = swiped;
+            transaction = null;
+            return encodeTags(result);
+        }
+
+        void authenticate(byte[] tags)
+        {
+            Dictionary<string, byte[]> running = runningTransaction();
+            addTags(running, tags);
+            running["9F27"] = new byte[] { 0x80 };
+            later(300, sendResult);
+        }
+
+        byte[] complete(bool hostAnswered, byte[] tags)
+        {
+            Dictionary<string, byte[]> running = runningTransaction();
+            addTags(running, tags);
+            byte[] authCode;
+            bool approved = hostAnswered && running.TryGetValue("8A", out authCode) && (hex(authCode) == "3030" || hex(authCode) == "00");
+            running["9F27"] = new byte[] { (byte)(approved ? 0x40 : 0x00) };
+            byte[] result = encodeTags(running);
+            transactionLog.Add(result);
+            byte[] amount;
+            amountLog.Add(running.TryGetValue("9F02", out amount) ? hex(amount) : "");
+            lastTransaction = running;
+            transaction = null;
+            return result;
+        }
+
+        /// <summary>
+        /// The count of the requested tags found in the last transaction, then their TLV.
+        /// </summary>
+        byte[] lastResult(byte[] tagNames)
+        {
+            List<string> found = tagList(tagNames).Where(lastTransaction.ContainsKey).ToList();
+            return concat(new[] { (byte)found.Count }, concat(found.Select(t => tlv(t, lastTransaction[t])).ToArray()));
         }
 
         /// <summary>
@@ -267,9 +352,31 @@ namespace ReaderStandIn
                     Send(NgaFrame(concat(new byte[] { 0x49, 0x72, type }, BitConverter.GetBytes((ushort)control.Length), control)));
                     return;
                 }
-                lastTransaction = transaction;
-                Send(IdgReply(0x02, 0x00, encodeTags(transaction)));
             }
+            sendResult();
+        }
+
+        void sendResult()
+        {
+            lock (stateLock)
+            {
+                if (transaction == null)
+                {
+                    return;
+                }
+                lastTransaction = transaction;
+                byte[] result = encodeTags(transaction);
+                Send(ngaTransaction ? NgaFrame(ack(new byte[] { 0x00, 0x00, 0x00 }, result)) : IdgReply(0x02, 0x00, result));
+            }
+        }
+
+        /// <summary>
+        /// The reply to an NGA get: 06, the command's first 4 bytes, the length of what follows,
+        /// the data's length and the data.
+        /// </summary>
+        static byte[] ngaGet(byte[] body, byte[] data)
+        {
+            return ack(sub(body, 0, 4), BitConverter.GetBytes((ushort)(data.Length + 2)), BitConverter.GetBytes((ushort)data.Length), data);
         }
 
         #region TLV
