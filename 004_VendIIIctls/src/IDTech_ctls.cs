@@ -94,6 +94,7 @@ namespace VendIII_ctls
             byte[] response = new byte[1];
 
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x03, 0x08, Common.getByteArray((isOK ? "00" : "01") + Common.getHexStringFromBytes(TLV)));
 
             if (command.Length < 2)
             {
@@ -554,6 +555,7 @@ namespace VendIII_ctls
             byte[] command = Common.getByteArray(tlv);
 
             byte[] response = new byte[1];
+            response = Common.grsiP2Command(0x03, 0x03, command);
 
             if (response.Length < 2)
             {
@@ -1445,6 +1447,7 @@ namespace VendIII_ctls
             byte[] response = new byte[1];
 
             byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x04, 0x06, Common.getByteArray("FFE401" + group.ToString("X2")));
             if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
@@ -1493,6 +1496,7 @@ namespace VendIII_ctls
             {
                 return RETURN_CODE.RETURN_CODE_ERR_INVALID_PARAMETER;
             }
+            command = Common.grsiP2Command(0x2C, 0x42, key);
             if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
@@ -1535,6 +1539,10 @@ namespace VendIII_ctls
 
             byte[] command = new byte[blockList.Length + 2];
             byte[] response = new byte[1];
+            // The block count, a reserved byte, then the block numbers.
+            command[0] = (byte)blockList.Length;
+            Array.Copy(blockList, 0, command, 2, blockList.Length);
+            response = Common.grsiP2Command(0x2C, 0x43, command);
 
             if (response.Length < 2)
             {
@@ -1570,6 +1578,9 @@ namespace VendIII_ctls
                     return Common.getIDGError(command[9], command[11 + devoffset]);
                 }
             }
+            // The blocks read and their MAC follow the header.
+            blocks = new byte[command.Length - (14 + devoffset)];
+            Array.Copy(command, 14 + devoffset, blocks, 0, blocks.Length);
 
             return rt;
         }
@@ -1579,6 +1590,7 @@ namespace VendIII_ctls
 
             byte[] command = new byte[1];
             byte[] temp = new byte[1];
+            command = Common.grsiP2Command(0x2C, 0x44, Common.getByteArray(blockNum.ToString("X2") + Common.getHexStringFromBytes(blockData)));
 
             if (command.Length < 2)
             {
@@ -1614,6 +1626,11 @@ namespace VendIII_ctls
                     return Common.getIDGError(temp[9], temp[11 + devoffset]);
                 }
             }
+            // The MAC the card gave for the written block goes to the caller's array.
+            if (response != null)
+            {
+                Array.Copy(temp, 14 + devoffset, response, 0, Math.Min(response.Length, temp.Length - (14 + devoffset)));
+            }
 
             return rt;
         }
@@ -1623,6 +1640,7 @@ namespace VendIII_ctls
 
             byte[] command = new byte[1];
             byte[] response = new byte[1];
+            response = Common.grsiP2Command(0x2C, 0x45, Common.getByteArray("06010B00" + blockList.Length.ToString("X2") + string.Concat(blockList.Select(b => "80" + b.ToString("X2")))));
 
             if (response.Length < 2)
             {
@@ -1667,6 +1685,7 @@ namespace VendIII_ctls
 
             byte[] command = new byte[1];
             byte[] response = new byte[1];
+            response = Common.grsiP2Command(0x2C, 0x45, Common.getByteArray("08010900" + blockList.Length.ToString("X2") + string.Concat(blockList.Select(b => "80" + b.ToString("X2"))) + Common.getHexStringFromBytes(blockData)));
 
             if (response.Length < 2)
             {
@@ -1836,6 +1855,7 @@ namespace VendIII_ctls
 
 
             byte[] response = new byte[1];
+            command = new byte[] { 0x72, 0x53, 0x01, 0x2A, 0x01, (byte)(enable ? 0x01 : 0x00) };
 
             if (command.Length < 2)
             {
@@ -1921,6 +1941,7 @@ namespace VendIII_ctls
             IDTechComm.possibleResponse();
 
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            command = Common.grsiP2Command(0x02, 0x01, Common.getByteArray(timeout.ToString("X2") + Common.getHexStringFromBytes(Common.encodeTags(tagDescriptors))));
 
                 if (command.Length < 2)
                 {
@@ -1970,6 +1991,7 @@ namespace VendIII_ctls
             timeout = 200;
 
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            command = Common.grsiP2Command(0x02, 0x01, Common.getByteArray(timeout.ToString("X2") + Common.getHexStringFromBytes(tags)));
 
             if (command.Length < 2)
             {
@@ -2147,6 +2169,7 @@ namespace VendIII_ctls
 
 
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            command = Common.grsiP2Command(0x02, 0x01, Common.getByteArray(timeout.ToString("X2") + Common.getHexStringFromBytes(Common.encodeTags(tagDescriptors))));
 
             if (command.Length < 2)
             {
@@ -2219,6 +2242,13 @@ namespace VendIII_ctls
             timeout = 200;
 
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            // The amounts, in units of the exponent, and the type go in as 9F02, 9F03 and 9C
+            // beside the caller's tags.
+            Dictionary<string, string> tagDescriptors = Common.processTLVUnencrypted(tags, false);
+            tagDescriptors["9F02"] = ((long)Math.Round(amount * Math.Pow(10, exponent))).ToString("D12");
+            tagDescriptors["9F03"] = ((long)Math.Round(amtOther * Math.Pow(10, exponent))).ToString("D12");
+            tagDescriptors["9C"] = type.ToString("X2");
+            command = Common.grsiP2Command(0x02, 0x01, Common.getByteArray(timeout.ToString("X2") + Common.getHexStringFromBytes(Common.encodeTags(tagDescriptors))));
 
             if (command.Length < 2)
             {
@@ -2295,6 +2325,7 @@ namespace VendIII_ctls
             rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                 if ((response.Length > 11) && response[11] != 0 && response[8] == 0x32)
                 {
+                    Profile.resumeListen(comm);
                     IDTechComm.cancelWaitForAdditionalData();
                     return Common.getIDGError(response[9], response[11]);
                 }
@@ -2302,6 +2333,7 @@ namespace VendIII_ctls
                 {
                     if (response[8] == 0x33 || response[8] == 0x34)
                     {
+                        Profile.resumeListen(comm);
                         IDTechComm.cancelWaitForAdditionalData();
                         return Common.getIDGError(response[9], response[12]);
                     }
@@ -2333,6 +2365,7 @@ namespace VendIII_ctls
             bool force = false;
 
             RETURN_CODE rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            command = Common.grsiP2Command(0x05, 0x01);
 
                 if (command.Length < 2)
                 {

@@ -718,7 +718,9 @@ namespace IDTechSDK
                     Monitor.PulseAll(stateLock);
                     return;
                 }
-                if (listening || emvEvent || processingEMV || cardSwiped || burstMode || autoPoll)
+                // The Kiosk III reader sends nothing but transaction results, so its link always
+                // listens.
+                if (listening || emvEvent || processingEMV || cardSwiped || burstMode || autoPoll || deviceType == IDT_DEVICE_Types.IDT_DEVICE_KIOSK_III)
                 {
                     if (paused)
                     {

@@ -531,6 +531,23 @@ namespace IDTechSDK
                         parserUniPayPlaintextMSRFormat(cData, payload);
                     }
                 }
+                else if (type == IDT_DEVICE_Types.IDT_DEVICE_VENDIII || type == IDT_DEVICE_Types.IDT_DEVICE_KIOSK_III)
+                {
+                    // A contactless result: track 1, track 2 and the clearing record, each behind
+                    // a length byte, then the TLV.
+                    cData.isCTLS = (int)CONTACTLESS_Types.Contactless_Only;
+                    string[] tracks = new string[3];
+                    int pos = 0;
+                    for (int i = 0; i < tracks.Length && pos < payload.Length && pos + 1 + payload[pos] <= payload.Length; i++)
+                    {
+                        int len = payload[pos++];
+                        tracks[i] = len > 0 ? Common.byteToString(payload, pos, len) : null;
+                        pos += len;
+                    }
+                    cData.msr_track1 = tracks[0];
+                    cData.msr_track2 = tracks[1];
+                    tlv = Common.SubArray(payload, pos, payload.Length - pos);
+                }
                 else
                 {
                     tlv = payload;

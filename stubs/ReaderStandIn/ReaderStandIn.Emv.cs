@@ -62,7 +62,7 @@ namespace ReaderStandIn
             onIdg(0x04, 0x02, data => { applications[hex(tlvValue(data, "9F06"))] = data; return new byte[0]; });
             onIdg(0x03, 0x04, data => storedOrRefused(applications, hex(tlvValue(data, "9F06"))));
             onIdg(0x04, 0x04, data => { removeOrRefuse(applications, hex(tlvValue(data, "9F06"))); return new byte[0]; });
-            onIdg(0x03, 0x05, data => concat(applications.Values.Select((app, i) => concat(tlv("FFE4", new[] { (byte)(i + 1) }), tlv("DFEE2D", new[] { (byte)(i + 1) }), app)).ToArray()));
+            onIdg(0x03, 0x05, data => concat(applications.Values.Select((app, i) => applicationGroup(app, (byte)(i + 1))).ToArray()));
             onNga("724601040000", body => { applications.Clear(); return ack(); });
 
             // CA public keys by RID and index: D0-23 sets (02 RID idx key), D0-21 gives the key
@@ -124,6 +124,18 @@ namespace ReaderStandIn
             });
             onNga("724685040000", body => { revocations.Clear(); listVersion++; return ack(); });
             onNga("72460A020000", body => { transactionLog.Clear(); return ack(); });
+        }
+
+        /// <summary>
+        /// An application as the AID list gives it: its group number FFE4 first (its own, or its
+        /// place in the list), DFEE2D (the group number, unless it has its own), then its tags.
+        /// </summary>
+        static byte[] applicationGroup(byte[] app, byte place)
+        {
+            List<KeyValuePair<string, byte[]>> items = parseTlv(app);
+            byte[] group = items.Where(item => item.Key == "FFE4").Select(item => item.Value).FirstOrDefault() ?? new[] { place };
+            return concat(tlv("FFE4", group), items.Any(item => item.Key == "DFEE2D") ? new byte[0] : tlv("DFEE2D", group),
+                concat(items.Where(item => item.Key != "FFE4").Select(item => tlv(item.Key, item.Value)).ToArray()));
         }
 
         byte[] noTerminalData()
@@ -228,7 +240,7 @@ namespace ReaderStandIn
                 {
                     return new byte[0];
                 }
-                startTransaction(sub(data, 6, data.Length - 6), false);
+                startTransaction(sub(data, 6, data.Length - 6), "idg", 300);
                 throw new Refused(0x63);
             });
             onIdg(0x61, 0x01, data => { nextStep(); return null; });
@@ -245,7 +257,7 @@ namespace ReaderStandIn
             onIdg(0x60, 0x13, data => lastResult(data));
             onIdg(0x05, 0x01, data => { transaction = null; prompts.Clear(); return new byte[0]; });
 
-            onNga("72460501", body => { startTransaction(sub(body, 13, body.Length - 13), true); return ack(); });
+            onNga("72460501", body => { startTransaction(sub(body, 13, body.Length - 13), "nga", 300); return ack(); });
             onNga("067246B0", body => { nextStep(); return null; });
             onNga("72490206", body => { nextStep(); return null; });
             onNga("72490306", body => ack(new byte[] { 0x00, 0x00, 0x00 }, swipeAnswer(sub(body, 6, body.Length - 6))));
@@ -264,12 +276,16 @@ namespace ReaderStandIn
             onNga("7246060000", body => { transaction = null; prompts.Clear(); return ack(); });
         }
 
-        bool ngaTransaction;
+        /// <summary>
+        /// How the running transaction's result goes out: "idg" (contact, an 02 frame of TLV),
+        /// "nga" (06 0000 00 TLV) or "ctls" (an 02 frame of tracks, clearing record and TLV).
+        /// </summary>
+        string transactionKind;
 
-        void startTransaction(byte[] startTags, bool nga)
+        void startTransaction(byte[] startTags, string kind, int delayMs)
         {
             transaction = new Dictionary<string, byte[]>();
-            ngaTransaction = nga;
+            transactionKind = kind;
             addTags(transaction, hex(given("emv")));
             addTags(transaction, startTags);
             prompts.Clear();
@@ -277,7 +293,7 @@ namespace ReaderStandIn
             {
                 prompts.Enqueue(prompt);
             }
-            later(300, nextStep);
+            later(delayMs, nextStep);
         }
 
         Dictionary<string, byte[]> runningTransaction()
@@ -366,7 +382,20 @@ namespace ReaderStandIn
                 }
                 lastTransaction = transaction;
                 byte[] result = encodeTags(transaction);
-                Send(ngaTransaction ? NgaFrame(ack(new byte[] { 0x00, 0x00, 0x00 }, result)) : IdgReply(0x02, 0x00, result));
+                if (transactionKind == "nga")
+                {
+                    Send(NgaFrame(ack(new byte[] { 0x00, 0x00, 0x00 }, result)));
+                }
+                else if (transactionKind == "ctls")
+                {
+                    byte[] track1 = ascii(given("track1"));
+                    byte[] track2 = ascii(given("track2"));
+                    Send(IdgReply(0x02, 0x00, concat(new[] { (byte)track1.Length }, track1, new[] { (byte)track2.Length }, track2, new byte[] { 0x00 }, result)));
+                }
+                else
+                {
+                    Send(IdgReply(0x02, 0x00, result));
+                }
             }
         }
 

@@ -60,6 +60,7 @@ namespace ReaderStandIn
             teachVP8800();
             teachVP8800Config();
             teachEmv();
+            teachCtls();
             Thread accept = new Thread(acceptLoop);
             accept.IsBackground = true;
             accept.Start();
@@ -70,6 +71,8 @@ namespace ReaderStandIn
         partial void teachVP8800Config();
 
         partial void teachEmv();
+
+        partial void teachCtls();
 
         public string Address
         {
