@@ -567,6 +567,14 @@ namespace IDTechSDK
             }
         }
 
+        public void addTenKeyToDict(string screenName, tenKeyCallback callback)
+        {
+            lock (tenKeys)
+            {
+                tenKeys[screenName] = callback;
+            }
+        }
+
         public void removeTenKeyFromDict(string screenName)
         {
             lock (tenKeys)
@@ -712,7 +720,7 @@ namespace IDTechSDK
         {
             lock (stateLock)
             {
-                if (expected != null && reply == null && answers(frame))
+                if (expected != null && reply == null && !isDisplayEvent(frame) && answers(frame))
                 {
                     reply = frame;
                     Monitor.PulseAll(stateLock);
@@ -728,7 +736,7 @@ namespace IDTechSDK
                         return;
                     }
                 }
-                else
+                else if (!isDisplayEvent(frame))
                 {
                     additionalData.Add(frame);
                     return;
@@ -765,12 +773,64 @@ namespace IDTechSDK
                     parserEMVCallback(frame);
                     return;
                 }
+                if (isDisplayEvent(frame))
+                {
+                    raiseDisplayEvent(frame);
+                    return;
+                }
+                // While a signature is awaited, the reader's next frame carries it.
+                if (IDT_Device.sigEvent && isIDG(frame) && frame.Length >= 14)
+                {
+                    IDT_Device.sigEvent = false;
+                    IDT_Device.sendCallback(DeviceState.Signature, Common.SubArray(frame, 14, frame.Length - 14), null, null, frame[11] == 0x00 ? RETURN_CODE.RETURN_CODE_DO_SUCCESS : Common.getIDGError(frame[9], frame[11]), IP);
+                    return;
+                }
                 if (!_waitForAdditionalData_BufferMode)
                 {
                     c_cancelWaitForAdditionalData();
                 }
                 parser.processReceivedData(deviceType, data, this);
             });
+        }
+
+        /// <summary>
+        /// An event of the display, sent unasked: IDG 61 with status FF for a button (screen ID,
+        /// object ID, screen\0, object\0; component 7 in the object ID is a long press) or FE for
+        /// ten-key entry (screen\0, keys\0).
+        /// </summary>
+        static bool isDisplayEvent(byte[] frame)
+        {
+            return isIDG(frame) && frame.Length > 14 && frame[10] == 0x61 && (frame[11] == 0xFF || frame[11] == 0xFE);
+        }
+
+        void raiseDisplayEvent(byte[] frame)
+        {
+            int start = frame[11] == 0xFF ? 18 : 14;
+            string[] names = System.Text.Encoding.UTF8.GetString(frame, start, Math.Max(0, frame.Length - start)).Split('\0');
+            string second = names.Length > 1 ? names[1] : "";
+            if (frame[11] == 0xFE)
+            {
+                tenKeyCallback tenKey;
+                lock (tenKeys)
+                {
+                    tenKeys.TryGetValue(names[0], out tenKey);
+                }
+                if (tenKey != null)
+                {
+                    tenKey(names[0], second);
+                }
+                return;
+            }
+            buttonCallback button;
+            lock (buttons)
+            {
+                buttons.TryGetValue(names[0] + second, out button);
+            }
+            if (button != null)
+            {
+                ushort objectID = (ushort)((frame[16] << 8) | frame[17]);
+                button((ushort)((frame[14] << 8) | frame[15]), objectID, names[0], second, (objectID >> 8) == 7);
+            }
         }
 
         #endregion

@@ -68,6 +68,7 @@ namespace NEO2_lcd
         {
             byte[] respBuffer = new byte[1];
             byte[] commandBuf = new byte[1];
+            commandBuf = Common.grsiP2Command(0xF0, 0xE0, new byte[] { (byte)(enable ? 0x01 : 0x00) });
 
             if (commandBuf.Length < 2)
                 return (RETURN_CODE)4095;
@@ -97,6 +98,7 @@ namespace NEO2_lcd
         {
             byte[] respBuffer = new byte[1];
             byte[] commandBuf = new byte[1];
+            commandBuf = Common.grsiP2Command(0xF0, 0xE1, new byte[] { (byte)timeout, (byte)format });
 
             // The listen timeout is the caller's timeout in seconds plus 5, converted to
             // milliseconds; for example 30 becomes 35000.
@@ -621,25 +623,28 @@ namespace NEO2_lcd
             returnItem = new lcdItem();
             returnItem.screenName = screenName;
             returnItem.objectName = objectName;
-            // Each pair is a big-endian 16-bit value: screen ID, object ID, then the top-left and
-            // bottom-right corners.
+            // The screen ID and object ID are big-endian 16-bit values; the top-left and
+            // bottom-right corners that follow are little-endian, as the coordinates were sent.
             if (respBuffer.Length > 15)
                 returnItem.screenID = (ushort)(((ushort)respBuffer[14]) * 0x0100 + ((ushort)respBuffer[15]));
             if (respBuffer.Length > 17)
                 returnItem.objectID = (ushort)(((ushort)respBuffer[16]) * 0x0100 + ((ushort)respBuffer[17]));
             if (respBuffer.Length > 19)
-                returnItem.topLeftX = (ushort)(((ushort)respBuffer[18]) * 0x0100 + ((ushort)respBuffer[19]));
+                returnItem.topLeftX = (ushort)(((ushort)respBuffer[19]) * 0x0100 + ((ushort)respBuffer[18]));
             if (respBuffer.Length > 21)
-                returnItem.topLeftY = (ushort)(((ushort)respBuffer[20]) * 0x0100 + ((ushort)respBuffer[21]));
+                returnItem.topLeftY = (ushort)(((ushort)respBuffer[21]) * 0x0100 + ((ushort)respBuffer[20]));
             if (respBuffer.Length > 23)
-                returnItem.bottomRightX = (ushort)(((ushort)respBuffer[22]) * 0x0100 + ((ushort)respBuffer[23]));
+                returnItem.bottomRightX = (ushort)(((ushort)respBuffer[23]) * 0x0100 + ((ushort)respBuffer[22]));
             if (respBuffer.Length > 25)
-                returnItem.bottomRightY = (ushort)(((ushort)respBuffer[24]) * 0x0100 + ((ushort)respBuffer[25]));
+                returnItem.bottomRightY = (ushort)(((ushort)respBuffer[25]) * 0x0100 + ((ushort)respBuffer[24]));
 
             // Button callbacks are keyed by screen name joined to object name. lcd_removeItem
             // removes them with the same key, so both places must build it the same way.
             if (type == 0x01 || type == 0x02 || type == 0x03) // IF IT IS A BUTTON, ADD CALLBACK TO DICT
                 IDTechComm.currentComm(ip).addButtonToDict(screenName + objectName, callback);
+            // A ten-key callback is kept per screen; lcd_removeItem removes it by screen name.
+            if (callback2 != null)
+                IDTechComm.currentComm(ip).addTenKeyToDict(screenName, callback2);
 
             rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             return (rc);
@@ -1469,6 +1474,7 @@ namespace NEO2_lcd
         {
             byte[] respBuffer = new byte[1];
             byte[] commandBuf = new byte[1];
+            commandBuf = Common.grsiP2Command(0xF0, 0xE2, Common.getByteArray(Common.getHexStringFromBytes(foreRGB) + Common.getHexStringFromBytes(backRGB)));
             
             if (commandBuf.Length < 2)
                 return (RETURN_CODE)4095;
@@ -1503,6 +1509,7 @@ namespace NEO2_lcd
         {
             byte[] respBuffer = new byte[1];
             byte[] commandBuf = new byte[1];
+            commandBuf = Common.grsiP2Command(0xF0, 0xE3);
 
             if (commandBuf.Length < 2)
                 return (RETURN_CODE)4095;
@@ -1590,6 +1597,7 @@ namespace NEO2_lcd
         {
             byte[] respBuffer = new byte[1];
             byte[] commandBuf = new byte[1];
+            commandBuf = Common.getByteArray("8A4624" + promptNumber.ToString("X2") + Common.getHexStringFromBytes(Encoding.ASCII.GetBytes(prompt)));
 
             if (commandBuf.Length < 2)
                 return (RETURN_CODE)4095;
@@ -1622,6 +1630,7 @@ namespace NEO2_lcd
         {
             byte[] respBuffer = new byte[1];
             byte[] commandBuf = new byte[1];
+            commandBuf = Common.getByteArray("8A4625" + lineNumber.ToString("X2") + promptNumber.ToString("X2"));
 
             if (commandBuf.Length < 2)
                 return (RETURN_CODE)4095;
@@ -1695,6 +1704,7 @@ namespace NEO2_lcd
         {
             byte[] respBuffer = new byte[1];
             byte[] commandBuf = new byte[1];
+            commandBuf = new byte[] { 0x8A, 0x53, 0x01, 0x04, 0x01, (byte)(enable ? 0x01 : 0x00) };
 
             if (commandBuf.Length < 2)
                 return (RETURN_CODE)4095;
@@ -1724,6 +1734,7 @@ namespace NEO2_lcd
         {
             byte[] respBuffer = new byte[1];
             byte[] commandBuf = new byte[1];
+            commandBuf = Common.getByteArray("8A520104");
 
             if (commandBuf.Length < 2)
                 return (RETURN_CODE)4095;
@@ -1773,6 +1784,7 @@ namespace NEO2_lcd
                 respBuffer = Common.EncodeStringToBytes("0" + "\0");
 
 
+            commandBuf = Common.grsiP2Command(0x83, 0x30, respBuffer);
             if (commandBuf.Length < 2)
                 return (RETURN_CODE)4095;
 
@@ -1842,6 +1854,7 @@ namespace NEO2_lcd
             respBuffer = Common.EncodeStringToBytes(Convert.ToString(posX) + "\0" + Convert.ToString(posY) + "\0" +
                                                     hex + "\0" + file + "\0");
 
+            commandBuf = Common.grsiP2Command(0x83, 0x31, respBuffer);
             if (commandBuf.Length < 2)
                 return (RETURN_CODE)4095;
 
@@ -1908,6 +1921,7 @@ namespace NEO2_lcd
 
                                                     files + "\0");
 
+            commandBuf = Common.grsiP2Command(0x83, 0x32, respBuffer);
             if (commandBuf.Length < 2)
                 return (RETURN_CODE)4095;
 

@@ -533,7 +533,7 @@ namespace VP8800_device
         public static IDTechSDK.RETURN_CODE device_disBlueLED()
         {
             byte[] cmdIo = new byte[1];
-            cmdIo = Common.grsiP2Command(0xF0, 0xF8);
+            cmdIo = Common.grsiP2Command(0xF0, 0xF6);
             byte[] dataRead = new byte[1];
 
             if (cmdIo.Length < 2)
@@ -562,7 +562,7 @@ namespace VP8800_device
         public static IDTechSDK.RETURN_CODE device_enaBlueLED(byte[] dataCmd)
         {
             byte[] cmdIo = new byte[1];
-            cmdIo = Common.grsiP2Command(0xF0, 0xF9, dataCmd);
+            cmdIo = Common.grsiP2Command(0xF0, 0xF7, dataCmd);
             byte[] dataRead = new byte[1];
 
             if (cmdIo.Length < 2)

@@ -32,7 +32,7 @@ namespace ReaderStandIn
             Func<byte[], byte[]> ok = data => new byte[0];
             // LEDs, indicators, buzzer, user interface, low power, calibration, self-check time
             // and the secure-task frames only change what the reader shows or does next.
-            foreach (int command in new[] { 0x0A02, 0x0102, 0xF0FE, 0xF0FB, 0xF0FA, 0xF0FF, 0xF0F8, 0xF0F9, 0xF004, 0x8601, 0x2507, 0x1200, 0x9007 })
+            foreach (int command in new[] { 0x0A02, 0x0102, 0xF0FE, 0xF0FB, 0xF0FA, 0xF0FF, 0xF0F6, 0xF0F7, 0xF004, 0x8601, 0x2507, 0x1200, 0x9007 })
             {
                 onIdg((byte)(command >> 8), (byte)command, ok);
             }

@@ -61,6 +61,7 @@ namespace ReaderStandIn
             teachVP8800Config();
             teachEmv();
             teachCtls();
+            teachDisplay();
             Thread accept = new Thread(acceptLoop);
             accept.IsBackground = true;
             accept.Start();
@@ -73,6 +74,8 @@ namespace ReaderStandIn
         partial void teachEmv();
 
         partial void teachCtls();
+
+        partial void teachDisplay();
 
         public string Address
         {

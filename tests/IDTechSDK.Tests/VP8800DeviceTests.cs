@@ -114,9 +114,9 @@ namespace IDTechSDK.Tests
             Assert.Equal(OK, IDTech_device.device_controlBeeperEnable(false));
             Assert.Equal("7546010100", reader.LastReceived("75460101"));
             Assert.Equal(OK, IDTech_device.device_enaBlueLED(new byte[] { 0x01 }));
-            Assert.Equal("F0F901", reader.LastReceived("F0F9"));
+            Assert.Equal("F0F701", reader.LastReceived("F0F7"));
             Assert.Equal(OK, IDTech_device.device_disBlueLED());
-            Assert.Equal("F0F8", reader.LastReceived("F0F8"));
+            Assert.Equal("F0F6", reader.LastReceived("F0F6"));
             Assert.Equal(OK, IDTech_device.device_onYellowLED());
             Assert.Equal(OK, IDTech_device.device_offYellowLED());
             Assert.Equal("F0FA", reader.LastReceived("F0F"));
