@@ -91,6 +91,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("72520111");
 
             if (commandBytes.Length < 2)
             {
@@ -134,6 +135,7 @@ namespace NEO2_icc
                 return RETURN_CODE.ERROR_INVALID_PARAMETER;
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("7253011101" + "3" + mode);
 
             if (commandBytes.Length < 2)
             {
@@ -246,6 +248,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("724625");
 
             if (commandBytes.Length < 2)
             {
@@ -278,6 +281,10 @@ namespace NEO2_icc
                 }
                 return RETURN_CODE.ERROR_INVALID_RESPONSE;
             }
+            // The reply is the ACK, the card status byte and the ATR.
+            status = new byte[] { reData[1] };
+            atr = new byte[reData.Length - 2];
+            Array.Copy(reData, 2, atr, 0, atr.Length);
             
             return ret;
         }
@@ -416,6 +423,7 @@ namespace NEO2_icc
         public static IDTechSDK.RETURN_CODE icc_exchangeEncryptedAPDU(string c_APDU, ref byte[] reData)
         {
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("724663" + c_APDU);
             byte[] newBytes = new byte[1] { 0 };
 
             
@@ -454,6 +462,7 @@ namespace NEO2_icc
         public static IDTechSDK.RETURN_CODE icc_getAPDU_KSN(ref byte[] ksn)
         {
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("724662");
             byte[] newBytes = new byte[1] { 0 };
 
             if (commandBytes.Length < 2)
@@ -511,6 +520,7 @@ namespace NEO2_icc
         public static IDTechSDK.RETURN_CODE icc_getExpiryDateOption(ref byte[] reData)
         {
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("72520108");
             byte[] newBytes = new byte[1] { 0 };
 
             
@@ -554,6 +564,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("7253010101" + encryption.ToString("X2"));
 
             // Only 0x00 and 0x01 are accepted. Any other value is rejected locally with no
             // exchange.
@@ -596,6 +607,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("72520101");
 
             
             if (commandBytes.Length < 2)
@@ -637,6 +649,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("72520102");
 
             if (commandBytes.Length < 2)
             {
@@ -676,6 +689,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("7253010201" + encryption.ToString("X2"));
 
             // Only plain text (0x00) and Triple DES (0x01) are accepted.
             if (encryption != 0x00 && encryption != 0x01)
@@ -724,6 +738,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("7253012002" + prePan.ToString("X2") + postPan.ToString("X2"));
 
             if (commandBytes.Length < 2)
             {
@@ -766,6 +781,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("72520120");
 
             if (commandBytes.Length < 2)
             {
@@ -805,6 +821,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray(turnOn ? "725301100101" : "7253011001FF");
 
             if (commandBytes.Length < 2)
             {
@@ -837,6 +854,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray(withNotification ? "725301110132" : "725301110131");
 
             // The flag is passed as the third sendCommand argument, as the other commands pass
             // true.
@@ -872,6 +890,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("725301110130");
 
             bool xtr = true;
             if (commandBytes.Length < 2)
@@ -910,6 +929,7 @@ namespace NEO2_icc
         {
             byte[] reData = new byte[1] { 0 };
             byte[] commandBytes = new byte[1] { 0 };
+            commandBytes = Common.getByteArray("72520111");
 
             if (commandBytes.Length < 2)
             {

@@ -209,6 +209,7 @@ namespace MiniSmartII_icc {
             byte[] buffer = new byte[1];
 
             byte[] cmd = new byte[1];
+            cmd = Common.getByteArray("724625");
             if (cmd.Length < 2) {
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
@@ -233,6 +234,10 @@ namespace MiniSmartII_icc {
                 }
                 return RETURN_CODE.RETURN_CODE_FAILED;
             }
+            // The reply is the ACK, the card status byte and the ATR.
+            status = new byte[] { buffer[1] };
+            atr = new byte[buffer.Length - 2];
+            Array.Copy(buffer, 2, atr, 0, atr.Length);
 
             return rtn;
         }
@@ -713,6 +718,7 @@ namespace MiniSmartII_icc {
             byte[] buffer = new byte[1];
 
             byte[] cmd = new byte[1];
+            cmd = Common.getByteArray(withNotification ? "725301110132" : "725301110131");
             bool contactless = true; // Send command via USB
 
             if (cmd.Length < 2) {
@@ -744,6 +750,7 @@ namespace MiniSmartII_icc {
             byte[] buffer = new byte[1];
 
             byte[] cmd = new byte[1];
+            cmd = Common.getByteArray("725301110130");
             bool contactless = true; // Send command via USB
 
             if (cmd.Length < 2) {

@@ -18,6 +18,7 @@ namespace ReaderStandIn
         public const ushort NakUnknownCommand = 0xF201;
         public const ushort NakNoValue = 0xF202;
         public const ushort NakBadData = 0xF203;
+        public const ushort NakNoCard = 0xF20C;
         public const byte StatusUnknownCommand = 0x04;
         public const byte StatusBadData = 0x0A;
         public const byte StatusNotFound = 0x0B;
@@ -62,6 +63,7 @@ namespace ReaderStandIn
             teachEmv();
             teachCtls();
             teachDisplay();
+            teachIcc();
             Thread accept = new Thread(acceptLoop);
             accept.IsBackground = true;
             accept.Start();
@@ -76,6 +78,8 @@ namespace ReaderStandIn
         partial void teachCtls();
 
         partial void teachDisplay();
+
+        partial void teachIcc();
 
         public string Address
         {
