@@ -767,8 +767,8 @@ namespace IDTechSDK
         {
             deliveries.Add(() =>
             {
-                byte[] data = (frame[0] == 0x02 && frame.Length >= 6) ? Common.SubArray(frame, 3, frame.Length - 6) : frame;
-                if (data.Length > 1 && data[0] == 0x49 && data[1] == 0x72)
+                bool ngaFrame = frame[0] == 0x02 && frame.Length >= 6 && frame[frame.Length - 1] == 0x03;
+                if (ngaFrame && frame[3] == 0x49 && frame[4] == 0x72)
                 {
                     parserEMVCallback(frame);
                     return;
@@ -789,7 +789,7 @@ namespace IDTechSDK
                 {
                     c_cancelWaitForAdditionalData();
                 }
-                parser.processReceivedData(deviceType, data, this);
+                parser.processReceivedData(deviceType, frame, this);
             });
         }
 

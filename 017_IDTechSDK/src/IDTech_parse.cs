@@ -511,6 +511,18 @@ namespace IDTechSDK
             byte[] tlv = null;
             bool swipe = false;
 
+            // A whole NGA frame that carries a reply body or an IDG frame is read through its
+            // body; a swipe frame is read whole.
+            if (data[0] == 0x02 && data.Length >= 6 && data[data.Length - 1] == 0x03 && data[1] + (data[2] << 8) == data.Length - 6 &&
+                (data[3] == 0x06 || data[3] == 0x15 || data[3] == 0x56))
+            {
+                data = Common.SubArray(data, 3, data.Length - 6);
+                if (data.Length <= 1)
+                {
+                    return;
+                }
+            }
+
             if (data[0] == 0x56 && data.Length >= 14)
             {
                 int adj = (data[8] == 0x33 || data[8] == 0x34) ? 1 : 0;
@@ -547,6 +559,15 @@ namespace IDTechSDK
                     cData.msr_track1 = tracks[0];
                     cData.msr_track2 = tracks[1];
                     tlv = Common.SubArray(payload, pos, payload.Length - pos);
+                    // Tracks read while the current device waits for a swipe answer that swipe.
+                    IDTechComm current = IDTechComm.currentComm("");
+                    if (type == IDT_DEVICE_Types.IDT_DEVICE_KIOSK_III && current != null && current.cardSwiped && (tracks[0] != null || tracks[1] != null))
+                    {
+                        cData.msr_rawData = payload;
+                        cData.Event = EVENT_TRANSACTION_DATA_Types.EVENT_TRANSACTION_DATA_CARD_DATA;
+                        deliverSwipe(cData, current);
+                        return;
+                    }
                 }
                 else
                 {
@@ -629,7 +650,8 @@ namespace IDTechSDK
 
         /// <summary>
         /// A swipe awaited by a fast EMV fallback is merged there; any other reaches the link's
-        /// swipe callback, or its decode-error callback when no track could be read.
+        /// swipe callback (those of the current device when the link has none, as when a second
+        /// reader reads for it), or the decode-error callback when no track could be read.
         /// </summary>
         void deliverSwipe(IDTTransactionData cData, IDTechComm comm)
         {
@@ -638,6 +660,11 @@ namespace IDTechSDK
                 return;
             }
             comm.cardSwiped = false;
+            if (comm.msrCallback == null && comm.msrDecodeErrorCallback == null && IDTechComm.currentComm("") != null)
+            {
+                comm = IDTechComm.currentComm("");
+                comm.cardSwiped = false;
+            }
             if (_captureSwipe)
             {
                 _captureSwipe = false;

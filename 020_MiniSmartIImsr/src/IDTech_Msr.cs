@@ -136,6 +136,7 @@ namespace MiniSmartII_msr
             byte[] cmd = new byte[1];
 
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7353011A01" + ((isBufferMode ? 0x32 : 0x31) + (withNotification ? 2 : 0)).ToString("X2"));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -165,6 +166,7 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7353011A0130");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -203,12 +205,21 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7352011A");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
             }
 
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref rec, addCMDLen);
+            // The capture mode setting: '0' disabled, '1' auto, '2' buffered, '3' and '4' the same with
+            // notification.
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && rec.Length > 5 && rec[0] == 0x06)
+            {
+                enable = rec[5] != 0x30;
+                isBufferMode = rec[5] == 0x32 || rec[5] == 0x34;
+                withNotification = rec[5] >= 0x33;
+            }
             return rc;
         }
 
@@ -219,6 +230,7 @@ namespace MiniSmartII_msr
         {
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
+            cmd = Common.getByteArray("7346500132");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -240,6 +252,7 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[2];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = false;
+            cmd = Common.grsiP2Command(0x01, 0x0A, new byte[] { 0x00, (byte)(bIsUSBKeyboardMode ? 0x01 : 0x00) });
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -330,12 +343,15 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7346D4");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
             }
 
             result = IDTechComm.sendCommand(cmd, ref rec, addCMDLen);
+            if (result == RETURN_CODE.RETURN_CODE_DO_SUCCESS && rec.Length > 1 && rec[0] == 0x06)
+                value = Common.SubArray(rec, 1, rec.Length - 1);
 
             return result;
         }
@@ -361,6 +377,7 @@ namespace MiniSmartII_msr
             }
             int cmdlen = val.Length;
             int maclen = MAC.Length;
+            cmd = Common.getByteArray("7346D0" + val.Length.ToString("X4") + Common.getHexStringFromBytes(val) + Common.getHexStringFromBytes(MAC));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -397,12 +414,15 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("735201" + setting.ToString("X2"));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
             }
 
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref rec, addCMDLen);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && rec.Length > 5 && rec[0] == 0x06)
+                value = rec[5];
             return rc;
         }
         /// <summary>
@@ -415,12 +435,15 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("735201" + setting.ToString("X2"));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
             }
 
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref rec, addCMDLen);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && rec.Length > 5 && rec[0] == 0x06)
+                value = Common.SubArray(rec, 5, Math.Min(rec[4], rec.Length - 5));
             return rc;
         }
         /// <summary>
@@ -431,12 +454,15 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("73520149");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
             }
 
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref rec, addCMDLen);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && rec.Length > 5 && rec[0] == 0x06)
+                value = rec[5];
             return rc;
         }
 
@@ -448,12 +474,15 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("73520150");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
             }
 
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref rec, addCMDLen);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && rec.Length > 5 && rec[0] == 0x06)
+                value = rec[5];
             return rc;
         }
 
@@ -465,12 +494,15 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7352014C");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
             }
 
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref rec, addCMDLen);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && rec.Length > 5 && rec[0] == 0x06)
+                encryption = rec[5];
             return rc;
         }
 
@@ -482,12 +514,15 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("73520184");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
             }
 
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref rec, addCMDLen);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && rec.Length > 5 && rec[0] == 0x06)
+                option = rec[5];
             return rc;
         }
 
@@ -499,12 +534,15 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("73520186");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
             }
 
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref rec, addCMDLen);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && rec.Length > 5 && rec[0] == 0x06)
+                option = rec[5];
             return rc;
         }
         /// <summary>
@@ -518,6 +556,7 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("735301" + setting.ToString("X2") + "01" + val.ToString("X2"));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -556,6 +595,7 @@ namespace MiniSmartII_msr
                 return RETURN_CODE.RETURN_CODE_ERR_INVALID_PARAMETER;
             }
             int len = val.Length;
+            cmd = Common.getByteArray("735301" + setting.ToString("X2") + val.Length.ToString("X2") + Common.getHexStringFromBytes(val));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -587,6 +627,7 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7353014901" + val.ToString("X2"));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -618,6 +659,7 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7353015001" + (mask ? "30" : "31"));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -649,6 +691,7 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7353014C01" + encryption.ToString("X2"));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -679,6 +722,7 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7353018401" + ((track1 ? 1 : 0) | (track2 ? 2 : 0) | (track3 ? 4 : 0) | (track3card0 ? 8 : 0)).ToString("X2"));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -709,6 +753,7 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7353018601" + ((track1 ? 1 : 0) | (track2 ? 2 : 0) | (track3 ? 4 : 0)).ToString("X2"));
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -745,6 +790,7 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7346510130");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;
@@ -791,6 +837,7 @@ namespace MiniSmartII_msr
             byte[] rec = new byte[1];
             byte[] cmd = new byte[1];
             Boolean addCMDLen = true;
+            cmd = Common.getByteArray("7346510131");
             if (cmd.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE;

@@ -174,14 +174,13 @@ namespace SpectrumPro_msr
         /// <returns>If the method succeeds, the return value is IDTECH_EMV_com.RETURN_CODE.IDTECH_SUCCESS. If the method fails it will return one of the other IDTECH_EMV_com.RETURN_CODE.*VALUES* values.</returns>
         public static RETURN_CODE msr_captureMode(bool isBufferMode, bool withNotification = false)
         {
-            // Every setting and status call follows the same pattern. Each one allocates a
-            // one-byte command buffer, and the length check below requires at least two bytes. As
-            // a result, these calls return RESPONSE_BUFFERLEN_ERRORS and send nothing to the
-            // device.
+            // Every setting and status call follows the same pattern: a command built from the
+            // setting, a length check, then the exchange.
             byte[] writebuf = new byte[1];
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("7653011A01" + ((isBufferMode ? 0x32 : 0x31) + (withNotification ? 2 : 0)).ToString("X2"));
             // Guard for commands shorter than two bytes. It runs before sendCommand, so a
             // too-short command never reaches the device.
             if (writebuf.Length < 2)
@@ -226,6 +225,7 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("7653011A0130");
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
@@ -258,20 +258,27 @@ namespace SpectrumPro_msr
         /// <returns>If the method succeeds, the return value is IDTECH_EMV_com.RETURN_CODE.IDTECH_SUCCESS. If the method fails it will return one of the other IDTECH_EMV_com.RETURN_CODE.*VALUES* values.</returns>
         public static RETURN_CODE msr_getFunctionStatus(ref bool enable,  ref bool isBufferMode,  ref bool withNotification)
         {
-            // The ref flags are never assigned here, so the caller's values come back unchanged
-            // whatever the return code is.
             byte[] writebuf = new byte[1];
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("7652011A");
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
+            // The capture mode setting: '0' disabled, '1' auto, '2' buffered, '3' and '4' the same with
+            // notification.
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+            {
+                enable = readbuf[5] != 0x30;
+                isBufferMode = readbuf[5] == 0x32 || readbuf[5] == 0x34;
+                withNotification = readbuf[5] >= 0x33;
+            }
 
-            // Only the transport result is returned. The reply content is not checked for OK or
-            // NACK, unlike the setter calls.
+            // The transport result is returned. A reply that is not an ACK leaves the flags as
+            // they were, unlike the setter calls, which report a NACK.
             return rt;
         }
 
@@ -285,6 +292,7 @@ namespace SpectrumPro_msr
             byte[] writebuf = new byte[1];
             byte[] readbuf = new byte[1];
 
+            writebuf = Common.getByteArray("7646320000");
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
@@ -307,6 +315,7 @@ namespace SpectrumPro_msr
             bool bufferLE = false;
 
 
+            writebuf = Common.grsiP2Command(0x01, 0x0A, new byte[] { 0x00, (byte)(bIsUSBKeyboardMode ? 0x01 : 0x00) });
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
@@ -405,11 +414,14 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("7646D4");
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf,ref readbuf, bufferLE,"");
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 1 && readbuf[0] == 0x06)
+                value = Common.SubArray(readbuf, 1, readbuf.Length - 1);
             return rt;
         }
 
@@ -436,6 +448,7 @@ namespace SpectrumPro_msr
             {
                 MAC = new byte[0];
             }
+            writebuf = Common.getByteArray("7646D0" + val.Length.ToString("X4") + Common.getHexStringFromBytes(val) + Common.getHexStringFromBytes(MAC));
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
@@ -472,11 +485,14 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("765201" + setting.ToString("X2"));
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+                value = readbuf[5];
             return rt;
         }
         /// <summary>
@@ -491,11 +507,14 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("765201" + setting.ToString("X2"));
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+                value = Common.SubArray(readbuf, 5, Math.Min(readbuf[4], readbuf.Length - 5));
             return rt;
         }
 
@@ -505,11 +524,14 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("76520149");
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+                value = readbuf[5];
             return rt;
         }
         /// <summary>
@@ -523,11 +545,14 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("76520150");
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+                value = readbuf[5];
             return rt;
         }
 
@@ -537,11 +562,14 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("7652014C");
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+                encryption = readbuf[5];
             return rt;
         }
         /// <summary>
@@ -562,11 +590,14 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("76520184");
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+                option = readbuf[5];
             return rt;
         }
         /// <summary>
@@ -586,11 +617,14 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("76520186");
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+                option = readbuf[5];
             return rt;
         }
         /// <summary>
@@ -605,6 +639,7 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("765301" + setting.ToString("X2") + "01" + val.ToString("X2"));
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
@@ -645,6 +680,7 @@ namespace SpectrumPro_msr
             {
                 return RETURN_CODE.PARAMETER_ERROR;
             }
+            writebuf = Common.getByteArray("765301" + setting.ToString("X2") + val.Length.ToString("X2") + Common.getHexStringFromBytes(val));
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
@@ -681,6 +717,7 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("7653014901" + val.ToString("X2"));
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
@@ -715,6 +752,7 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("7653015001" + (mask ? "30" : "31"));
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
@@ -765,6 +803,7 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("7653014C01" + encryption.ToString("X2"));
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
@@ -802,6 +841,7 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("7653018401" + ((track1 ? 1 : 0) | (track2 ? 2 : 0) | (track3 ? 4 : 0) | (track3card0 ? 8 : 0)).ToString("X2"));
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
@@ -839,6 +879,7 @@ namespace SpectrumPro_msr
             byte[] readbuf = new byte[1];
             bool bufferLE = true;
 
+            writebuf = Common.getByteArray("7653018601" + ((track1 ? 1 : 0) | (track2 ? 2 : 0) | (track3 ? 4 : 0)).ToString("X2"));
             if (writebuf.Length < 2)
             {
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;

@@ -176,6 +176,7 @@ namespace UniPayI_V_msr
             byte[] retData = new byte[1];
             byte[] cmd = new byte[1];
             bool usbResponse = true;
+            cmd = Common.getByteArray("7353011A01" + ((isBufferMode ? 0x32 : 0x31) + (withNotification ? 2 : 0)).ToString("X2"));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -212,6 +213,7 @@ namespace UniPayI_V_msr
             byte[] retData = new byte[1];
             byte[] cmd = new byte[1];
             bool usbResponse = true;
+            cmd = Common.getByteArray("7353011A0130");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -246,11 +248,20 @@ namespace UniPayI_V_msr
             byte[] cmd = new byte[1];
             bool usbResponse = true;
 
+            cmd = Common.getByteArray("7352011A");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
+            // The capture mode setting: '0' disabled, '1' auto, '2' buffered, '3' and '4' the same with
+            // notification.
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+            {
+                enable = retData[5] != 0x30;
+                isBufferMode = retData[5] == 0x32 || retData[5] == 0x34;
+                withNotification = retData[5] >= 0x33;
+            }
 
             return rc;
         }
@@ -266,6 +277,7 @@ namespace UniPayI_V_msr
             byte[] retData = new byte[1];
             byte[] cmd = new byte[1];
 
+            cmd = Common.getByteArray("7346500132");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -448,11 +460,14 @@ namespace UniPayI_V_msr
             byte[] cmd = new byte[1];
             bool usbResponse = true;
 
+            cmd = Common.getByteArray("7346D4");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 1 && retData[0] == 0x06)
+                value = Common.SubArray(retData, 1, retData.Length - 1);
 
             return rc;
         }
@@ -484,6 +499,7 @@ namespace UniPayI_V_msr
             if (MAC == null)
                 MAC = new byte[0];
 
+            cmd = Common.getByteArray("7346D0" + val.Length.ToString("X4") + Common.getHexStringFromBytes(val) + Common.getHexStringFromBytes(MAC));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -548,11 +564,14 @@ namespace UniPayI_V_msr
             bool usbResponse = true;
 
            
+            cmd = Common.getByteArray("735201" + setting.ToString("X2"));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+                value = retData[5];
 
             return rc;
         }
@@ -562,11 +581,14 @@ namespace UniPayI_V_msr
             byte[] cmd = new byte[1];
             bool usbResponse = true;
 
+            cmd = Common.getByteArray("735201" + setting.ToString("X2"));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+                value = Common.SubArray(retData, 5, Math.Min(retData[4], retData.Length - 5));
 
             return rc;
         }
@@ -578,11 +600,14 @@ namespace UniPayI_V_msr
             bool usbResponse = true;
             
 
+            cmd = Common.getByteArray("73520106");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+                value = retData[5];
 
             return rc;
         }
@@ -594,11 +619,14 @@ namespace UniPayI_V_msr
 
             
 
+            cmd = Common.getByteArray("73520107");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+                value = retData[5];
 
             return rc;
         }
@@ -608,11 +636,14 @@ namespace UniPayI_V_msr
             byte[] cmd = new byte[1];
             bool usbResponse = true;
 
+            cmd = Common.getByteArray("73520102");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+                encryption = retData[5];
 
             return rc;
         }
@@ -622,11 +653,14 @@ namespace UniPayI_V_msr
             byte[] cmd = new byte[1];
             bool usbResponse = true;
 
+            cmd = Common.getByteArray("73520104");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+                option = retData[5];
 
             return rc;
         }
@@ -636,11 +670,14 @@ namespace UniPayI_V_msr
             byte[] cmd = new byte[1];
             bool usbResponse = true;
 
+            cmd = Common.getByteArray("73520105");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+                option = retData[5];
 
             return rc;
         }
@@ -690,6 +727,7 @@ namespace UniPayI_V_msr
             byte[] retData = new byte[1];
             byte[] cmd = new byte[1];
             bool usbResponse = true;
+            cmd = Common.getByteArray("735301" + setting.ToString("X2") + "01" + val.ToString("X2"));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -722,6 +760,7 @@ namespace UniPayI_V_msr
             byte[] retData = new byte[1];
             byte[] cmd = new byte[1];
             bool usbResponse = true;
+            cmd = Common.getByteArray("735301" + setting.ToString("X2") + val.Length.ToString("X2") + Common.getHexStringFromBytes(val));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -752,6 +791,7 @@ namespace UniPayI_V_msr
             bool usbResponse = true;
 
 
+            cmd = Common.getByteArray("7353010601" + val.ToString("X2"));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -782,6 +822,7 @@ namespace UniPayI_V_msr
             bool usbResponse = true;
 
 
+            cmd = Common.getByteArray("7353010701" + (mask ? "30" : "31"));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -811,6 +852,7 @@ namespace UniPayI_V_msr
             byte[] cmd = new byte[1];
             bool usbResponse = true;
 
+            cmd = Common.getByteArray("7353010201" + encryption.ToString("X2"));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -840,6 +882,7 @@ namespace UniPayI_V_msr
             byte[] cmd = new byte[1];
             bool usbResponse = true;
 
+            cmd = Common.getByteArray("7353010401" + ((track1 ? 1 : 0) | (track2 ? 2 : 0) | (track3 ? 4 : 0) | (track3card0 ? 8 : 0)).ToString("X2"));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -869,6 +912,7 @@ namespace UniPayI_V_msr
             byte[] cmd = new byte[1];
             bool usbResponse = true;
 
+            cmd = Common.getByteArray("7353010501" + ((track1 ? 1 : 0) | (track2 ? 2 : 0) | (track3 ? 4 : 0)).ToString("X2"));
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -919,6 +963,7 @@ namespace UniPayI_V_msr
             bool usbResponse = true;
             
         
+            cmd = Common.getByteArray("7346510130");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
@@ -974,6 +1019,7 @@ namespace UniPayI_V_msr
             byte[] cmd = new byte[1];
             bool usbResponse = true;
 
+            cmd = Common.getByteArray("7346510131");
             if (cmd.Length < 2)
             {
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;

@@ -64,6 +64,7 @@ namespace ReaderStandIn
             teachCtls();
             teachDisplay();
             teachIcc();
+            teachMsr();
             Thread accept = new Thread(acceptLoop);
             accept.IsBackground = true;
             accept.Start();
@@ -80,6 +81,8 @@ namespace ReaderStandIn
         partial void teachDisplay();
 
         partial void teachIcc();
+
+        partial void teachMsr();
 
         public string Address
         {
@@ -402,12 +405,20 @@ namespace ReaderStandIn
         }
 
         /// <summary>
-        /// Swipes the card SwipeDelayMs after a start-swipe command: an IDG 02-40 frame whose data
-        /// is the attribute byte 00 and the track texts.
+        /// Swipes the card given, if any, SwipeDelayMs after a start-swipe command: an IDG 02-40
+        /// frame whose data is the attribute byte 00 and the track texts; the swipe stays in the
+        /// buffer.
         /// </summary>
         void swipeLater()
         {
-            later(SwipeDelayMs, () => Send(IdgReply(0x02, 0x00, concat(new byte[] { 0x00 }, ascii(given("track1") + given("track2") + given("track3"))))));
+            later(SwipeDelayMs, () =>
+            {
+                if (cardGiven())
+                {
+                    swipeBuffered = true;
+                    Send(IdgReply(0x02, 0x00, concat(new byte[] { 0x00 }, ascii(given("track1") + given("track2") + given("track3")))));
+                }
+            });
         }
 
         static void later(int ms, Action action)
