@@ -40,6 +40,7 @@ namespace NEO2_ws
             byte[] sendData = new byte[1];
             rs = new byte[1];
 
+            sendData = Common.getByteArray("794601");
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
@@ -70,6 +71,7 @@ namespace NEO2_ws
             byte[] sendData = new byte[1];
             rs = new byte[1];
 
+            sendData = Common.getByteArray("794602");
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
@@ -104,6 +106,7 @@ namespace NEO2_ws
             if (serialNumber.Length != 10)
                 return RETURN_CODE.RETURN_CODE_INVALID_PARAMETER;
 
+            sendData = Common.getByteArray("794603" + Common.getHexStringFromBytes(Encoding.ASCII.GetBytes(serialNumber)));
             result = IDTechComm.sendCommand(sendData, ref rs, true, 3000, "");
             if (result != RETURN_CODE.RETURN_CODE_SUCCESS)
             {
@@ -135,13 +138,13 @@ namespace NEO2_ws
             byte[] sendData = new byte[1];
             rs = new byte[1];
 
+            sendData = Common.getByteArray("794610" + Common.getHexStringFromBytes(Encoding.ASCII.GetBytes(name)) + "00" + dataDER);
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
             result = IDTechComm.sendCommand(sendData, ref rs, true, "");
 
-
-            return result;
+            return acknowledged(result, rs);
         }
 
         public static IDTechSDK.RETURN_CODE ws_deleteSSLCert(string name)
@@ -157,12 +160,13 @@ namespace NEO2_ws
             byte[] sendData = new byte[1];
             rs = new byte[1];
 
+            sendData = Common.getByteArray("794611" + Common.getHexStringFromBytes(Encoding.ASCII.GetBytes(name)));
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
             result = IDTechComm.sendCommand(sendData, ref rs, true, "");
 
-            return result;
+            return acknowledged(result, rs);
         }
 
         public static IDTechSDK.RETURN_CODE ws_revokeSSLCert(string name)
@@ -178,12 +182,13 @@ namespace NEO2_ws
             byte[] sendData = new byte[1];
             rs = new byte[1];
 
+            sendData = Common.getByteArray("794612" + Common.getHexStringFromBytes(Encoding.ASCII.GetBytes(name)));
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
             result = IDTechComm.sendCommand(sendData, ref rs, true, "");
 
-            return result;
+            return acknowledged(result, rs);
         }
 
         public static IDTechSDK.RETURN_CODE ws_getCertChainType(ref int type)
@@ -194,11 +199,14 @@ namespace NEO2_ws
             byte[] sendData = new byte[1];
             rs = new byte[1];
 
+            sendData = Common.getByteArray("794613");
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
-            result = IDTechComm.sendCommand(sendData, ref rs, true, "");
-
+            result = acknowledged(IDTechComm.sendCommand(sendData, ref rs, true, ""), rs);
+            // The reply is the ACK and the type of the certificate chain.
+            if (result == RETURN_CODE.RETURN_CODE_SUCCESS)
+                type = rs[1];
             return result;
         }
 
@@ -215,12 +223,13 @@ namespace NEO2_ws
             byte[] sendData = new byte[1];
             rs = new byte[1];
 
+            sendData = Common.getByteArray("794614" + Common.getHexStringFromBytes(Encoding.ASCII.GetBytes(name)) + "00" + (dataDER.Length / 2 % 256).ToString("X2") + (dataDER.Length / 2 / 256).ToString("X2") + dataDER + signature);
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
             result = IDTechComm.sendCommand(sendData, ref rs, true, "");
 
-            return result;
+            return acknowledged(result, rs);
         }
 
         public static IDTechSDK.RETURN_CODE ws_requestCSR(ref RequestCSR csr)
@@ -234,10 +243,17 @@ namespace NEO2_ws
             byte[] sendData = new byte[1];
             rs = new byte[1];
 
+            sendData = Common.getByteArray("794620");
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
-            result = IDTechComm.sendCommand(sendData, ref rs, true, "");
+            result = acknowledged(IDTechComm.sendCommand(sendData, ref rs, true, ""), rs);
+            // The reply is the ACK and the certificate signing request.
+            if (result == RETURN_CODE.RETURN_CODE_SUCCESS)
+            {
+                csr.csr = new byte[rs.Length - 1];
+                Array.Copy(rs, 1, csr.csr, 0, csr.csr.Length);
+            }
             return result;
         }
 
@@ -249,6 +265,7 @@ namespace NEO2_ws
             byte[] sendData = new byte[1];
             rs = new byte[1];
 
+            sendData = Common.getByteArray("794621");
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
@@ -273,6 +290,23 @@ namespace NEO2_ws
             return result;
         }
         #endregion Certificate Commands
+        /// <summary>
+        /// The result of an NGA command whose reply must be an ACK with data: the transport's
+        /// error, the code of a NAK, or DO_CONNECTION for anything else.
+        /// </summary>
+        private static IDTechSDK.RETURN_CODE acknowledged(RETURN_CODE result, byte[] rs)
+        {
+            if (result != RETURN_CODE.RETURN_CODE_SUCCESS)
+                return result;
+            if ((rs[0] != 0x06) || (rs.Length < 2))
+            {
+                if (((rs.Length == 3) || (rs.Length == 6) || (rs.Length == 7)) && (rs[0] == 0x15))
+                    return (RETURN_CODE)((rs[1] << 8) + rs[2]);
+                return RETURN_CODE.RETURN_CODE_DO_CONNECTION;
+            }
+            return result;
+        }
+
         #region Secure Mode Commands
         public static IDTechSDK.RETURN_CODE ws_sendCertificates(byte[] certCEK, byte[] certCSK)
         {
@@ -396,6 +430,7 @@ namespace NEO2_ws
             if (cert.Length < 10)
                 return RETURN_CODE.RETURN_CODE_INVALID_PARAMETER;
 
+            sendData = Common.getByteArray("794622" + Common.getHexStringFromBytes(cert));
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
@@ -611,6 +646,7 @@ namespace NEO2_ws
             byte[] sendData = new byte[1];
             rs = new byte[1];
 
+            sendData = Common.getByteArray("794630" + (isAsymmetric ? "01" : "00"));
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 
@@ -707,6 +743,8 @@ namespace NEO2_ws
                 if (webResponse.StatusCode == HttpStatusCode.OK)
                 {
                     strResponseFromRCPO = (new StreamReader(webResponse.GetResponseStream())).ReadToEnd();
+                    // Closing the response frees its connection for the next request.
+                    webResponse.Close();
                     if (strResponseFromRCPO.Contains("token_endpoint"))
                     {
                         using (XmlReader reader = JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(strResponseFromRCPO), new XmlDictionaryReaderQuotas()))
@@ -849,6 +887,8 @@ namespace NEO2_ws
                 {
 
                     string strResponseFromRCPO = (new StreamReader(webResponse.GetResponseStream())).ReadToEnd();
+                    // Closing the response frees its connection for the next request.
+                    webResponse.Close();
                     char[] mydelimiter = {'"'};
                     string[] parts = strResponseFromRCPO.Split(mydelimiter);
                     if (parts.Length < 5)
@@ -999,8 +1039,10 @@ namespace NEO2_ws
                 {
 
                     string strResponseFromRCPO = (new StreamReader(webResponse.GetResponseStream())).ReadToEnd();
+                    // Closing the response frees its connection for the next request.
+                    webResponse.Close();
                     parseXML2(strResponseFromRCPO);
-                    return (token);
+                    return (IDTech_ws.token);
                 }
             }
             catch (WebException)
@@ -1119,6 +1161,8 @@ namespace NEO2_ws
                 if (webResponse.StatusCode == HttpStatusCode.OK)
                 {
                     strResponseFromRCPO = (new StreamReader(webResponse.GetResponseStream())).ReadToEnd();
+                    // Closing the response frees its connection for the next request.
+                    webResponse.Close();
                     if (strResponseFromRCPO.Contains("RStream"))
                     {
                         return (strResponseFromRCPO);
@@ -1322,13 +1366,13 @@ namespace NEO2_ws
                 strbXmlResponse1.Append("<?xml version=\"1.0\"?>" +
                                         "<TStream>" +
                                         "<Transaction>");
-                if (kioskNumber.Length == 0)
+                if (kioskNumber.Length != 0)
                 {
                     strbXmlResponse1.Append("<TerminalID>");
                     strbXmlResponse1.Append(kioskNumber);
                     strbXmlResponse1.Append("</TerminalID>");
                 }
-                if (kioskLocation.Length == 0)
+                if (kioskLocation.Length != 0)
                 {
                     strbXmlResponse1.Append("<Location>");
                     strbXmlResponse1.Append(kioskLocation);
@@ -1385,17 +1429,17 @@ namespace NEO2_ws
 
                 if (xE_Cert.Length < 5)
                 {
-                    xTranCode = "RKIFAIL";
+                    xCmdStatus = "RKIFAIL";
                     xTextResponse = "E_Cert Data incomplete. " + xTextResponse;
                 }
                 else if (xS_Cert.Length < 5)
                 {
-                    xTranCode = "RKIFAIL";
+                    xCmdStatus = "RKIFAIL";
                     xTextResponse = "S_Cert Data incomplete. " + xTextResponse;
                 }
                 else if (xNonceH.Length < 5)
                 {
-                    xTranCode = "RKIFAIL";
+                    xCmdStatus = "RKIFAIL";
                     xTextResponse = "NonceH Data incomplete. " + xTextResponse;
                 }
 
@@ -1596,27 +1640,27 @@ namespace NEO2_ws
 
                 if (xSign2.Length < 5)
                 {
-                    xTranCode = "RKIFAIL";
+                    xCmdStatus = "RKIFAIL";
                     xTextResponse = "Sign2 Data incomplete. " + xTextResponse;
                 }
                 else if (xSKT.Length < 5)
                 {
-                    xTranCode = "RKIFAIL";
+                    xCmdStatus = "RKIFAIL";
                     xTextResponse = "Session Key Token Data incomplete. " + xTextResponse;
                 }
                 else if (xEKS.Length < 5)
                 {
-                    xTranCode = "RKIFAIL";
+                    xCmdStatus = "RKIFAIL";
                     xTextResponse = "Encryption Key Structure incomplete. " + xTextResponse;
                 }
                 else if (xNonceH.Length < 5)
                 {
-                    xTranCode = "RKIFAIL";
+                    xCmdStatus = "RKIFAIL";
                     xTextResponse = "Nonce-Host Data incomplete. " + xTextResponse;
                 }
                 else if (xNumKeys.Length == 0)
                 {
-                    xTranCode = "RKIFAIL";
+                    xCmdStatus = "RKIFAIL";
                     xTextResponse = "NumKeys Data incomplete. " + xTextResponse;
                 }
                 if (xCmdStatus.ToUpper().Equals("RKIFAIL"))
@@ -1699,11 +1743,11 @@ namespace NEO2_ws
                 byte[] KVS = null;
                 byte[] sign3 = null;
                 nonceD = null;
-                retCode = (RETURN_CODE)IDTech_ws.ws_verifyKeys(Common.getByteArray(xNonceH), ref KVS, ref sign3, ref nonceD);
+                retCode = (RETURN_CODE)IDTech_ws.ws_verifyKeys(Common.getByteArray(xNonceH), ref KVS, ref nonceD, ref sign3);
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
                     IDTechComm.forceResetUSBBus();
-                    retCode = (RETURN_CODE)IDTech_ws.ws_verifyKeys(Common.getByteArray(xNonceH), ref KVS, ref sign3, ref nonceD);
+                    retCode = (RETURN_CODE)IDTech_ws.ws_verifyKeys(Common.getByteArray(xNonceH), ref KVS, ref nonceD, ref sign3);
                 }
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS || sign3 == null || nonceD == null || KVS == null)
                 {

@@ -65,6 +65,7 @@ namespace ReaderStandIn
             teachDisplay();
             teachIcc();
             teachMsr();
+            teachWs();
             Thread accept = new Thread(acceptLoop);
             accept.IsBackground = true;
             accept.Start();
@@ -83,6 +84,8 @@ namespace ReaderStandIn
         partial void teachIcc();
 
         partial void teachMsr();
+
+        partial void teachWs();
 
         public string Address
         {
