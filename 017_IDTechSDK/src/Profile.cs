@@ -8,11 +8,18 @@ namespace IDTechSDK
         static readonly List<IDTechComm> comms = new List<IDTechComm>();
         static readonly object commLock = new object();
 
+        /// <summary>
+        /// Registers a link, closing the one it replaces (same device type and address).
+        /// </summary>
         internal static void register(IDTechComm comm)
         {
             lock (commLock)
             {
-                comms.RemoveAll(c => c.IP == comm.IP && c.getDeviceType() == comm.getDeviceType());
+                foreach (IDTechComm replaced in comms.FindAll(c => c.IP == comm.IP && c.getDeviceType() == comm.getDeviceType()))
+                {
+                    replaced.close();
+                    comms.Remove(replaced);
+                }
                 comms.Add(comm);
             }
         }
