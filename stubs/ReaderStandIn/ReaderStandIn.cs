@@ -1,4 +1,4 @@
-// Stand-in for an ID TECH card reader (a device, not rebuilt): a TCP server on 127.0.0.1 that answers IDG and NGA frames from its own state.
+// Stand-in for the card reader (a device, not rebuilt): a TCP server on 127.0.0.1 that answers IDG and NGA frames from its own state.
 using System;
 using System.Collections.Generic;
 using System.IO;
