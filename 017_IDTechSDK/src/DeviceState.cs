@@ -10,7 +10,6 @@ namespace IDTechSDK
         SwipeTimeout,
         FileTransfer,
         RKILog,
-        ButtonEvent,
         Signature,
         CALLBACK_INFO_NOTIFICATION_120,
         CALLBACK_STATUS_IPAD_003,

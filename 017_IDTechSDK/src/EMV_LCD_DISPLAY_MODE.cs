@@ -5,7 +5,5 @@ namespace IDTechSDK
     {
         CANCEL = 0,
         MENU = 1,
-        PROMPT = 2,
-        LANGUAGE_SELECT = 3,
     }
 }
