@@ -4,7 +4,6 @@ namespace IDTechSDK
     public class EMV_Callback
     {
         public int callbackType;
-        public EMV_LCD_DISPLAY_MODE lcd_displayMode;
         public byte[] data;
     }
 }

@@ -4,8 +4,6 @@ namespace IDTechSDK
     public enum EMV_PIN_MODE
     {
         NOT_NEEDED = 0,
-        DUKPT = 1,
-        LMK = 2,
         OFFLINE_PLAINTEXT = 3,
         OFFLINE_PIN = 4,
         CANCEL = 5,

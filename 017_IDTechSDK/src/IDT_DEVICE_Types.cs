@@ -1,4 +1,4 @@
-// Device families; the modules name the first ones, the rest are one per module family.
+// Device families the modules and the link name.
 namespace IDTechSDK
 {
     public enum IDT_DEVICE_Types
@@ -17,14 +17,5 @@ namespace IDTechSDK
         IDT_DEVICE_MINISMARTII,
         IDT_DEVICE_UNIPAYIV,
         IDT_DEVICE_KIOSK_III,
-        IDT_DEVICE_UNIMAG,
-        IDT_DEVICE_AUGUSTA_KB,
-        IDT_DEVICE_UNIPAY,
-        IDT_DEVICE_ELRADEX,
-        IDT_DEVICE_ZENNERIO,
-        IDT_DEVICE_CM100,
-        IDT_DEVICE_BTMAG,
-        IDT_DEVICE_L100,
-        IDT_DEVICE_K100,
     }
 }

@@ -761,7 +761,7 @@ namespace IDTechSDK
 
         /// <summary>
         /// Hands an unasked frame, on the delivery thread, to the EMV callback decoder, the
-        /// or this link's parser.
+        /// display's callbacks, the awaited signature or this link's parser.
         /// </summary>
         void deliver(byte[] frame)
         {

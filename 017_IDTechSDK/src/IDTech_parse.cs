@@ -615,13 +615,6 @@ namespace IDTechSDK
             bool authenticate = IDT_Device._autoAuthenticate && comm != null && !comm.processingEMV && rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             if (tlv != null)
             {
-                if (IDT_Device.allowEncrypt)
-                {
-                    for (int i = 0; i < tlv.Length; i++)
-                    {
-                        tlv[i] ^= 0x55;
-                    }
-                }
                 Common.processTLVStream(tlv, ref cData, true);
                 cData.Event = EVENT_TRANSACTION_DATA_Types.EVENT_TRANSACTION_DATA_EMV_DATA;
                 cData.emv_resultCode = rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS ? EMV_RESULT_CODE.SuccessfulICC : EMV_RESULT_CODE.Failed;
