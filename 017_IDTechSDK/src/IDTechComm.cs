@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 
@@ -657,8 +658,8 @@ namespace IDTechSDK
 
         /// <summary>
         /// Takes one whole frame off the front of buffer: an IDG frame (its CRC checked in either
-        /// byte order and removed), an NGA frame (02 LenL LenH … 03), or, for anything else, the
-        /// bytes received so far. Null while a frame is incomplete.
+        /// byte order and removed), an NGA frame (02 LenL LenH … 03), or, for anything else (a
+        /// legacy frame among them), the bytes received so far. Null while a frame is incomplete.
         /// </summary>
         static byte[] cutFrame(List<byte> buffer, bool moreComing)
         {
@@ -692,11 +693,14 @@ namespace IDTechSDK
             if (buffer[0] == 0x02 && buffer.Count >= 3)
             {
                 int total = buffer[1] + (buffer[2] << 8) + 6;
-                if (buffer.Count < total)
+                // A legacy frame (02, data, 03, LRC: the XOR of the whole frame is 0) is taken
+                // whole below when nothing more is coming.
+                bool legacy = !moreComing && buffer.Count >= 4 && buffer[buffer.Count - 2] == 0x03 && buffer.Aggregate((a, b) => (byte)(a ^ b)) == 0;
+                if (buffer.Count < total && !legacy)
                 {
                     return null;
                 }
-                if (buffer[total - 1] == 0x03)
+                if (buffer.Count >= total && buffer[total - 1] == 0x03)
                 {
                     byte[] frame = buffer.GetRange(0, total).ToArray();
                     buffer.RemoveRange(0, total);

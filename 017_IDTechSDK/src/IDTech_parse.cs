@@ -623,6 +623,16 @@ namespace IDTechSDK
                     return;
                 }
                 IDT_Device.sendCallback(DeviceState.TransactionData, null, cData, null, rc, ip);
+                // The card of a VP8800's contact transaction may still be inserted: its removal is
+                // listened for (until device_controlLED masks the flag off).
+                if (!authenticate && cData.isCTLS == (int)CONTACTLESS_Types.Contact_Only &&
+                    (type == IDT_DEVICE_Types.IDT_DEVICE_VP8800rkis || type == IDT_DEVICE_Types.IDT_DEVICE_VP8800rkiew))
+                {
+                    IDT_Device._ledStatus = 1;
+                    System.ComponentModel.BackgroundWorker listener = new System.ComponentModel.BackgroundWorker();
+                    listener.DoWork += _listenForCardRemoval;
+                    listener.RunWorkerAsync();
+                }
             }
             else
             {

@@ -847,9 +847,10 @@ namespace VP8800_config
                 return RETURN_CODE.PARSE_ERROR;
             }
 
-            // The shared flag keeps the opposite sense: it is true when software, not firmware,
-            // drives the MSR LED. Only the MSR flag is updated here.
+            // The shared flags keep the opposite sense: each is true when software, not firmware,
+            // drives its LED.
             IDT_Device.softwareControlMSRLED = !firmwareControlMSRLED;
+            IDT_Device.softwareControlICCLED = !firmwareControlICCLED;
 
             return ret;
         }
@@ -1009,8 +1010,7 @@ namespace VP8800_config
                 return RETURN_CODE.PARSE_ERROR;
             }
 
-            // Only the low two bits are used. A value of 2 matches no branch, so msr and icc keep
-            // the caller's values.
+            // Only the low two bits are used: bit 0 is MSR, bit 1 is ICC.
             byte value = response[5];
             
             if ((value & 0x03) == 0)    // 0x00
@@ -1022,6 +1022,11 @@ namespace VP8800_config
             {
                 msr = true;
                 icc = false;
+            }
+            else if ((value & 0x03) == 2)
+            {
+                msr = false;
+                icc = true;
             }
             else if ((value & 0x03) == 3)
             {

@@ -269,6 +269,7 @@ namespace VP8800_device
             IDTechComm comm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType(), ip);
             if (comm == null)
                 return RETURN_CODE.RETURN_CODE_ERROR_DEVICE_NOT_OPEN;
+            IDT_Device._ledStatus = 0;
             // The static entry point resolves the connection for the target address, then
             // dispatches to the per-address instance from classDict.
             return classDict(ip).device_controlLED(indexLED, control, intervalOn = 500, intervalOff = 500, ip, comm);
@@ -580,9 +581,7 @@ namespace VP8800_device
             byte[] sendBuffer = null;
             string moreFlag = null;
 
-            int packetCount = _file.Length / messLen;
-            // Total block count uses integer division, so it undercounts when the file is not a
-            // multiple of 2000. For example, 4500 bytes gives 2 here although 3 blocks are sent.
+            int packetCount = (_file.Length + messLen - 1) / messLen;
             // Bytes 3..5 hold this total big-endian, and bytes 0..2 hold the running block
             // counter.
             byte[] status = new byte[] { 0x00, 0x00, 0x00, (byte)((packetCount >> 16) & 0xff), (byte)((packetCount >> 8) & 0xff), (byte)(packetCount & 0xff) };
@@ -744,9 +743,6 @@ namespace VP8800_device
                 } while (lastBlock == false);
 	        }
 
-            // The counter is raised once more before the final report. For 4500 bytes it reads 4
-            // here, and for a single-block file it reads 2.
-            commPPacketNumber++;
             status[0] = (byte)((commPPacketNumber >> 16) & 0xff);
             status[1] = (byte)((commPPacketNumber >> 8) & 0xff);
             status[2] = (byte)(commPPacketNumber & 0xff);

@@ -237,6 +237,16 @@ namespace ReaderStandIn
             return frame;
         }
 
+        /// <summary>
+        /// A legacy frame: 02, data, 03, LRC (the XOR of all before it).
+        /// </summary>
+        static byte[] legacyFrame(byte[] data)
+        {
+            byte[] frame = concat(new byte[] { 0x02 }, data, new byte[] { 0x03, 0x00 });
+            frame[frame.Length - 1] = frame.Take(frame.Length - 1).Aggregate((a, b) => (byte)(a ^ b));
+            return frame;
+        }
+
         static byte[] nak(ushort code)
         {
             return new byte[] { 0x15, (byte)(code >> 8), (byte)code };
@@ -525,6 +535,15 @@ namespace ReaderStandIn
             if (buffer.Count >= 3 && buffer[0] == 0x02)
             {
                 int total = buffer[1] + (buffer[2] << 8) + 6;
+                // A legacy frame (02, data, 03, LRC: the XOR of the whole frame is 0) is answered
+                // with one.
+                if ((buffer.Count < total || buffer[total - 1] != 0x03) && buffer.Count >= 4 && buffer[buffer.Count - 2] == 0x03 && buffer.Aggregate((a, b) => (byte)(a ^ b)) == 0)
+                {
+                    byte[] body = buffer.GetRange(1, buffer.Count - 3).ToArray();
+                    buffer.Clear();
+                    byte[] legacyReply = answerNga(body);
+                    return legacyReply == null ? new byte[0] : legacyFrame(legacyReply);
+                }
                 if (buffer.Count < total)
                 {
                     return null;

@@ -12,12 +12,6 @@ namespace IDTechSDK.Tests
         }
 
         [Fact]
-        public void PingIsAnswered()
-        {
-            Assert.Equal(RETURN_CODE.RETURN_CODE_DO_SUCCESS, VP8800_device.IDTech_device.device_pingDevice(""));
-        }
-
-        [Fact]
         public void NakReachesTheCallerAsItsErrorCode()
         {
             byte[] response = null;

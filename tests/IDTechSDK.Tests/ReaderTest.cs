@@ -23,6 +23,8 @@ namespace IDTechSDK.Tests
         public void Dispose()
         {
             IDT_Device.setCallback(null);
+            // A card-removal listener left running stops.
+            IDT_Device._ledStatus = 0;
             IDT_Device.ip_closeSocket(reader.Address, type, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH);
             reader.Dispose();
         }

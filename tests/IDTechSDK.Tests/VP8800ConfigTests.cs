@@ -94,20 +94,22 @@ namespace IDTechSDK.Tests
         [Fact]
         public void KeepsLedBeeperAndEncryptionControl()
         {
-            bool msrLed = true, iccLed = false, beeper = true, msr = false, icc = false;
+            bool msrLed = true, iccLed = false, beeper = true, msr = true, icc = false;
+            IDT_Device.softwareControlICCLED = true;
 
             Assert.Equal(OK, IDTech_config.config_setLEDController(false, true));
+            Assert.True(IDT_Device.softwareControlMSRLED);
+            Assert.False(IDT_Device.softwareControlICCLED);
             Assert.Equal(OK, IDTech_config.config_getLEDController(ref msrLed, ref iccLed));
             Assert.Equal(OK, IDTech_config.config_setBeeperController(false));
             Assert.Equal(OK, IDTech_config.config_getBeeperController(ref beeper));
-            Assert.Equal(OK, IDTech_config.config_setEncryptionControl(true, true));
+            Assert.Equal(OK, IDTech_config.config_setEncryptionControl(false, true));
             Assert.Equal(OK, IDTech_config.config_getEncryptionControl(ref msr, ref icc));
 
             Assert.False(msrLed);
             Assert.True(iccLed);
-            Assert.True(IDT_Device.softwareControlMSRLED);
             Assert.False(beeper);
-            Assert.True(msr);
+            Assert.False(msr);
             Assert.True(icc);
         }
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using IDTechSDK;
 using VP8800_device;
 using Xunit;
@@ -142,14 +141,23 @@ namespace IDTechSDK.Tests
         public void KeepsFilesOnTheReader()
         {
             reader.Given["capacity"] = "100000";
-            Callbacks callbacks = new Callbacks();
+            // Block counter and total (3 bytes each) of every file-transfer callback, as it came.
+            List<string> counters = new List<string>();
+            IDT_Device.setCallback((type, state, data, card, emv, rc, ip) =>
+            {
+                lock (counters)
+                {
+                    counters.Add(hex(data) + (rc == RETURN_CODE.RETURN_CODE_FILE_TRANSFER_BLOCK_COMPLETE_FINAL ? " final" : ""));
+                }
+            });
             byte[] file = Enumerable.Range(0, 4500).Select(i => (byte)i).ToArray();
             string listing = "";
             int free = 0, used = 0;
 
             Assert.Equal(OK, IDTech_device.device_createDirectory("logs"));
             Assert.Equal(OK, IDTech_device.device_transferFile("logs/a.bin", file, ""));
-            Assert.NotNull(callbacks.WaitFor(DeviceState.FileTransfer, 5000, rc => rc == RETURN_CODE.RETURN_CODE_FILE_TRANSFER_BLOCK_COMPLETE_FINAL));
+            Assert.True(SpinWait.SpinUntil(() => { lock (counters) { return counters.Count == 4; } }, 5000));
+            Assert.Equal(new[] { "000001000003", "000002000003", "000003000003", "000003000003 final" }, counters);
             Assert.Equal(file, reader.Files["logs/a.bin"]);
             Assert.Equal(OK, IDTech_device.device_listDirectory("logs", false, false, ref listing, ""));
             Assert.Equal("logs/a.bin 4500", listing);
@@ -193,6 +201,9 @@ namespace IDTechSDK.Tests
             Assert.EndsWith(serial, hex(response));
             Assert.Equal(OK, IDTech_device.device_sendRawCommand("784602", 1, ref response, 1000, false));
             Assert.Equal(hex(Common.makeCommand(Common.getByteArray("06" + serial))), hex(response));
+            Assert.Equal(OK, IDTech_device.device_sendRawCommand("784602", 2, ref response, 1000, false));
+            Assert.Equal(Common.makeCommandITP("06" + serial), hex(response));
+            Assert.Equal(OK, IDTech_device.device_pingDevice(""));
             Assert.Equal(OK, IDTech_device.device_sendMacDataCommand(0x78, new byte[] { 0x02 }, null, true, ref response));
             Assert.Equal("06" + serial, hex(response));
         }
@@ -237,16 +248,18 @@ namespace IDTechSDK.Tests
         [Fact]
         public void CardRemovalIsReportedAndReaderModesSwitch()
         {
+            reader.Given["emv"] = "5A084111111111111111";
             Callbacks callbacks = new Callbacks();
             reader.CardSeated = true;
-            IDT_Device._ledStatus = 2;
 
-            Task listening = Task.Run(() => IDTech_device.device_listenForCardRemoval());
-            Thread.Sleep(700);
+            Assert.Equal(OK, IDTech_device.device_startTransaction(5.00, 0, 2, 0, 30, null, null));
+            Assert.NotNull(callbacks.WaitFor(DeviceState.TransactionData));
+            Assert.Null(callbacks.WaitFor(DeviceState.DETECTION_STATE, 1500));
+            Assert.Equal("754601030201F4", reader.LastReceived("75460103"));
             reader.CardSeated = false;
 
             Assert.Equal(EVENT_NOTIFICATION_Types.CARD_DETECTION, callbacks.WaitFor(DeviceState.DETECTION_STATE).Item3.Notification);
-            Assert.True(listening.Wait(2000));
+            Assert.Equal("75460103000000", reader.LastReceived("75460103"));
             Assert.Equal(OK, IDTech_device.device_setBurstMode(1));
             Assert.Equal(OK, IDTech_device.device_setPollMode(0));
             Assert.True(IDTechComm.currentComm("").burstMode);
