@@ -26,6 +26,8 @@ namespace IDTechSDK
         public volatile bool processingEMV;
         public volatile bool isFastEMV;
         public volatile bool isSetEMV;
+        // Set when a start or activate begins (each sets fast EMV): the next EMV result is its.
+        public volatile bool startResultAwaited;
         public volatile bool cardSwiped;
         public volatile bool timeoutValid;
         public volatile bool burstMode;
@@ -257,7 +259,7 @@ namespace IDTechSDK
 
         public static void setFastEMV(bool fastEMV, string ip = "")
         {
-            onCurrent(ip, c => c.isFastEMV = fastEMV);
+            onCurrent(ip, c => { c.isFastEMV = fastEMV; c.startResultAwaited = true; });
         }
 
         public static void setSetEMV(bool setEMV, string ip = "")

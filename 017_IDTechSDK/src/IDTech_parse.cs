@@ -610,9 +610,9 @@ namespace IDTechSDK
                 return;
             }
 
-            // The result of a start (no authentication under way) goes on to authentication by
-            // itself when the application asked for that.
-            bool authenticate = IDT_Device._autoAuthenticate && comm != null && !comm.processingEMV && rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS;
+            // The result of a start or activate (not of an authenticate or complete) goes on to
+            // authentication by itself when the application asked for that.
+            bool authenticate = IDT_Device._autoAuthenticate && comm != null && comm.startResultAwaited && rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             if (tlv != null)
             {
                 Common.processTLVStream(tlv, ref cData, true);
@@ -642,6 +642,7 @@ namespace IDTechSDK
             {
                 comm.emvEvent = false;
                 comm.processingEMV = false;
+                comm.startResultAwaited = false;
             }
             if (authenticate && tlv != null)
             {

@@ -1959,10 +1959,8 @@ namespace VP8800_emv
             IDTechComm.setFastEMV(isFastEMV, "");
 
             Dictionary<string, string> subdict = Common.processTLVUnencrypted(tags, false);
-            // Dictionary.Add throws ArgumentException if tags already carry DFEE0D, so forceOnline
-            // cannot be combined with a DFEE0D tag in tags.
             if (forceOnline)
-                subdict.Add("DFEE0D", "01");
+                subdict["DFEE0D"] = "01";
 
             return IDT_Device.sharedController.device_startTransaction(amount, amtOther, exponent, type,
                 timeout, Common.encodeTags(subdict), new byte[] { 0x06, 0x00, 0x00, 0x00 }, isFastEMV, 0);
@@ -1981,7 +1979,11 @@ namespace VP8800_emv
             bool forceOnline,
             bool isFastEMV = false)
         {
-            return IDT_Device.sharedController.device_activateTransaction(timeout, tags, new byte[] { 0x06, 0x00, 0x00, 0x00 }, isFastEMV);
+            Dictionary<string, string> subdict = Common.processTLVUnencrypted(tags, false);
+            if (forceOnline)
+                subdict["DFEE0D"] = "01";
+
+            return IDT_Device.sharedController.device_activateTransaction(timeout, Common.encodeTags(subdict), new byte[] { 0x06, 0x00, 0x00, 0x00 }, isFastEMV);
         }
 
 

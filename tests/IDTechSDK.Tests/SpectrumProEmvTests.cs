@@ -91,6 +91,27 @@ namespace IDTechSDK.Tests
         }
 
         [Fact]
+        public void AutoAuthenticationFollowsTheStartResult()
+        {
+            IDT_Device._autoAuthenticate = true;
+            IDT_Device._autoAuthenticateTags = Common.getByteArray("9F350122");
+            try
+            {
+                Assert.Equal(OK, IDTech_emv.emv_startTransaction(4.00, 0, 2, 0, 30, null, false));
+                Assert.False(tags(callbacks.WaitFor(DeviceState.TransactionData)).ContainsKey("9F27"));
+                Dictionary<string, string> authenticated = tags(callbacks.WaitFor(DeviceState.TransactionData));
+                Assert.Equal("80", authenticated["9F27"]);
+                Assert.Equal("22", authenticated["9F35"]);
+                Assert.Null(callbacks.WaitFor(DeviceState.TransactionData, 800));
+            }
+            finally
+            {
+                IDT_Device._autoAuthenticate = false;
+                IDT_Device._autoAuthenticateTags = null;
+            }
+        }
+
+        [Fact]
         public void SwipedCardAnswersAnMsrPrompt()
         {
             reader.Given["prompts"] = "msr";

@@ -54,7 +54,7 @@ namespace IDTechSDK.Tests
         {
             reader.Given["prompts"] = "lcd,pin";
 
-            Assert.Equal(OK, IDTech_emv.emv_startTransaction(12.34, 0, 2, 0, 30, null, false));
+            Assert.Equal(OK, IDTech_emv.emv_startTransaction(12.34, 0, 2, 0, 30, Common.getByteArray("DFEE0D0100"), true));
             Assert.Equal(1, callbacks.WaitFor(DeviceState.EMVCallback).Item4.callbackType);
             Assert.Equal(OK, IDTech_emv.emv_callbackResponseLCD(EMV_LCD_DISPLAY_MODE.MENU, 2));
             Assert.Equal(2, callbacks.WaitFor(DeviceState.EMVCallback).Item4.callbackType);
@@ -64,6 +64,7 @@ namespace IDTechSDK.Tests
             Assert.Equal("6102" + "03" + "0000" + "040031323334", reader.LastReceived("6102"));
             Assert.Equal("000000001234", started["9F02"]);
             Assert.Equal("4111111111111111", started["5A"]);
+            Assert.Equal("01", started["DFEE0D"]);
 
             Assert.Equal(OK, IDTech_emv.emv_authenticateTransaction(Common.getByteArray("9F3303E0F8C8")));
             Dictionary<string, string> authenticated = tags(callbacks.WaitFor(DeviceState.TransactionData));
@@ -85,8 +86,10 @@ namespace IDTechSDK.Tests
         [Fact]
         public void TransactionContinuesAfterVerificationAndCancels()
         {
-            Assert.Equal(OK, IDTech_emv.emv_activateTransaction(30, Common.getByteArray("9F02060000000005009C0100"), false));
-            Assert.Equal("000000000500", tags(callbacks.WaitFor(DeviceState.TransactionData))["9F02"]);
+            Assert.Equal(OK, IDTech_emv.emv_activateTransaction(30, Common.getByteArray("9F02060000000005009C0100"), true));
+            Dictionary<string, string> activated = tags(callbacks.WaitFor(DeviceState.TransactionData));
+            Assert.Equal("000000000500", activated["9F02"]);
+            Assert.Equal("01", activated["DFEE0D"]);
 
             Assert.Equal(OK, IDTech_emv.emv_continueTransactionForCV(3, null));
             Assert.Equal("030002", tags(callbacks.WaitFor(DeviceState.TransactionData))["9F34"]);
