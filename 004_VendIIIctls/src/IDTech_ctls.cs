@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using System.Diagnostics;
+using System.Globalization;
 using System.Reflection;
 
 using IDTechSDK;
@@ -2079,9 +2080,7 @@ namespace VendIII_ctls
             if (!tagDescriptors.TryGetValue("9F02", out desc)) {
                 //Format Amount
                 char[] exponentChars = new char[exponent];
-                // This split depends on the current culture using '.' as the decimal separator in
-                // amount.ToString().
-                string[] splitAmnt = amount.ToString().Split('.');
+                string[] splitAmnt = amount.ToString(CultureInfo.InvariantCulture).Split('.');
                 char[] beforeAmnt = new char[0];
                 if (splitAmnt.Length == 2) {
                     beforeAmnt = splitAmnt[1].ToCharArray();
@@ -2120,7 +2119,7 @@ namespace VendIII_ctls
             if (!tagDescriptors.TryGetValue("9F03", out desc)) {
                 //Format Amount Other
                 char[] exponentChars = new char[exponent];
-                string[] splitAmnt = amtOther.ToString().Split('.');
+                string[] splitAmnt = amtOther.ToString(CultureInfo.InvariantCulture).Split('.');
                 char[] beforeAmnt = new char[0];
                 if (splitAmnt.Length == 2) {
                     beforeAmnt = splitAmnt[1].ToCharArray();

@@ -596,7 +596,7 @@ namespace NEO2_ws
                 return RETURN_CODE.RETURN_CODE_INVALID_PARAMETER;
             
 
-            sendData = Common.grsiP2Command(0x92, 0x04);
+            sendData = Common.grsiP2Command(0x92, 0x04, nonceH);
             if (sendData.Length < 2)
                 return RETURN_CODE.RETURN_CODE_COMMAND_UNAVAILABLE;
 

@@ -788,6 +788,7 @@ namespace IDTechSDK
                 if (IDT_Device.sigEvent && isIDG(frame) && frame.Length >= 14)
                 {
                     IDT_Device.sigEvent = false;
+                    c_cancelWaitForAdditionalData();
                     IDT_Device.sendCallback(DeviceState.Signature, Common.SubArray(frame, 14, frame.Length - 14), null, null, frame[11] == 0x00 ? RETURN_CODE.RETURN_CODE_DO_SUCCESS : Common.getIDGError(frame[9], frame[11]), IP);
                     return;
                 }
@@ -801,8 +802,8 @@ namespace IDTechSDK
 
         /// <summary>
         /// An event of the display, sent unasked: IDG 61 with status FF for a button (screen ID,
-        /// object ID, screen\0, object\0; component 7 in the object ID is a long press) or FE for
-        /// ten-key entry (screen\0, keys\0).
+        /// object ID, screen\0, object\0, then three bytes, the first 01 for a long press, read
+        /// as lcd_getButtonEvent reads them) or FE for ten-key entry (screen\0, keys\0).
         /// </summary>
         static bool isDisplayEvent(byte[] frame)
         {
@@ -834,8 +835,7 @@ namespace IDTechSDK
             }
             if (button != null)
             {
-                ushort objectID = (ushort)((frame[16] << 8) | frame[17]);
-                button((ushort)((frame[14] << 8) | frame[15]), objectID, names[0], second, (objectID >> 8) == 7);
+                button((ushort)((frame[14] << 8) | frame[15]), (ushort)((frame[16] << 8) | frame[17]), names[0], second, frame[frame.Length - 3] == 0x01);
             }
         }
 

@@ -669,6 +669,7 @@ namespace IDTechSDK
                 comm = IDTechComm.currentComm("");
                 comm.cardSwiped = false;
             }
+            comm.c_cancelWaitForAdditionalData();
             if (_captureSwipe)
             {
                 _captureSwipe = false;

@@ -246,7 +246,8 @@ namespace ReaderStandIn
 
         /// <summary>
         /// Presses a button on the display: the reader sends the 61-FF event and keeps the press
-        /// for the next 61-06 poll. A long press sets component 7 in the object ID.
+        /// for the next 61-06 poll. The first of the three bytes after the names is 01 for a long
+        /// press.
         /// </summary>
         public void PressButton(string screenName, string objectName, bool longPress)
         {
@@ -254,9 +255,8 @@ namespace ReaderStandIn
             lock (stateLock)
             {
                 DisplayObject pressed = screen(screenName).Objects.First(o => o.Name == objectName);
-                ushort objectID = longPress ? (ushort)(0x0700 | (pressed.ID & 0xFF)) : pressed.ID;
-                press = concat(be16(screens[screenName].ID), be16(objectID), ascii(screenName + "\0" + objectName + "\0"));
-                lastPress = concat(press, new byte[] { (byte)(longPress ? 0x01 : 0x00), 0x00, 0x00 });
+                press = concat(be16(screens[screenName].ID), be16(pressed.ID), ascii(screenName + "\0" + objectName + "\0"), new byte[] { (byte)(longPress ? 0x01 : 0x00), 0x00, 0x00 });
+                lastPress = press;
             }
             Send(IdgReply(0x61, 0xFF, press));
         }

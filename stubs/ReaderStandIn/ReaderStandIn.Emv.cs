@@ -376,7 +376,8 @@ namespace ReaderStandIn
         {
             lock (stateLock)
             {
-                if (transaction == null)
+                // With no card in its field a contactless reader has no result to send.
+                if (transaction == null || (transactionKind == "ctls" && !cardGiven() && given("emv").Length == 0))
                 {
                     return;
                 }

@@ -149,7 +149,8 @@ namespace ReaderStandIn
         /// Key status in the old (78 46 0B: one byte for each key index 2 to 7) and the new
         /// (78 46 25) format; the device certificate (IDG 92-00, NGA 76 32); setting keys (92-03,
         /// 76 33), whose first field names the key index and slot; and key verification (92-04,
-        /// 76 34), which signs the host's nonce (if any) with a nonce of the reader.
+        /// 76 34), which signs the host's nonce with a nonce of the reader; 92-04 takes the nonce
+        /// behind its 2-byte length (VP8800) or alone (NEO2), and refuses to sign none.
         /// </summary>
         void teachKeys()
         {
@@ -159,7 +160,15 @@ namespace ReaderStandIn
             onNga("7632", body => ack(hex("763200"), BitConverter.GetBytes((ushort)hex(given("cert")).Length), hex(given("cert"))));
             onIdg(0x92, 0x03, data => { setKey(fields(data, 6)); return new byte[0]; });
             onNga("7633", body => { setKey(fields(sub(body, 2, body.Length - 2), 6)); return ack(); });
-            onIdg(0x92, 0x04, data => verification(data.Length > 0 ? fields(data, 1)[0] : new byte[0]));
+            onIdg(0x92, 0x04, data =>
+            {
+                byte[] hostNonce = data.Length >= 2 && (data[0] << 8 | data[1]) == data.Length - 2 ? sub(data, 2, data.Length - 2) : data;
+                if (hostNonce.Length == 0)
+                {
+                    throw new Refused(StatusBadData);
+                }
+                return verification(hostNonce);
+            });
             onNga("7634", body => ack(verification(fields(sub(body, 2, body.Length - 2), 1)[0])));
         }
 

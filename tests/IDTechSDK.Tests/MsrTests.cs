@@ -74,11 +74,12 @@ namespace IDTechSDK.Tests
                 magneSafe.Given["track2"] = Track2;
                 magneSafe.SwipeDelayMs = 300;
                 Assert.Equal(OK, IDT_Device.SharedController.ip_connectToSocket(magneSafe.Address, false, IDT_DEVICE_Types.IDT_DEVICE_MAGNESAFE, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDTECH));
-                use(IDT_DEVICE_Types.IDT_DEVICE_MINISMARTII, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDTECH);
+                Assert.Equal(OK, IDT_Device.SharedController.ip_connectToSocket(reader.Address, false, IDT_DEVICE_Types.IDT_DEVICE_DYNAMAGXvivopay, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH));
+                use(IDT_DEVICE_Types.IDT_DEVICE_VP8800rkis, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH);
                 Swipe swipe = new Swipe();
 
                 Assert.Equal(RETURN_CODE.RETURN_CODE_ERR_CMD_NOT_AVAILABLE, MiniSmart.msr_startMSRSwipe(5, "", swipe.Swiped, swipe.Timeout, (e, c) => { }));
-                IDTechComm.currentComm("").useSecureMag = true;
+                Assert.Equal(OK, VP8800_device.IDTech_device.device_enableSecureHeadForMSII());
                 Assert.Equal(OK, MiniSmart.msr_startMSRSwipe(5, "", swipe.Swiped, swipe.Timeout, (e, c) => { }));
                 Assert.True(swipe.Done.WaitOne(5000));
                 Assert.Equal(Track1, swipe.Card.msr_track1);
@@ -86,6 +87,8 @@ namespace IDTechSDK.Tests
                 Assert.Equal(OK, MiniSmart.msr_cancelMSRSwipe(""));
                 Assert.Equal("531A0132", magneSafe.LastReceived("531A"));
                 IDT_Device.ip_closeSocket(magneSafe.Address, IDT_DEVICE_Types.IDT_DEVICE_MAGNESAFE, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDTECH);
+                IDT_Device.ip_closeSocket(reader.Address, IDT_DEVICE_Types.IDT_DEVICE_DYNAMAGXvivopay, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH);
+                IDT_Device.ip_closeSocket(reader.Address, IDT_DEVICE_Types.IDT_DEVICE_VP8800rkis, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH);
             }
         }
 
@@ -98,11 +101,14 @@ namespace IDTechSDK.Tests
                 Assert.Equal(OK, IDT_Device.SharedController.ip_connectToSocket(kiosk.Address, false, IDT_DEVICE_Types.IDT_DEVICE_KIOSK_III, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH));
                 use(IDT_DEVICE_Types.IDT_DEVICE_KIOSK_IV, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDTECH);
                 Swipe swipe = new Swipe();
+                Callbacks callbacks = new Callbacks();
 
-                Assert.Equal(OK, SpectrumPro.msr_startMSRSwipe(5, "", swipe.Swiped, swipe.Timeout, (e, c) => { }));
+                Assert.Equal(OK, SpectrumPro.msr_startMSRSwipe(2, "", swipe.Swiped, swipe.Timeout, (e, c) => { }));
                 Assert.True(swipe.Done.WaitOne(5000));
                 Assert.Equal(Track2, swipe.Card.msr_track2);
                 Assert.Equal("7646310000", reader.LastReceived("764631"));
+                // The swipe's wait (2 s) ended with the swipe.
+                Assert.Null(callbacks.WaitFor(DeviceState.TransactionFailed, 2500));
                 Assert.Equal(OK, SpectrumPro.msr_cancelMSRSwipe(""));
                 Assert.Equal("0501", kiosk.LastReceived("0501"));
                 IDT_Device.ip_closeSocket(kiosk.Address, IDT_DEVICE_Types.IDT_DEVICE_KIOSK_III, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH);

@@ -80,14 +80,17 @@ namespace IDTechSDK.Tests
             bool longPress = false;
             ManualResetEvent pressed = new ManualResetEvent(false), keyed = new ManualResetEvent(false);
             string pressedObject = null, keys = null;
+            ushort pressedID = 0;
             bool pressedLong = false;
             IDTech_lcd.lcd_createScreen("Menu", ref id, "");
 
-            Assert.Equal(OK, IDTech_lcd.lcd_addButton("Menu", "OK", 1, 0, 20, 20, "OK", ref item, (s, o, sn, on, l) => { pressedObject = on; pressedLong = l; pressed.Set(); }, ""));
+            Assert.Equal(OK, IDTech_lcd.lcd_addButton("Menu", "OK", 1, 0, 20, 20, "OK", ref item, (s, o, sn, on, l) => { pressedID = o; pressedObject = on; pressedLong = l; pressed.Set(); }, ""));
+            ushort buttonID = item.objectID;
             Assert.Equal(OK, IDTech_lcd.lcd_addItem("Menu", "Pad", 3, 0, 0, 100, 0, 0, 0, null, null, ref item, null, "", (sn, k) => { keys = k; keyed.Set(); }));
             reader.PressButton("Menu", "OK", true);
             Assert.True(pressed.WaitOne(3000));
             Assert.Equal("OK", pressedObject);
+            Assert.Equal(buttonID, pressedID);
             Assert.True(pressedLong);
             reader.EnterKeys("Menu", "1234");
             Assert.True(keyed.WaitOne(3000));
@@ -181,11 +184,13 @@ namespace IDTechSDK.Tests
             reader.Given["signature"] = "0010002000300040";
             Callbacks callbacks = new Callbacks();
 
-            Assert.Equal(OK, IDTech_lcd.lcd_captureSignature(30, 1));
+            Assert.Equal(OK, IDTech_lcd.lcd_captureSignature(1, 1));
             var signature = callbacks.WaitFor(DeviceState.Signature);
 
             Assert.Equal("0010002000300040", Common.getHexStringFromBytes(signature.Item2));
             Assert.False(IDT_Device.sigEvent);
+            // The capture's wait (1 + 5 s) ended with the signature.
+            Assert.Null(callbacks.WaitFor(DeviceState.TransactionFailed, 6500));
             Assert.StartsWith("IDTechSDK, Version", IDTech_lcd.DLL_Version());
         }
     }

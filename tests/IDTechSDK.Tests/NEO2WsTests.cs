@@ -95,6 +95,9 @@ namespace IDTechSDK.Tests
             Assert.Equal("4B56", hex(kvs));
             Assert.Equal(8, verifyNonce.Length);
             Assert.Equal(32, sign3.Length);
+            byte[] otherNonce = null;
+            Assert.Equal(OK, IDTech_ws.ws_verifyKeys(Common.getByteArray("B1B2B3B4B5B6B7B8"), ref kvs, ref otherNonce, ref sign3));
+            Assert.NotEqual(hex(verifyNonce), hex(otherNonce));
             Assert.Equal(OK, IDTech_ws.ws_initiateKeyLoading(true));
             Assert.Equal("79463001", reader.LastReceived("794630"));
         }

@@ -1,6 +1,8 @@
 // Tests of each job of VendIII_ctls.IDTech_ctls against the stand-in reader.
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using IDTechSDK;
 using VendIII_ctls;
 using Xunit;
@@ -24,7 +26,16 @@ namespace IDTechSDK.Tests
         {
             reader.Given["track2"] = ";4111111111111111=2512101?";
 
-            Assert.Equal(OK, IDTech_ctls.ctls_startTransaction(9.99, 0, 2, 0, 30, null, false));
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(OK, IDTech_ctls.ctls_startTransaction(9.99, 0, 2, 0, 30, null, false));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             IDTTransactionData card = callbacks.WaitFor(DeviceState.TransactionData).Item3;
             Dictionary<string, string> tags = Common.processTLVUnencrypted(card.emv_unencryptedTags, false);
             Assert.Equal("000000000999", tags["9F02"]);
