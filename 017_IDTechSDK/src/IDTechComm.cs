@@ -26,7 +26,7 @@ namespace IDTechSDK
         public volatile bool processingEMV;
         public volatile bool isFastEMV;
         public volatile bool isSetEMV;
-        // Set when a start or activate begins (each sets fast EMV): the next EMV result is its.
+        // Set when a start or activate begins (each sets fast EMV): the next EMV result is that start's.
         public volatile bool startResultAwaited;
         public volatile bool cardSwiped;
         public volatile bool timeoutValid;
