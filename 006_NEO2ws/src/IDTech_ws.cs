@@ -1295,7 +1295,7 @@ namespace NEO2_ws
                 byte[] rs = null;
                 
                 String sendData2 = "5669564F7465636832001200000100B8CA";
-                IDT_Device.SharedController.device_sendDataCommand_ext(sendData2, false, ref rs, 15000, false);
+                retCode = IDT_Device.SharedController.device_sendDataCommand_ext(sendData2, false, ref rs, 15000, false);
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
                     string rtndata = "RKI Start Failure setting secure mode. Error Code: 0x" +
@@ -1614,9 +1614,9 @@ namespace NEO2_ws
                 req = cleanXML(strbXmlResponse3.ToString());
                 ret = postXMLData(url, req, connectionTimeout * 1000, theToken);
 
-                if (ret.StartsWith("ERROR"))
+                if (ret == null || ret.StartsWith("ERROR"))
                 {
-                    String rtndata = "PEDK Failed on Host.  " + ret;
+                    String rtndata = "PEDK Failed on Host.  " + (ret ?? "No Response");
                     StringBuilder strbXmlResponse0 = new StringBuilder();
                     strbXmlResponse0.Append("<?xml version=\"1.0\"?>" +
                                             "<RStream>" +
@@ -1831,9 +1831,9 @@ namespace NEO2_ws
                 ret = "";
                 req = IDTech_ws.cleanXML(strbXmlResponse6.ToString());
                 ret = IDTech_ws.postXMLData(url, req, connectionTimeout * 1000, theToken);
-                if (ret.StartsWith("ERROR"))
+                if (ret == null || ret.StartsWith("ERROR"))
                 {
-                    String rtndata = "PEDV Failed on Host.  " + ret;
+                    String rtndata = "PEDV Failed on Host.  " + (ret ?? "No Response");
                     StringBuilder strbXmlResponse0 = new StringBuilder();
                     strbXmlResponse0.Append("<?xml version=\"1.0\"?>" +
                                             "<RStream>" +
@@ -1855,7 +1855,8 @@ namespace NEO2_ws
                 }
                 
                 IDTech_ws.parseXML2(ret);
-                if (xCmdStatus.ToUpper().Equals("RKIFAIL"))
+                // postXMLData hands on a failed post as an RStream whose CmdStatus is Error.
+                if (xCmdStatus.ToUpper().Equals("RKIFAIL") || xCmdStatus.ToUpper().Equals("ERROR"))
                 {
                     String rtndata = xStage + " Failed on Host.  " + xTextResponse;
                     StringBuilder strbXmlResponse0 = new StringBuilder();
@@ -1928,6 +1929,17 @@ namespace NEO2_ws
             //This event is fired after background work completes or is errored out or it cancelled by user
             bg.RunWorkerCompleted += (o, args) =>
             {
+                // Work that ended in an exception is reported as a failure like any other.
+                if (args.Error != null)
+                {
+                    IDTechComm comm = IDTechComm.currentComm(ip);
+                    if (comm != null)
+                        comm.rkiUpdate = false;
+                    IDT_Device.logXML(IDTech_ws.cleanXML("<?xml version=\"1.0\"?>" +
+                                            "<RStream><CmdResponse><ResponseOrigin>TWS</ResponseOrigin><CmdStatus>RKIFAIL</CmdStatus>" +
+                                            "<TextResponse>RKI Failure. " + System.Security.SecurityElement.Escape(args.Error.Message) + "</TextResponse>" +
+                                            "</CmdResponse></RStream>"));
+                }
             };
 
             //Called whenever someone calls ReportProgress method

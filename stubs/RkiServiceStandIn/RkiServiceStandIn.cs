@@ -30,6 +30,12 @@ namespace RkiServiceStandIn
         public string FailStage;
 
         /// <summary>
+        /// The HTTP status that refuses FailStage: 200 refuses it in an RStream, any other status
+        /// fails the post itself.
+        /// </summary>
+        public int FailStatus = 200;
+
+        /// <summary>
         /// The stages received, in order, with the elements of each request.
         /// </summary>
         public readonly List<Dictionary<string, string>> Requests = new List<Dictionary<string, string>>();
@@ -143,18 +149,23 @@ namespace RkiServiceStandIn
                         status = 401;
                         return "not authorised";
                     }
-                    return stage(XDocument.Parse(body).Descendants("Transaction").Single());
+                    return stage(XDocument.Parse(body).Descendants("Transaction").Single(), ref status);
                 default:
                     status = 404;
                     return "no such service";
             }
         }
 
-        string stage(XElement transaction)
+        string stage(XElement transaction, ref int status)
         {
             Dictionary<string, string> request = transaction.Elements().ToDictionary(e => e.Name.LocalName, e => e.Value);
             Requests.Add(request);
             string name = request.ContainsKey("Stage") ? request["Stage"] : "";
+            if (name == FailStage && FailStatus != 200)
+            {
+                status = FailStatus;
+                return "";
+            }
             if (name == FailStage || (request.ContainsKey("TranCode") && request["TranCode"] == "RKIFAIL"))
             {
                 return rStream("<CmdStatus>RKIFAIL</CmdStatus><Stage>" + name + "</Stage><TextResponse>Refused by the service</TextResponse>");

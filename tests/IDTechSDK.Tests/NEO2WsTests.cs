@@ -165,6 +165,16 @@ namespace IDTechSDK.Tests
                 Assert.Contains("<CmdStatus>RKIFAIL</CmdStatus>", log);
                 Assert.Contains("PEDK Failed on Host.", log);
                 Assert.Empty(reader.Keys);
+
+                // A post the service fails, after the keys were loaded, is no success.
+                rki.FailStage = "PEDV";
+                rki.FailStatus = 500;
+                Assert.Contains("<CmdStatus>RKIFAIL</CmdStatus>", run(record(rki)));
+
+                // So is work that ends in an exception.
+                twsRecord tws = record(rki);
+                tws.kioskLocation = null;
+                Assert.Contains("<CmdStatus>RKIFAIL</CmdStatus>", run(tws));
             }
         }
 
