@@ -920,24 +920,24 @@ namespace NEO2_lcd
             
             if (respBuffer.Length > 17)
             {
-                screenID = (ushort)(((ushort)respBuffer[14]) * 0x0100 + ((ushort)respBuffer[15]));
-                objectID = (ushort)(((ushort)respBuffer[16]) * 0x0100 + ((ushort)respBuffer[17]));
+                screenID = (ushort)(((ushort)respBuffer[14 + xtra]) * 0x0100 + ((ushort)respBuffer[15 + xtra]));
+                objectID = (ushort)(((ushort)respBuffer[16 + xtra]) * 0x0100 + ((ushort)respBuffer[17 + xtra]));
 
                 // Object ID 0xFFFF carries no names, so both names are cleared.
-                if (respBuffer[16] == 0xFF && respBuffer[17] == 0xFF)
+                if (respBuffer[16 + xtra] == 0xFF && respBuffer[17 + xtra] == 0xFF)
                 {
                    screenName = "";
                    objectName = "";
                 }
                 else
                 {
-                    // The screen name is a zero-terminated string starting at byte 18, and the
-                    // object name follows its terminator. For example, "M\0B\0" at 18 gives screen
-                    // "M" and object "B".
-                    int offset = 18;
+                    // The screen name is a zero-terminated string starting at byte 18 (19 in the
+                    // extended layout), and the object name follows its terminator. For example,
+                    // "M\0B\0" at 18 gives screen "M" and object "B".
+                    int offset = 18 + xtra;
                     for (; respBuffer[offset] != 0x00 && offset <= respBuffer.Length; offset++);
 
-                    byte[] name = new byte[offset - 18];
+                    byte[] name = new byte[offset - 18 - xtra];
                     Array.Copy(respBuffer, 18 + xtra, name, 0, name.Length);
                     screenName = System.Text.Encoding.UTF8.GetString(name);
 

@@ -1859,13 +1859,13 @@ namespace SpectrumPro_emv
                 return RETURN_CODE.RETURN_CODE_FAILED;
             }
 
-            // The key length is two bytes at 5 and 6, low byte first, and the key starts at byte
-            // 7.
-            if (res.Length < 7 || res.Length - 7 < (int)res[5] + (int)res[6] * 256)
+            // The key length is two bytes at 7 and 8, low byte first, and the key starts at byte
+            // 9.
+            if (res.Length < 9 || res.Length - 9 < (int)res[7] + (int)res[8] * 256)
                 return RETURN_CODE.RETURN_CODE_FAILED;
 
-            key = new byte[(int)res[5] + (int)res[6] * 256];
-            Array.Copy(res, 7, key, 0, key.Length);
+            key = new byte[(int)res[7] + (int)res[8] * 256];
+            Array.Copy(res, 9, key, 0, key.Length);
 
             return err;
         }

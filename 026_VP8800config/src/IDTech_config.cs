@@ -138,8 +138,8 @@ namespace VP8800_config
             if (response != null && response.Length > 12 && response[11 + offset] != 0)
                 return Common.getIDGError(response[9], response[11 + offset]);
 
-            // The slot is read from a fixed position, byte 14, and offset is not applied here.
-            slot = response[14];
+            // The slot is byte 14, or 15 when offset is 1.
+            slot = response[14 + offset];
 
             return ret;
         }
@@ -186,7 +186,7 @@ namespace VP8800_config
             if (response != null && response.Length > 12 && response[11 + offset] != 0)
                 return Common.getIDGError(response[9], response[11 + offset]);
 
-            slot = response[14];
+            slot = response[14 + offset];
 
             return ret;
         }
@@ -211,9 +211,9 @@ namespace VP8800_config
             if (response != null && response.Length > 12 && response[11 + offset] != 0)
                 return Common.getIDGError(response[9], response[11 + offset]);
 
-            // The payload length is a big-endian 16-bit value in bytes 12 and 13. For example,
-            // 0x00 0x0A gives 10 bytes, copied from byte 14 (or 15 when offset is 1).
-            keyslots = new byte[response[12] * 256 + response[13]];
+            // The payload length is a big-endian 16-bit value in bytes 12 and 13 (13 and 14 when
+            // offset is 1). For example, 0x00 0x0A gives 10 bytes, copied from byte 14 (or 15).
+            keyslots = new byte[response[12 + offset] * 256 + response[13 + offset]];
             Array.Copy(response, 14 + offset, keyslots, 0, keyslots.Length);
 
             return ret;
@@ -258,9 +258,9 @@ namespace VP8800_config
             if (param != null && param.Length > 12 && param[11 + offset] != 0)
                 return Common.getIDGError(param[9], param[11 + offset]);
 
-            // Big-endian length from bytes 12 and 13. For example, 0x01 0x00 is 256 bytes. The
-            // source index for the copy includes offset.
-            keyslot = new byte[param[12] * 256 + param[13]];
+            // Big-endian length from bytes 12 and 13. For example, 0x01 0x00 is 256 bytes. Both
+            // the length and the copy include offset.
+            keyslot = new byte[param[12 + offset] * 256 + param[13 + offset]];
             Array.Copy(param, 14 + offset, keyslot, 0, keyslot.Length);
 
             return ret;
@@ -522,7 +522,7 @@ namespace VP8800_config
                 return Common.getIDGError(response[9], response[11 + offset]);
             ret = RETURN_CODE.SUCCESS;
             // Mode is taken from byte 14, and the text fields start at byte 16.
-            mode = response[14];
+            mode = response[14 + offset];
 
             int index = 16;
             int after = 17;
@@ -612,7 +612,7 @@ namespace VP8800_config
             if (response != null && response.Length > 12 && response[11 + offset] != 0)
                 return Common.getIDGError(response[9], response[11 + offset]);
             ret = RETURN_CODE.SUCCESS;
-            mode = response[14];
+            mode = response[14 + offset];
 
             return ret;
         }
@@ -642,7 +642,7 @@ namespace VP8800_config
             ret = RETURN_CODE.SUCCESS;
             // Byte 14 holds the ASCII character '1' for static configuration. Any other value
             // reads as not static.
-            isStatic = response[14] == '1' ? true : false;
+            isStatic = response[14 + offset] == '1' ? true : false;
 
             // The declared length minus 2 leaves out the mode byte and its terminator. The data is
             // copied from byte 16 (or 17 when offset is 1).

@@ -42,7 +42,11 @@ namespace VP8800_device
                 // Response frames carry an optional extra byte. When byte 8 is 0x33 or 0x34, the
                 // status byte moves from index 11 to index 12. A status of 0x00 means success, and
                 // any other value is mapped through getIDGError together with byte 9.
-                if (dataRead[11 + iFlag] != 0x00)
+                if (dataRead.Length < 14 + iFlag)
+                {
+                    recode = RETURN_CODE.RETURN_CODE_BAD_RESPONSE;
+                }
+                else if (dataRead[11 + iFlag] != 0x00)
                 {
                     recode = Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
                 }
@@ -104,7 +108,11 @@ namespace VP8800_device
                     }
                 }
 
-                if (dataRead[11 + iFlag] != 0x00)
+                if (dataRead.Length < 14 + iFlag)
+                {
+                    recode = RETURN_CODE.RETURN_CODE_BAD_RESPONSE;
+                }
+                else if (dataRead[11 + iFlag] != 0x00)
                 {
                     recode = Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
                 }
@@ -849,17 +857,20 @@ namespace VP8800_device
                 rkiKey.createCommandString(InputData, "0x76", "0x32", ref commandstring);
 
                 recode = IDTechComm.sendCommand(Common.getByteArray(commandstring), ref sendData, true, 10000, "");
-                // A NAK of 3, 6 or 7 bytes yields its embedded two-byte error code. The
-                // certificate is still parsed from the reply afterwards.
+                if (recode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
+                    return recode;
+                // A NAK of 3, 6 or 7 bytes yields its embedded two-byte error code; any reply
+                // other than an ACK ends the request without a certificate.
                 if (sendData[0] != 0x06 || sendData.Length < 2)
                 {
                     if (sendData.Length == 3 || sendData.Length == 6 || sendData.Length == 7)
                     {
                         if (sendData[0] == 0x15)
                         {
-                            recode = (RETURN_CODE)(sendData[1] << 8) + sendData[2];
+                            return (RETURN_CODE)(sendData[1] << 8) + sendData[2];
                         }
                     }
+                    return RETURN_CODE.RETURN_CODE_BAD_RESPONSE;
                 }
                 // Here the length is little-endian at indexes 4 and 5, low byte first, which is
                 // the opposite byte order from the IDG frames above. The data starts at index 6.
@@ -1039,9 +1050,8 @@ namespace VP8800_device
                     if (RunCommand(commandstring, ref pedasn, "Key Verification", ref responselog))
                     {
 
-                        // Over NGA, success is set as soon as the command returns data, even if
-                        // parseKeyVerification then rejects it. Only the log text reflects that
-                        // rejection.
+                        // Over NGA, success is set as soon as the command returns data; a reply
+                        // that parseKeyVerification rejects turns it into a failure below.
                         recode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                         responseData = Common.getHexStringFromBytes(pedasn);
                         outputlog += responseData + "\r\n";
@@ -1060,6 +1070,7 @@ namespace VP8800_device
                             responseData = Common.getHexStringFromBytes(pedasn);
                             responselog = ("NGA - Device keys verification failed:\r\n");
                             responselog += (responseData + "\r\n");
+                            recode = RETURN_CODE.RETURN_CODE_TERMINAL_ERR_INVALID_COMMAND;
                         }
                     }
                 }

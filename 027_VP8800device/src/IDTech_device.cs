@@ -247,8 +247,8 @@ namespace VP8800_device
                     indexAdj = 1;
             }
             // A status of 0x00, or 0x63 at the unshifted index 11, both count as a successful
-            // ping.
-            if (recvBuffer[11+indexAdj] == 0x00 || recvBuffer[11] == 0x63)
+            // ping; a reply too short to hold the status does not.
+            if (recvBuffer.Length > 11 + indexAdj && (recvBuffer[11+indexAdj] == 0x00 || recvBuffer[11] == 0x63))
             {
                 rt = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
@@ -570,7 +570,7 @@ namespace VP8800_device
 	        return rt;
         }
 
-        static void transferFile(IDTechComm currentComm)
+        void transferFile(IDTechComm currentComm)
         {
             int messLen = 2000;
             byte[] recvBuffer = new byte[1];
@@ -655,13 +655,13 @@ namespace VP8800_device
                 if(recvBuffer[8] == 0x33 || recvBuffer[8] == 0x34)
                     indexAdj = 1;
             }
-            if (recvBuffer[11+indexAdj] != 0x00)
+            if (recvBuffer.Length <= 11 + indexAdj || recvBuffer[11+indexAdj] != 0x00)
 	        {
                 if (currentComm != null)
                 {
                     currentComm.fileTransfer = false;
                 }
-                IDT_Device.sendFileTransferCallback(currentComm.getDeviceType(), status, Common.getIDGError(recvBuffer[9],recvBuffer[11+indexAdj]), currentComm.getIP());
+                IDT_Device.sendFileTransferCallback(currentComm.getDeviceType(), status, recvBuffer.Length <= 11 + indexAdj ? RETURN_CODE.RETURN_CODE_BAD_RESPONSE : Common.getIDGError(recvBuffer[9],recvBuffer[11+indexAdj]), currentComm.getIP());
                 return;
 	        }
 
@@ -722,13 +722,13 @@ namespace VP8800_device
 
                     // indexAdj is reused from the first block's reply and is not recomputed for
                     // later replies.
-                    if (recvBuffer[11 + indexAdj] != 0x00)
+                    if (recvBuffer.Length <= 11 + indexAdj || recvBuffer[11 + indexAdj] != 0x00)
                     {
                         if (currentComm != null)
                         {
                             currentComm.fileTransfer = false;
                         }
-                        IDT_Device.sendFileTransferCallback(currentComm.getDeviceType(), status, Common.getIDGError(recvBuffer[9], recvBuffer[11 + indexAdj]), currentComm.getIP());
+                        IDT_Device.sendFileTransferCallback(currentComm.getDeviceType(), status, recvBuffer.Length <= 11 + indexAdj ? RETURN_CODE.RETURN_CODE_BAD_RESPONSE : Common.getIDGError(recvBuffer[9], recvBuffer[11 + indexAdj]), currentComm.getIP());
 
                         return;
                     }
@@ -1120,8 +1120,8 @@ namespace VP8800_device
 
         private static Dictionary<string, IDTech_device> _classDict;
         private static object dictLock = new object();
-        private static byte[] _file;
-        private static string _fileName;
+        private byte[] _file;
+        private string _fileName;
         private static double _amount;
         private static double _amtOther;
         private static int _exponent;

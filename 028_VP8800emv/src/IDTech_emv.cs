@@ -1798,6 +1798,8 @@ namespace VP8800_emv
             {
 
                 IDTechComm.cancelWaitForAdditionalData("");
+                // The transaction goes on, so its results must still reach the application.
+                Profile.resumeListen(comPort);
                 Common.pause(200);
                 return Common.getIDGError(returnValue[9], returnValue[11 + check_offset]);
             }
@@ -2076,10 +2078,10 @@ namespace VP8800_emv
                 str.Append("00" + "00");//KSN
                 str.Append(PIN.Length.ToString("X2") + "00" + Common.getHexStringFromBytes(PIN));
             }
-            else
+            else if (KSN != null)
             {
-                // KSN.Length is read here, so KSN must not be null for modes other than NOT_NEEDED
-                // and OFFLINE_PLAINTEXT.
+                // KSN.Length is read here; without a KSN this form is not built, and the payload
+                // sent below carries an empty KSN.
                 dataLength = 3 + KSN.Length + 2 + PIN.Length;
                 str.Append(dataLength.ToString("X2") + "00");
                 str.Append(dOut.ToString("X2"));//mode
@@ -2252,19 +2254,16 @@ namespace VP8800_emv
             int check_offset = 0;
             if (returnValue.Length > 8)
             {
-                // For replies marked 0x33 or 0x34 the status byte is not examined here. Only
-                // unmarked replies longer than 11 bytes have their status checked.
+                // For replies marked 0x33 or 0x34 the status byte is one later. Replies long
+                // enough to hold it have their status checked.
                 if (returnValue[8] == 0x33 || returnValue[8] == 0x34)
                     check_offset = 1;
-                else
+
+                if (returnValue.Length > 11 + check_offset && returnValue[11 + check_offset] != 0x00)
                 {
 
-                    if (returnValue.Length > 11 + check_offset && returnValue[11 + check_offset] != 0x00)
-                    {
-
-                        IDTechComm.cancelWaitForAdditionalData("");
-                        return Common.getIDGError(returnValue[9], returnValue[11 + check_offset]);
-                    }
+                    IDTechComm.cancelWaitForAdditionalData("");
+                    return Common.getIDGError(returnValue[9], returnValue[11 + check_offset]);
                 }
             }
 

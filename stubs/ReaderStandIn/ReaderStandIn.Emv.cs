@@ -106,7 +106,7 @@ namespace ReaderStandIn
             onNga("72460203", body => { terminalData = sub(body, 8, body.Length - 8); return ack(); });
             onNga("724602010000", body => ngaGet(body, noTerminalData()));
             onNga("724602020000", body => { noTerminalData(); terminalData = null; return ack(); });
-            onNga("724604010600", body => ack(sub(body, 0, 4), BitConverter.GetBytes((ushort)storedOrRefused(caKeys, hex(sub(body, 6, 6))).Length), caKeys[hex(sub(body, 6, 6))]));
+            onNga("724604010600", body => ngaGet(body, storedOrRefused(caKeys, hex(sub(body, 6, 6)))));
             onNga("72460402", body => { removeOrRefuse(caKeys, hex(sub(body, 6, 6))); return ack(); });
             onNga("72460403", body => { caKeys[hex(sub(body, 6, 6))] = sub(body, 6, body.Length - 6); return ack(); });
             onNga("724604040000", body => { caKeys.Clear(); return ack(); });

@@ -147,17 +147,26 @@ namespace ReaderStandIn
 
         /// <summary>
         /// Key status in the old (78 46 0B: one byte for each key index 2 to 7) and the new
-        /// (78 46 25) format; the device certificate (IDG 92-00, NGA 76 32); setting keys (92-03,
-        /// 76 33), whose first field names the key index and slot; and key verification (92-04,
-        /// 76 34), which signs the host's nonce with a nonce of the reader; 92-04 takes the nonce
-        /// behind its 2-byte length (VP8800) or alone (NEO2), and refuses to sign none.
+        /// (78 46 25) format; the device certificate (IDG 92-00, NGA 76 32, which a reader
+        /// without one refuses); setting keys (92-03, 76 33), whose first field names the key
+        /// index and slot; and key verification (92-04, 76 34), which signs the host's nonce
+        /// with a nonce of the reader; 92-04 takes the nonce behind its 2-byte length (VP8800)
+        /// or alone (NEO2), and refuses to sign none.
         /// </summary>
         void teachKeys()
         {
             onNga("78460B", body => ack(Enumerable.Range(2, 6).Select(i => (byte)(Keys.Any(k => k[0] == i && k[3] == 1) ? 1 : 0)).ToArray()));
             onNga("784625", body => ack(new byte[] { (byte)Keys.Count, 0x00 }, Keys.SelectMany(k => k).ToArray()));
             onIdg(0x92, 0x00, data => hex(given("cert")));
-            onNga("7632", body => ack(hex("763200"), BitConverter.GetBytes((ushort)hex(given("cert")).Length), hex(given("cert"))));
+            onNga("7632", body =>
+            {
+                byte[] cert = hex(given("cert"));
+                if (cert.Length == 0)
+                {
+                    throw new Refused(NakNoValue);
+                }
+                return ack(hex("763200"), BitConverter.GetBytes((ushort)cert.Length), cert);
+            });
             onIdg(0x92, 0x03, data => { setKey(fields(data, 6)); return new byte[0]; });
             onNga("7633", body => { setKey(fields(sub(body, 2, body.Length - 2), 6)); return ack(); });
             onIdg(0x92, 0x04, data =>

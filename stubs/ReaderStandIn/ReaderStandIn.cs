@@ -36,6 +36,12 @@ namespace ReaderStandIn
         public volatile bool Mute;
 
         /// <summary>
+        /// The protocol version ('3' or '4') of every IDG reply, whose status, length and data
+        /// stand one byte later; '\0' answers each command in its own version.
+        /// </summary>
+        public volatile char ReplyVersion;
+
+        /// <summary>
         /// How long after a start-swipe command the card is swiped.
         /// </summary>
         public int SwipeDelayMs = 1000;
@@ -530,7 +536,7 @@ namespace ReaderStandIn
                 {
                     return new byte[0];
                 }
-                return answerIdg((char)frame[8], frame[10], frame[11], sub(frame, 14 + adj, total - 16 - adj)) ?? new byte[0];
+                return answerIdg(ReplyVersion == '\0' ? (char)frame[8] : ReplyVersion, frame[10], frame[11], sub(frame, 14 + adj, total - 16 - adj)) ?? new byte[0];
             }
             if (buffer.Count >= 3 && buffer[0] == 0x02)
             {

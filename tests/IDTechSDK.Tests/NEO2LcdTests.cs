@@ -109,6 +109,13 @@ namespace IDTechSDK.Tests
             Assert.Equal(OK, IDTech_lcd.lcd_addButton("Menu", "OK", 1, 0, 20, 20, "OK", ref item, null, ""));
             reader.PressButton("Menu", "OK", false);
             Assert.False(pressed.WaitOne(500));
+
+            // The same press in the extended layout.
+            reader.ReplyVersion = '3';
+            Assert.Equal(OK, IDTech_lcd.lcd_getButtonEvent(ref screenID, ref objectID, ref screenName, ref objectName, ref longPress, ""));
+            Assert.Equal("Menu", screenName);
+            Assert.Equal("OK", objectName);
+            Assert.Equal(item.objectID, objectID);
         }
 
         [Fact]

@@ -48,6 +48,15 @@ namespace IDTechSDK.Tests
             Assert.Equal("0510000102030001", Common.getHexStringFromBytes(slots));
             Assert.Equal("05100001", Common.getHexStringFromBytes(info));
             Assert.Equal(RETURN_CODE.BAD_INPUT_ERROR, IDTech_config.config_setPINKeySlot(10));
+
+            // The same replies in the extended layout.
+            reader.ReplyVersion = '3';
+            Assert.Equal(OK, IDTech_config.config_getPINKeySlot(ref pin));
+            Assert.Equal(OK, IDTech_config.config_getStatusKeySlots(ref slots));
+            Assert.Equal(OK, IDTech_config.config_getKeySlotInfo(5, 0x10, ref info));
+            Assert.Equal(3, pin);
+            Assert.Equal("0510000102030001", Common.getHexStringFromBytes(slots));
+            Assert.Equal("05100001", Common.getHexStringFromBytes(info));
         }
 
         [Fact]

@@ -170,6 +170,20 @@ namespace IDTechSDK.Tests
             Assert.Equal("{EMPTY}", listing);
             Assert.Equal(OK, IDTech_device.device_deleteDirectory("logs", ""));
             Assert.Equal(Common.getIDGError(0, ReaderStandIn.ReaderStandIn.StatusNotFound), IDTech_device.device_deleteFile("logs/a.bin", ""));
+
+            // A transfer to a second reader while this one's runs leaves both files whole.
+            using (ReaderStandIn.ReaderStandIn second = new ReaderStandIn.ReaderStandIn(0))
+            {
+                second.Given["capacity"] = "100000";
+                byte[] big = Enumerable.Range(0, 60000).Select(i => (byte)(i * 7)).ToArray();
+                IDT_Device.SharedController.ip_connectToSocket(second.Address, false, IDT_DEVICE_Types.IDT_DEVICE_VP8800rkis, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH);
+                Assert.Equal(OK, IDTech_device.device_transferFile("big.bin", big, reader.Address));
+                Assert.Equal(OK, IDTech_device.device_transferFile("other.bin", file, second.Address));
+                Assert.True(SpinWait.SpinUntil(() => { lock (counters) { return counters.Count(c => c.EndsWith("final")) == 3; } }, 10000));
+                Assert.Equal(big, reader.Files["big.bin"]);
+                Assert.Equal(file, second.Files["other.bin"]);
+                IDT_Device.ip_closeSocket(second.Address, IDT_DEVICE_Types.IDT_DEVICE_VP8800rkis, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH);
+            }
         }
 
         [Fact]
@@ -317,6 +331,14 @@ namespace IDTechSDK.Tests
             Assert.Equal("000000010000", hex(status));
             Assert.Equal(OK, IDTech_device.device_getRemoteKeyInjectionTO(ref timeout));
             Assert.Equal(300, timeout);
+
+            // Over NGA, a reader without a certificate refuses it, and a verification reply
+            // without the ASN.1 is no success.
+            IDT_Device.setDeviceType(IDT_DEVICE_Types.IDT_DEVICE_VP8800rkis, DEVICE_INTERFACE_Types.DEVICE_INTERFACE_IP, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IDTECH, "");
+            reader.Given.Remove("cert");
+            reader.Given.Remove("asn");
+            Assert.Equal((RETURN_CODE)ReaderStandIn.ReaderStandIn.NakNoValue, IDTech_device.GetDeviceCert(ref cert));
+            Assert.Equal(RETURN_CODE.RETURN_CODE_TERMINAL_ERR_INVALID_COMMAND, IDTech_device.RKI_KeyVerification("1122334455667788", ref kv, ref ka, ref nonce, ref log, ref output));
 
             IDT_Device.SharedController.ip_connectToSocket(reader.Address, false, IDT_DEVICE_Types.IDT_DEVICE_DYNAMAGXvivopay, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH);
             IDT_Device.setDeviceType(IDT_DEVICE_Types.IDT_DEVICE_VP8800rkis, DEVICE_INTERFACE_Types.DEVICE_INTERFACE_IP, DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VIVOTECH, "");

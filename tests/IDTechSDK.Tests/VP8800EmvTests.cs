@@ -81,6 +81,13 @@ namespace IDTechSDK.Tests
             IDTTransactionData result = null;
             Assert.Equal(OK, IDTech_emv.emv_retrieveTransactionResult(Common.getByteArray("9F028A9F27"), ref result));
             Assert.Equal("9F02060000000012348A0230309F270140", Common.getHexStringFromBytes(result.emv_unencryptedTags));
+
+            // A PIN answer without a KSN carries an empty one.
+            Assert.Equal(OK, IDTech_emv.emv_callbackResponsePIN(EMV_PIN_MODE.OFFLINE_PIN, null, new byte[] { 0x31, 0x32, 0x33, 0x34 }));
+            Assert.True(SpinWait.SpinUntil(() => reader.LastReceived("6102") == "6102" + "04" + "0000" + "040031323334", 2000));
+            // With the transaction over, the reader refuses to authenticate, also in the extended layout.
+            reader.ReplyVersion = '3';
+            Assert.Equal(Common.getIDGError(0, ReaderStandIn.ReaderStandIn.StatusNotFound), IDTech_emv.emv_authenticateTransaction(null));
         }
 
         [Fact]
