@@ -553,24 +553,24 @@ namespace VendIII_ctls
                 tlv += "9F2103" + Common.getHexStringFromBytes(time);
             }
 
-            byte[] command = Common.getByteArray(tlv);
+            byte[] response = Common.getByteArray(tlv);
 
-            byte[] response = new byte[1];
-            response = Common.grsiP2Command(0x03, 0x03, command);
+            byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x03, 0x03, response);
 
-            if (response.Length < 2)
+            if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
-            RETURN_CODE rt = IDTechComm.sendCommand(response, ref command, true, 2000);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response, true, 2000);
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
 
-            if (command.Length == 1 && command[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == (byte)0x00)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_TIMEDOUT;
             }
@@ -578,18 +578,18 @@ namespace VendIII_ctls
 
             int devoffset = 0;
 
-            if (command.Length > 8)
+            if (response.Length > 8)
             {//vivopay support
-                if ((command[8] == (byte)0x33) || command[8] == (byte)0x34)
+                if ((response[8] == (byte)0x33) || response[8] == (byte)0x34)
                 {
                     devoffset = 1;
                 }
             }
-            if ((command != null) && (command.Length > 12))
+            if ((response != null) && (response.Length > 12))
             {
-                if (command[11 + devoffset] != 0)
+                if (response[11 + devoffset] != 0)
                 {
-                    return Common.getIDGError(command[9], command[11 + devoffset]);
+                    return Common.getIDGError(response[9], response[11 + devoffset]);
                 }
             }
 
@@ -607,26 +607,26 @@ namespace VendIII_ctls
                 return RETURN_CODE.RETURN_CODE_ERR_INVALID_PARAMETER;
             }
 
-            byte[] command = Common.getByteArray("9F0600" + Common.getHexStringFromBytes(AID) + "DFEE4F0101");
+            byte[] response = Common.getByteArray("9F0600" + Common.getHexStringFromBytes(AID) + "DFEE4F0101");
             // Byte 2 is the length byte after the two tag bytes 9F 06. For example, a 7-byte AID
             // sets it to 0x07.
-            command[2] = (byte)AID.Length;
+            response[2] = (byte)AID.Length;
 
-            byte[] response = new byte[1];
+            byte[] command = new byte[1];
 
-            if (response.Length < 2)
+            if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
-            RETURN_CODE rt = IDTechComm.sendCommand(response, ref command, true, 2000);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response, true, 2000);
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
 
-            if (command.Length == 1 && command[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == (byte)0x00)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_TIMEDOUT;
             }
@@ -634,24 +634,24 @@ namespace VendIII_ctls
 
             int devoffset = 0;
 
-            if (command.Length > 8)
+            if (response.Length > 8)
             {//vivopay support
-                if ((command[8] == (byte)0x33) || command[8] == (byte)0x34)
+                if ((response[8] == (byte)0x33) || response[8] == (byte)0x34)
                 {
                     devoffset = 1;
                 }
             }
-            if ((command != null) && (command.Length > 12))
+            if ((response != null) && (response.Length > 12))
             {
-                if (command[11 + devoffset] != 0)
+                if (response[11 + devoffset] != 0)
                 {
-                    return Common.getIDGError(command[9], command[11 + devoffset]);
+                    return Common.getIDGError(response[9], response[11 + devoffset]);
                 }
             }
 
             // The returned TLV is everything after the 14 + devoffset header bytes.
-            tlv = new byte[command.Length - (14 + devoffset)];
-            Array.Copy(command, 14 + devoffset, tlv, 0, tlv.Length);
+            tlv = new byte[response.Length - (14 + devoffset)];
+            Array.Copy(response, 14 + devoffset, tlv, 0, tlv.Length);
 
             return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
         }
@@ -662,24 +662,24 @@ namespace VendIII_ctls
         /// </summary>
         public static RETURN_CODE ctls_retrieveApplicationData(byte[] AID, ref byte[] tlv)
         {
-            byte[] command = new byte[1];
-
             byte[] response = new byte[1];
-            response = Common.grsiP2Command(0x03, 5);
 
-            if (response.Length < 2)
+            byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x03, 5);
+
+            if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
-            RETURN_CODE rt = IDTechComm.sendCommand(response, ref command, true, 2000);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response, true, 2000);
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
 
-            if (command.Length == 1 && command[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == (byte)0x00)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_TIMEDOUT;
             }
@@ -687,23 +687,23 @@ namespace VendIII_ctls
 
             int devoffset = 0;
 
-            if (command.Length > 8)
+            if (response.Length > 8)
             {//vivopay support
-                if ((command[8] == (byte)0x33) || command[8] == (byte)0x34)
+                if ((response[8] == (byte)0x33) || response[8] == (byte)0x34)
                 {
                     devoffset = 1;
                 }
             }
-            if ((command != null) && (command.Length > 12))
+            if ((response != null) && (response.Length > 12))
             {
-                if (command[11 + devoffset] != 0)
+                if (response[11 + devoffset] != 0)
                 {
-                    return Common.getIDGError(command[9], command[11 + devoffset]);
+                    return Common.getIDGError(response[9], response[11 + devoffset]);
                 }
             }
 
-            byte[] response1 = new byte[command.Length - (14 + devoffset)];
-            Array.Copy(command, 14 + devoffset, response1, 0, response1.Length);
+            byte[] response1 = new byte[response.Length - (14 + devoffset)];
+            Array.Copy(response, 14 + devoffset, response1, 0, response1.Length);
             Dictionary<string, Dictionary<string, string>>[] tagGroups = Common.processTLVByFFE4(response1);
 
 
@@ -857,7 +857,7 @@ namespace VendIII_ctls
                                     byte[] aid = Common.getByteArray("FFE401" + groupID + "9F0600" + appID);
                                     // The AID length in bytes is half its hex string length. For
                                     // example, "A0000000031010" has 14 characters, which gives 7.
-                                    aid[6] = (byte)((int)(appID.Length / 2));
+                                    aid[6] = (byte)(appID.Length / 2);
                                     response[configOffset++] = aid;
                                 }
                             }
@@ -875,7 +875,7 @@ namespace VendIII_ctls
                             {
                                 unencryptedTags.TryGetValue("FFE4", out groupID);
                                 byte[] aid = Common.getByteArray("FFE401" + groupID + "9F0600" + appID);
-                                aid[6] = (byte)((int)(appID.Length / 2));
+                                aid[6] = (byte)(appID.Length / 2);
                                 response[configOffset++] = aid;
                                 
                             }
@@ -1278,7 +1278,7 @@ namespace VendIII_ctls
                 indexes = new byte[indexCount];
                 for (int d = 0; d < indexes.Length; d++)
                 {
-                    indexes[d] = (byte)response[d + 14 + devoffset + 5];
+                    indexes[d] = response[d + 14 + devoffset + 5];
                 }
             }
             else
@@ -1345,9 +1345,9 @@ namespace VendIII_ctls
         /// </summary>
         public static RETURN_CODE ctls_retrieveCAPKList(ref byte[] keys)
         {
-            byte[] key = null;
+            byte[] ridList = null;
 
-            RETURN_CODE rt = ctls_retrieveCAPKRIDList(ref key);
+            RETURN_CODE rt = ctls_retrieveCAPKRIDList(ref ridList);
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -1356,39 +1356,39 @@ namespace VendIII_ctls
 
             // The fixed 1000-byte buffer holds at most 166 records of 6 bytes. More than that
             // would go past its end.
-            byte[] temp1 = new byte[1000];
-            int tempOffset = 0;
+            byte[] records = new byte[1000];
+            int recordOffset = 0;
             // The RID list is walked in steps of 5. A list length that is not a multiple of 5
             // would read past its end.
-            for (int d = 0; d < key.Length; d += 5)
+            for (int d = 0; d < ridList.Length; d += 5)
             {
-                byte[] key1 = { key[d], key[d + 1], key[d + 2], key[d + 3], key[d + 4] };
-                byte[] temp = null;
+                byte[] rid = { ridList[d], ridList[d + 1], ridList[d + 2], ridList[d + 3], ridList[d + 4] };
+                byte[] ridIndexes = null;
                 // There is a 700 ms pause before each per-RID query. The first failing query stops
                 // the walk and returns its error.
                 Common.pause(700);
-                rt = ctls_retrieveCAPKRIDIndexes(key1, ref temp);
+                rt = ctls_retrieveCAPKRIDIndexes(rid, ref ridIndexes);
                 if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     return rt;
                 }
 
-                for (int e = 0; e < temp.Length; e++)
+                for (int e = 0; e < ridIndexes.Length; e++)
                 {
-                    temp1[tempOffset++] = key1[0];
-                    temp1[tempOffset++] = key1[1];
-                    temp1[tempOffset++] = key1[2];
-                    temp1[tempOffset++] = key1[3];
-                    temp1[tempOffset++] = key1[4];
-                    temp1[tempOffset++] = temp[e];
+                    records[recordOffset++] = rid[0];
+                    records[recordOffset++] = rid[1];
+                    records[recordOffset++] = rid[2];
+                    records[recordOffset++] = rid[3];
+                    records[recordOffset++] = rid[4];
+                    records[recordOffset++] = ridIndexes[e];
                 }
 
             }
 
-            keys = new byte[tempOffset];
+            keys = new byte[recordOffset];
             for (int d = 0; d < keys.Length; d++)
             {
-                keys[d] = temp1[d];
+                keys[d] = records[d];
             }
 
             return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -1538,26 +1538,26 @@ namespace VendIII_ctls
         public static RETURN_CODE fls_readWithMac(byte[] blockList, ref byte[] blocks)
         {
 
-            byte[] command = new byte[blockList.Length + 2];
-            byte[] response = new byte[1];
+            byte[] response = new byte[blockList.Length + 2];
+            byte[] command = new byte[1];
             // The block count, a reserved byte, then the block numbers.
-            command[0] = (byte)blockList.Length;
-            Array.Copy(blockList, 0, command, 2, blockList.Length);
-            response = Common.grsiP2Command(0x2C, 0x43, command);
+            response[0] = (byte)blockList.Length;
+            Array.Copy(blockList, 0, response, 2, blockList.Length);
+            command = Common.grsiP2Command(0x2C, 0x43, response);
 
-            if (response.Length < 2)
+            if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
-            RETURN_CODE rt = IDTechComm.sendCommand(response, ref command, true);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response, true);
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
 
-            if (command.Length == 1 && command[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == (byte)0x00)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_TIMEDOUT;
             }
@@ -1565,23 +1565,23 @@ namespace VendIII_ctls
 
             int devoffset = 0;
 
-            if (command.Length > 8)
+            if (response.Length > 8)
             {//vivopay support
-                if ((command[8] == (byte)0x33) || command[8] == (byte)0x34)
+                if ((response[8] == (byte)0x33) || response[8] == (byte)0x34)
                 {
                     devoffset = 1;
                 }
             }
-            if ((command != null) && (command.Length > 12))
+            if ((response != null) && (response.Length > 12))
             {
-                if (command[11 + devoffset] != 0)
+                if (response[11 + devoffset] != 0)
                 {
-                    return Common.getIDGError(command[9], command[11 + devoffset]);
+                    return Common.getIDGError(response[9], response[11 + devoffset]);
                 }
             }
             // The blocks read and their MAC follow the header.
-            blocks = new byte[command.Length - (14 + devoffset)];
-            Array.Copy(command, 14 + devoffset, blocks, 0, blocks.Length);
+            blocks = new byte[response.Length - (14 + devoffset)];
+            Array.Copy(response, 14 + devoffset, blocks, 0, blocks.Length);
 
             return rt;
         }
@@ -1590,7 +1590,7 @@ namespace VendIII_ctls
         {
 
             byte[] command = new byte[1];
-            byte[] temp = new byte[1];
+            byte[] reply = new byte[1];
             command = Common.grsiP2Command(0x2C, 0x44, Common.getByteArray(blockNum.ToString("X2") + Common.getHexStringFromBytes(blockData)));
 
             if (command.Length < 2)
@@ -1598,14 +1598,14 @@ namespace VendIII_ctls
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
-            RETURN_CODE rt = IDTechComm.sendCommand(command, ref temp, true);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref reply, true);
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
 
-            if (temp.Length == 1 && temp[0] == (byte)0x00)
+            if (reply.Length == 1 && reply[0] == (byte)0x00)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_TIMEDOUT;
             }
@@ -1613,24 +1613,24 @@ namespace VendIII_ctls
 
             int devoffset = 0;
 
-            if (temp.Length > 8)
+            if (reply.Length > 8)
             {//vivopay support
-                if ((temp[8] == (byte)0x33) || temp[8] == (byte)0x34)
+                if ((reply[8] == (byte)0x33) || reply[8] == (byte)0x34)
                 {
                     devoffset = 1;
                 }
             }
-            if ((temp != null) && (temp.Length > 12))
+            if ((reply != null) && (reply.Length > 12))
             {
-                if (temp[11 + devoffset] != 0)
+                if (reply[11 + devoffset] != 0)
                 {
-                    return Common.getIDGError(temp[9], temp[11 + devoffset]);
+                    return Common.getIDGError(reply[9], reply[11 + devoffset]);
                 }
             }
             // The MAC the card gave for the written block goes to the caller's array.
             if (response != null)
             {
-                Array.Copy(temp, 14 + devoffset, response, 0, Math.Min(response.Length, temp.Length - (14 + devoffset)));
+                Array.Copy(reply, 14 + devoffset, response, 0, Math.Min(response.Length, reply.Length - (14 + devoffset)));
             }
 
             return rt;
@@ -1639,23 +1639,23 @@ namespace VendIII_ctls
         public static RETURN_CODE fls_read(byte[] blockList)
         {
 
-            byte[] command = new byte[1];
             byte[] response = new byte[1];
-            response = Common.grsiP2Command(0x2C, 0x45, Common.getByteArray("06010B00" + blockList.Length.ToString("X2") + string.Concat(blockList.Select(b => "80" + b.ToString("X2")))));
+            byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x2C, 0x45, Common.getByteArray("06010B00" + blockList.Length.ToString("X2") + string.Concat(blockList.Select(b => "80" + b.ToString("X2")))));
 
-            if (response.Length < 2)
+            if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
-            RETURN_CODE rt = IDTechComm.sendCommand(response, ref command, true);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response, true);
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
 
-            if (command.Length == 1 && command[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == (byte)0x00)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_TIMEDOUT;
             }
@@ -1663,18 +1663,18 @@ namespace VendIII_ctls
 
             int devoffset = 0;
 
-            if (command.Length > 8)
+            if (response.Length > 8)
             {//vivopay support
-                if ((command[8] == (byte)0x33) || command[8] == (byte)0x34)
+                if ((response[8] == (byte)0x33) || response[8] == (byte)0x34)
                 {
                     devoffset = 1;
                 }
             }
-            if ((command != null) && (command.Length > 12))
+            if ((response != null) && (response.Length > 12))
             {
-                if (command[11 + devoffset] != 0)
+                if (response[11 + devoffset] != 0)
                 {
-                    return Common.getIDGError(command[9], command[11 + devoffset]);
+                    return Common.getIDGError(response[9], response[11 + devoffset]);
                 }
             }
 
@@ -1684,23 +1684,23 @@ namespace VendIII_ctls
         public static RETURN_CODE fls_write(byte[] blockList, byte[] blockData)
         {
 
-            byte[] command = new byte[1];
             byte[] response = new byte[1];
-            response = Common.grsiP2Command(0x2C, 0x45, Common.getByteArray("08010900" + blockList.Length.ToString("X2") + string.Concat(blockList.Select(b => "80" + b.ToString("X2"))) + Common.getHexStringFromBytes(blockData)));
+            byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x2C, 0x45, Common.getByteArray("08010900" + blockList.Length.ToString("X2") + string.Concat(blockList.Select(b => "80" + b.ToString("X2"))) + Common.getHexStringFromBytes(blockData)));
 
-            if (response.Length < 2)
+            if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
-            RETURN_CODE rt = IDTechComm.sendCommand(response, ref command, true);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response, true);
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
 
-            if (command.Length == 1 && command[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == (byte)0x00)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_TIMEDOUT;
             }
@@ -1708,18 +1708,18 @@ namespace VendIII_ctls
 
             int devoffset = 0;
 
-            if (command.Length > 8)
+            if (response.Length > 8)
             {//vivopay support
-                if ((command[8] == (byte)0x33) || command[8] == (byte)0x34)
+                if ((response[8] == (byte)0x33) || response[8] == (byte)0x34)
                 {
                     devoffset = 1;
                 }
             }
-            if ((command != null) && (command.Length > 12))
+            if ((response != null) && (response.Length > 12))
             {
-                if (command[11 + devoffset] != 0)
+                if (response[11 + devoffset] != 0)
                 {
-                    return Common.getIDGError(command[9], command[11 + devoffset]);
+                    return Common.getIDGError(response[9], response[11 + devoffset]);
                 }
             }
 
@@ -1731,18 +1731,18 @@ namespace VendIII_ctls
         /// </summary>
         public static RETURN_CODE ctls_getConfigurationGroup(int group, ref byte[] tlv)
         {
-            byte[] command = new byte[1];
-
             byte[] response = new byte[1];
-            response = Common.grsiP2Command(0x03, 6, Common.getByteArray("FFE401" + group.ToString("X2")));
+
+            byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x03, 6, Common.getByteArray("FFE401" + group.ToString("X2")));
             int dataLength;
 
-            if (response.Length < 2)
+            if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
-            RETURN_CODE rt = IDTechComm.sendCommand(response, ref command, true);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response, true);
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -1750,7 +1750,7 @@ namespace VendIII_ctls
             }
 
 
-            if (command.Length == 1 && command[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == (byte)0x00)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_TIMEDOUT;
             }
@@ -1758,35 +1758,35 @@ namespace VendIII_ctls
 
             int devoffset = 0;
 
-            if (command.Length > 8)
+            if (response.Length > 8)
             {//vivopay support
-                if ((command[8] == (byte)0x33) || command[8] == (byte)0x34)
+                if ((response[8] == (byte)0x33) || response[8] == (byte)0x34)
                 {
                     devoffset = 1;
                 }
             }
-            if ((command != null) && (command.Length > 12))
+            if ((response != null) && (response.Length > 12))
             {
-                if (command[11 + devoffset] != 0)
+                if (response[11 + devoffset] != 0)
                 {
-                    return Common.getIDGError(command[9], command[11 + devoffset]);
+                    return Common.getIDGError(response[9], response[11 + devoffset]);
                 }
             }
 
             // This guards the reads of bytes 12 and 13 and the data start at 14 + devoffset.
-            if (command.Length < 14 + devoffset)
+            if (response.Length < 14 + devoffset)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
             // The length is big-endian. For example, 0x01 0x2C gives 300 bytes.
-            dataLength = command[13 + devoffset] + command[12 + devoffset] * 256;
-            if (dataLength > command.Length - (14 + devoffset))
+            dataLength = response[13 + devoffset] + response[12 + devoffset] * 256;
+            if (dataLength > response.Length - (14 + devoffset))
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
             tlv = new byte[dataLength];
-            Array.Copy(command, 14 + devoffset, tlv, 0, tlv.Length);
+            Array.Copy(response, 14 + devoffset, tlv, 0, tlv.Length);
 
             return rt;
         }
@@ -1797,23 +1797,23 @@ namespace VendIII_ctls
         /// </summary>
         public static RETURN_CODE ctls_retrieveTerminalData(ref byte[] tlv)
         {
-            byte[] command = new byte[1];
             byte[] response = new byte[1];
-            response = Common.grsiP2Command(0x03, 2);
+            byte[] command = new byte[1];
+            command = Common.grsiP2Command(0x03, 2);
 
-            if (response.Length < 2)
+            if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
-            RETURN_CODE rt = IDTechComm.sendCommand(response, ref command, true);
+            RETURN_CODE rt = IDTechComm.sendCommand(command, ref response, true);
 
             if (rt != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rt;
             }
 
-            if (command.Length == 1 && command[0] == (byte)0x00)
+            if (response.Length == 1 && response[0] == (byte)0x00)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_TIMEDOUT;
             }
@@ -1821,30 +1821,30 @@ namespace VendIII_ctls
 
             int devoffset = 0;
 
-            if (command.Length > 8)
+            if (response.Length > 8)
             {//vivopay support
-                if ((command[8] == (byte)0x33) || command[8] == (byte)0x34)
+                if ((response[8] == (byte)0x33) || response[8] == (byte)0x34)
                 {
                     devoffset = 1;
                 }
             }
-            if (command.Length < 14 + devoffset)
+            if (response.Length < 14 + devoffset)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
-                if (command[11 + devoffset] != 0)
+                if (response[11 + devoffset] != 0)
                 {
-                    return Common.getIDGError(command[9], command[11 + devoffset]);
+                    return Common.getIDGError(response[9], response[11 + devoffset]);
                 }
 
-            int dataLength = command[13 + devoffset] + command[12 + devoffset] * 256;
-            if (dataLength > command.Length - (14 + devoffset))
+            int dataLength = response[13 + devoffset] + response[12 + devoffset] * 256;
+            if (dataLength > response.Length - (14 + devoffset))
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
             }
 
             tlv = new byte[dataLength];
-            Array.Copy(command, 14 + devoffset, tlv, 0, tlv.Length);
+            Array.Copy(response, 14 + devoffset, tlv, 0, tlv.Length);
 
             return rt;
         }
@@ -2081,20 +2081,20 @@ namespace VendIII_ctls
                 //Format Amount
                 char[] exponentChars = new char[exponent];
                 string[] splitAmnt = amount.ToString(CultureInfo.InvariantCulture).Split('.');
-                char[] beforeAmnt = new char[0];
+                char[] afterAmnt = new char[0];
                 if (splitAmnt.Length == 2) {
-                    beforeAmnt = splitAmnt[1].ToCharArray();
+                    afterAmnt = splitAmnt[1].ToCharArray();
                 }
-                char[] afterAmnt = splitAmnt[0].ToCharArray();
+                char[] beforeAmnt = splitAmnt[0].ToCharArray();
                 for (int l = 0; l < exponent; l++) {
                     exponentChars[l] = '0';
                 }
                 int lCount = exponentChars.Length;
-                if (beforeAmnt.Length < lCount) {
-                    lCount = beforeAmnt.Length;
+                if (afterAmnt.Length < lCount) {
+                    lCount = afterAmnt.Length;
                 }
                 for (int l = 0; l < lCount; l++) {
-                    exponentChars[l] = beforeAmnt[l];
+                    exponentChars[l] = afterAmnt[l];
                 }
                 char[] chars = new char[12];
                 for (int l = 0; l < chars.Length; l++) {
@@ -2103,9 +2103,9 @@ namespace VendIII_ctls
                 int i = 0;
                 // The integer digits are right-aligned just before the fractional digits. More
                 // than 12 - exponent integer digits would not fit.
-                int offset = 12 - afterAmnt.Length - exponentChars.Length;
-                while (i < afterAmnt.Length) {
-                    chars[offset++] = afterAmnt[i++];
+                int offset = 12 - beforeAmnt.Length - exponentChars.Length;
+                while (i < beforeAmnt.Length) {
+                    chars[offset++] = beforeAmnt[i++];
                 }
                 i = 0;
                 offset = 12 - exponentChars.Length;
@@ -2120,29 +2120,29 @@ namespace VendIII_ctls
                 //Format Amount Other
                 char[] exponentChars = new char[exponent];
                 string[] splitAmnt = amtOther.ToString(CultureInfo.InvariantCulture).Split('.');
-                char[] beforeAmnt = new char[0];
+                char[] afterAmnt = new char[0];
                 if (splitAmnt.Length == 2) {
-                    beforeAmnt = splitAmnt[1].ToCharArray();
+                    afterAmnt = splitAmnt[1].ToCharArray();
                 }
-                char[] afterAmnt = splitAmnt[0].ToCharArray();
+                char[] beforeAmnt = splitAmnt[0].ToCharArray();
                 for (int l = 0; l < exponent; l++) {
                     exponentChars[l] = '0';
                 }
                 int lCount = exponentChars.Length;
-                if (beforeAmnt.Length < lCount) {
-                    lCount = beforeAmnt.Length;
+                if (afterAmnt.Length < lCount) {
+                    lCount = afterAmnt.Length;
                 }
                 for (int l = 0; l < lCount; l++) {
-                    exponentChars[l] = beforeAmnt[l];
+                    exponentChars[l] = afterAmnt[l];
                 }
                 char[] chars = new char[12];
                 for (int l = 0; l < chars.Length; l++) {
                     chars[l] = '0';
                 }
                 int i = 0;
-                int offset = 12 - afterAmnt.Length - exponentChars.Length;
-                while (i < afterAmnt.Length) {
-                    chars[offset++] = afterAmnt[i++];
+                int offset = 12 - beforeAmnt.Length - exponentChars.Length;
+                while (i < beforeAmnt.Length) {
+                    chars[offset++] = beforeAmnt[i++];
                 }
                 i = 0;
                 offset = 12 - exponentChars.Length;
