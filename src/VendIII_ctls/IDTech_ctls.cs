@@ -2340,7 +2340,7 @@ namespace VendIII_ctls
 
             // The cancelled callback is sent with success even when the reader did not confirm the
             // cancel.
-            IDT_Device.sendCallback(DeviceState.TransactionCancelled, null, null, (EMV_Callback)null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
+            IDT_Device.sendCallback(DeviceState.TransactionCancelled, null, null, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS);
 
             Profile.resumeListen(comm);
 
