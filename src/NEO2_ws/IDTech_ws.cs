@@ -363,7 +363,7 @@ namespace NEO2_ws
             {
                 if ((rs[(11 + exOffset)] != (Byte)0x00))
                 {
-                    return (RETURN_CODE)Common.getIDGError(rs[9], rs[(11 + exOffset)]);
+                    return Common.getIDGError(rs[9], rs[(11 + exOffset)]);
                 }
             }
 
@@ -408,7 +408,7 @@ namespace NEO2_ws
             {
                 if ((rs[(11 + exOffset)] != (Byte)0x00))
                 {
-                    return (RETURN_CODE)Common.getIDGError(rs[9], rs[(11 + exOffset)]);
+                    return Common.getIDGError(rs[9], rs[(11 + exOffset)]);
                 }
             }
             certCSK = new byte[rs.Length - (14 + exOffset)];
@@ -495,7 +495,7 @@ namespace NEO2_ws
             {
                 if ((rs[(11 + exOffset)] != (Byte)0x00))
                 {
-                    return (RETURN_CODE)Common.getIDGError(rs[9], rs[(11 + exOffset)]);
+                    return Common.getIDGError(rs[9], rs[(11 + exOffset)]);
                 }
             }
             byte[] certData = new byte[rs.Length - (14 + exOffset)];
@@ -506,8 +506,7 @@ namespace NEO2_ws
             byte[] certCEK = new byte[certData[1] + certData[0] * 256];
             offset = certCEK.Length;
             nonceD = new byte[certData[3 + offset] + certData[2 + offset] * 256];
-            int offset2 = nonceD.Length;
-            offset = offset + offset2;
+            offset = offset + nonceD.Length;
             sign1 = new byte[certData[5 + offset] + certData[4 + offset] * 256];
             Array.Copy(certData, 2, certCEK, 0, certCEK.Length);
             Array.Copy(certData, 4 + certCEK.Length, nonceD, 0, nonceD.Length);
@@ -579,7 +578,7 @@ namespace NEO2_ws
             {
                 if ((rs[(11 + exOffset)] != (Byte)0x00))
                 {
-                    return (RETURN_CODE)Common.getIDGError(rs[9], rs[(11 + exOffset)]);
+                    return Common.getIDGError(rs[9], rs[(11 + exOffset)]);
                 }
             }
             return result;
@@ -626,7 +625,7 @@ namespace NEO2_ws
             {
                 if ((rs[(11 + exOffset)] != (Byte)0x00))
                 {
-                    return (RETURN_CODE)Common.getIDGError(rs[9], rs[(11 + exOffset)]);
+                    return Common.getIDGError(rs[9], rs[(11 + exOffset)]);
                 }
             }
             exOffset = exOffset + 8;
@@ -1327,7 +1326,7 @@ namespace NEO2_ws
                 }
                 byte[] certData = null;
                 Common.pause(500);
-                retCode = (RETURN_CODE)IDTech_ws.ws_getCertificate(ref certData);
+                retCode = IDTech_ws.ws_getCertificate(ref certData);
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
                     IDTechComm.forceResetUSBBus();
@@ -1466,11 +1465,11 @@ namespace NEO2_ws
                     return;
                 }
                 Common.pause(500);
-                retCode = (RETURN_CODE)IDTech_ws.ws_sendCertificates(Common.getByteArray(xE_Cert), Common.getByteArray(xS_Cert));
+                retCode = IDTech_ws.ws_sendCertificates(Common.getByteArray(xE_Cert), Common.getByteArray(xS_Cert));
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
                     IDTechComm.forceResetUSBBus();
-                    retCode = (RETURN_CODE)IDTech_ws.ws_sendCertificates(Common.getByteArray(xE_Cert), Common.getByteArray(xS_Cert));
+                    retCode = IDTech_ws.ws_sendCertificates(Common.getByteArray(xE_Cert), Common.getByteArray(xS_Cert));
                 }
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
@@ -1525,11 +1524,11 @@ namespace NEO2_ws
                 byte[] sign1 = null;
                 byte[] nonceD = null;
                 Common.pause(1500);
-                retCode = (RETURN_CODE)IDTech_ws.ws_keyRequest(Common.getByteArray(xNonceH), ref keys, ref sign1, ref nonceD);
+                retCode = IDTech_ws.ws_keyRequest(Common.getByteArray(xNonceH), ref keys, ref sign1, ref nonceD);
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
                     IDTechComm.forceResetUSBBus();
-                    retCode = (RETURN_CODE)IDTech_ws.ws_keyRequest(Common.getByteArray(xNonceH), ref keys, ref sign1, ref nonceD);
+                    retCode = IDTech_ws.ws_keyRequest(Common.getByteArray(xNonceH), ref keys, ref sign1, ref nonceD);
                 }
                     if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS || sign1 == null || nonceD == null || keys == 0)
                 {
@@ -1685,11 +1684,11 @@ namespace NEO2_ws
                         comm.rkiUpdate = false;
                     return;
                 }
-                retCode = (RETURN_CODE)IDTech_ws.ws_keyLoading(Convert.ToInt32(xNumKeys), true, Common.getByteArray(xSKT), Common.getByteArray(xEKS), Common.getByteArray(xNonceH), Common.getByteArray(xSign2));
+                retCode = IDTech_ws.ws_keyLoading(Convert.ToInt32(xNumKeys), true, Common.getByteArray(xSKT), Common.getByteArray(xEKS), Common.getByteArray(xNonceH), Common.getByteArray(xSign2));
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
                     IDTechComm.forceResetUSBBus();
-                    retCode = (RETURN_CODE)IDTech_ws.ws_keyLoading(Convert.ToInt32(xNumKeys), true, Common.getByteArray(xSKT), Common.getByteArray(xEKS), Common.getByteArray(xNonceH), Common.getByteArray(xSign2));
+                    retCode = IDTech_ws.ws_keyLoading(Convert.ToInt32(xNumKeys), true, Common.getByteArray(xSKT), Common.getByteArray(xEKS), Common.getByteArray(xNonceH), Common.getByteArray(xSign2));
                 }
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
@@ -1743,11 +1742,11 @@ namespace NEO2_ws
                 byte[] KVS = null;
                 byte[] sign3 = null;
                 nonceD = null;
-                retCode = (RETURN_CODE)IDTech_ws.ws_verifyKeys(Common.getByteArray(xNonceH), ref KVS, ref nonceD, ref sign3);
+                retCode = IDTech_ws.ws_verifyKeys(Common.getByteArray(xNonceH), ref KVS, ref nonceD, ref sign3);
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS)
                 {
                     IDTechComm.forceResetUSBBus();
-                    retCode = (RETURN_CODE)IDTech_ws.ws_verifyKeys(Common.getByteArray(xNonceH), ref KVS, ref nonceD, ref sign3);
+                    retCode = IDTech_ws.ws_verifyKeys(Common.getByteArray(xNonceH), ref KVS, ref nonceD, ref sign3);
                 }
                 if (retCode != RETURN_CODE.RETURN_CODE_SUCCESS || sign3 == null || nonceD == null || KVS == null)
                 {
@@ -1953,7 +1952,7 @@ namespace NEO2_ws
             return (RETURN_CODE.RETURN_CODE_SUCCESS);
         }
 
-        private static void parseXML2(string xmlRequest)
+        private static void parseXML2(string xmlResponse)
         {
             //   Setting up variable to parse out the response from the processor.  
             xSource = "";
@@ -1989,7 +1988,7 @@ namespace NEO2_ws
 
             int foundFlag = 0;
 
-            using (XmlReader reader = XmlReader.Create(new StringReader(xmlRequest)))
+            using (XmlReader reader = XmlReader.Create(new StringReader(xmlResponse)))
             {
                 while (reader.Read())
                 {
