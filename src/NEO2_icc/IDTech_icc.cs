@@ -115,9 +115,9 @@ namespace NEO2_icc
             // mode is left as the caller passed it.
             if (reData.Length == 6)
             {
-                char[] tmpArTer = new char[1];
-                tmpArTer[0] = (char)reData[5];
-                mode = new string(tmpArTer);
+                char[] modeChars = new char[1];
+                modeChars[0] = (char)reData[5];
+                mode = new string(modeChars);
             }
             return ret;
         }
@@ -485,7 +485,6 @@ namespace NEO2_icc
                 return RETURN_CODE.ERROR_INVALID_RESPONSE;
             }
 
-            byte[] TempKSN = newBytes;
             int length = newBytes.Length;
             ksn = new byte[10];
 
@@ -501,7 +500,7 @@ namespace NEO2_icc
                 // ksn[0..9].
                 for (int i = 1; i < length; ++i)
                 {
-                    ksn[i-1] = TempKSN[i];
+                    ksn[i-1] = newBytes[i];
                 }
             }
 
@@ -632,7 +631,7 @@ namespace NEO2_icc
             
             // The key type is read from index 5. The length check above guarantees only two bytes,
             // so a shorter ACK reply throws here.
-            type = (byte)reData[5];
+            type = reData[5];
 
             return ret;
         }
@@ -673,7 +672,7 @@ namespace NEO2_icc
 
             // This uses the same index-5 read as the key-type getter, with the same reliance on a
             // reply of at least six bytes.
-            format = (byte)reData[5];
+            format = reData[5];
 
             return ret;
         }
@@ -805,8 +804,8 @@ namespace NEO2_icc
             }
             // The two PAN counts are the final two bytes of the reply, whatever its length. These
             // are ASCII digits, such as 0x34 for four digits.
-            prePan = (byte)reData[reData.Length - 2];
-            postPan = (byte)reData[reData.Length - 1];
+            prePan = reData[reData.Length - 2];
+            postPan = reData[reData.Length - 1];
             return ret;
         }
 
@@ -856,15 +855,12 @@ namespace NEO2_icc
             byte[] commandBytes = new byte[1] { 0 };
             commandBytes = Common.getByteArray(withNotification ? "725301110132" : "725301110131");
 
-            // The flag is passed as the third sendCommand argument, as the other commands pass
-            // true.
-            bool xtr = true;
             if (commandBytes.Length < 2)
             {
                 return RETURN_CODE.ERROR_INTERNAL;
             }
 
-            RETURN_CODE ret = IDTechComm.sendCommand(commandBytes, ref reData, xtr);
+            RETURN_CODE ret = IDTechComm.sendCommand(commandBytes, ref reData, true);
             if (ret != RETURN_CODE.SUCCESS)
             {
                 return ret;
@@ -892,13 +888,12 @@ namespace NEO2_icc
             byte[] commandBytes = new byte[1] { 0 };
             commandBytes = Common.getByteArray("725301110130");
 
-            bool xtr = true;
             if (commandBytes.Length < 2)
             {
                 return RETURN_CODE.ERROR_INTERNAL;
             }
 
-            RETURN_CODE ret = IDTechComm.sendCommand(commandBytes, ref reData, xtr);
+            RETURN_CODE ret = IDTechComm.sendCommand(commandBytes, ref reData, true);
             if (ret != RETURN_CODE.SUCCESS)
             {
                 return ret;
@@ -954,17 +949,17 @@ namespace NEO2_icc
             // notification, and '2' means enabled with notification. For any other value, and for
             // '0', withNotification keeps the caller's value, and for other values enabled does
             // too.
-            byte ActionTaken = reData[5];
-            if (ActionTaken == 0x30)
+            byte functionStatus = reData[5];
+            if (functionStatus == 0x30)
             {
                 enabled = false;
             }
-            if (ActionTaken == 0x31)
+            if (functionStatus == 0x31)
             {
                 enabled = true;
                 withNotification = false;
             }
-            if (ActionTaken == 0x32)
+            if (functionStatus == 0x32)
             {
                 enabled =true;
                 withNotification = true;
