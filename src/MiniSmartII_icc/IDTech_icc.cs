@@ -386,20 +386,19 @@ namespace MiniSmartII_icc {
                 return RETURN_CODE.RETURN_CODE_FAILED;
             }
 
-            byte[] bMsg = buffer;
-            int bMsgLen = buffer.Length;
+            int length = buffer.Length;
 
             // ksn is set to 10 zero bytes before the length check. When the reply is not ACK plus
             // exactly 10 bytes, the caller gets that zeroed array together with
             // RETURN_CODE_ERR_CMD_RESPONSE.
             ksn = new byte[10];
-            if (bMsgLen - 1 != 10) {
+            if (length - 1 != 10) {
                 return RETURN_CODE.RETURN_CODE_ERR_CMD_RESPONSE;
             }
 
             // Index 0 is the ACK, so reply bytes 1..10 map to ksn[0..9].
-            for (int i = 1; i < bMsgLen; i++)
-                ksn[i - 1] = bMsg[i];
+            for (int i = 1; i < length; i++)
+                ksn[i - 1] = buffer[i];
 
             return rtn;
         }
@@ -719,14 +718,13 @@ namespace MiniSmartII_icc {
 
             byte[] cmd = new byte[1];
             cmd = Common.getByteArray(withNotification ? "725301110132" : "725301110131");
-            bool contactless = true; // Send command via USB
 
             if (cmd.Length < 2) {
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
 
             RETURN_CODE rtn = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            rtn = IDTechComm.sendCommand(cmd, ref buffer, contactless, "");
+            rtn = IDTechComm.sendCommand(cmd, ref buffer, true, "");
             if (rtn != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 return rtn;
             }
@@ -751,14 +749,13 @@ namespace MiniSmartII_icc {
 
             byte[] cmd = new byte[1];
             cmd = Common.getByteArray("725301110130");
-            bool contactless = true; // Send command via USB
 
             if (cmd.Length < 2) {
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
 
             RETURN_CODE rtn = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
-            rtn = IDTechComm.sendCommand(cmd, ref buffer, contactless, "");
+            rtn = IDTechComm.sendCommand(cmd, ref buffer, true, "");
             if (rtn != RETURN_CODE.RETURN_CODE_DO_SUCCESS) {
                 return rtn;
             }
@@ -802,17 +799,17 @@ namespace MiniSmartII_icc {
 
             // The byte at index 5 holds an ASCII digit, '0', '1' or '2', not a number. The checks
             // below compare it against characters.
-            byte withOption = buffer[5];
+            byte functionStatus = buffer[5];
             // For '0' only enabled is written, so withNotification keeps the caller's value. For
             // any value other than '0', '1' or '2', neither output is changed.
-            if (withOption == '0') {
+            if (functionStatus == '0') {
                 enabled = false;
             }
-            if (withOption == '1') {
+            if (functionStatus == '1') {
                 enabled = true;
                 withNotification = false;
             }
-            if (withOption == '2') {
+            if (functionStatus == '2') {
                 enabled = true;
                 withNotification = true;
             }
