@@ -375,8 +375,6 @@ namespace MiniSmartII_msr
             {
                 MAC = new byte[0];
             }
-            int cmdlen = val.Length;
-            int maclen = MAC.Length;
             cmd = Common.getByteArray("7346D0" + val.Length.ToString("X4") + Common.getHexStringFromBytes(val) + Common.getHexStringFromBytes(MAC));
             if (cmd.Length < 2)
             {
@@ -594,7 +592,6 @@ namespace MiniSmartII_msr
             {
                 return RETURN_CODE.RETURN_CODE_ERR_INVALID_PARAMETER;
             }
-            int len = val.Length;
             cmd = Common.getByteArray("735301" + setting.ToString("X2") + val.Length.ToString("X2") + Common.getHexStringFromBytes(val));
             if (cmd.Length < 2)
             {
