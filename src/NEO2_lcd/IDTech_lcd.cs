@@ -182,7 +182,7 @@ namespace NEO2_lcd
             // The ID is big-endian in bytes 14 and 15; for example 0x01, 0x2C gives 300. If the
             // reply is shorter, cloneID keeps the caller's value.
             if (respBuffer.Length > 15)
-                cloneID = (ushort)(((ushort)respBuffer[14]) * 0x0100 + ((ushort)respBuffer[15]));
+                cloneID = (ushort)(respBuffer[14] * 0x0100 + respBuffer[15]);
 
             rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             return (rc);
@@ -242,7 +242,7 @@ namespace NEO2_lcd
                         return Common.getIDGError(respBuffer[9], respBuffer[11 + xtra]);
 
             if (respBuffer.Length > 15)
-                screenID = (ushort)(((ushort)respBuffer[14]) * 0x0100 + ((ushort)respBuffer[15]));
+                screenID = (ushort)(respBuffer[14] * 0x0100 + respBuffer[15]);
 
             rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             return (rc);
@@ -626,17 +626,17 @@ namespace NEO2_lcd
             // The screen ID and object ID are big-endian 16-bit values; the top-left and
             // bottom-right corners that follow are little-endian, as the coordinates were sent.
             if (respBuffer.Length > 15)
-                returnItem.screenID = (ushort)(((ushort)respBuffer[14]) * 0x0100 + ((ushort)respBuffer[15]));
+                returnItem.screenID = (ushort)(respBuffer[14] * 0x0100 + respBuffer[15]);
             if (respBuffer.Length > 17)
-                returnItem.objectID = (ushort)(((ushort)respBuffer[16]) * 0x0100 + ((ushort)respBuffer[17]));
+                returnItem.objectID = (ushort)(respBuffer[16] * 0x0100 + respBuffer[17]);
             if (respBuffer.Length > 19)
-                returnItem.topLeftX = (ushort)(((ushort)respBuffer[19]) * 0x0100 + ((ushort)respBuffer[18]));
+                returnItem.topLeftX = (ushort)(respBuffer[19] * 0x0100 + respBuffer[18]);
             if (respBuffer.Length > 21)
-                returnItem.topLeftY = (ushort)(((ushort)respBuffer[21]) * 0x0100 + ((ushort)respBuffer[20]));
+                returnItem.topLeftY = (ushort)(respBuffer[21] * 0x0100 + respBuffer[20]);
             if (respBuffer.Length > 23)
-                returnItem.bottomRightX = (ushort)(((ushort)respBuffer[23]) * 0x0100 + ((ushort)respBuffer[22]));
+                returnItem.bottomRightX = (ushort)(respBuffer[23] * 0x0100 + respBuffer[22]);
             if (respBuffer.Length > 25)
-                returnItem.bottomRightY = (ushort)(((ushort)respBuffer[25]) * 0x0100 + ((ushort)respBuffer[24]));
+                returnItem.bottomRightY = (ushort)(respBuffer[25] * 0x0100 + respBuffer[24]);
 
             // Button callbacks are keyed by screen name joined to object name. lcd_removeItem
             // removes them with the same key, so both places must build it the same way.
@@ -920,8 +920,8 @@ namespace NEO2_lcd
             
             if (respBuffer.Length > 17)
             {
-                screenID = (ushort)(((ushort)respBuffer[14 + xtra]) * 0x0100 + ((ushort)respBuffer[15 + xtra]));
-                objectID = (ushort)(((ushort)respBuffer[16 + xtra]) * 0x0100 + ((ushort)respBuffer[17 + xtra]));
+                screenID = (ushort)(respBuffer[14 + xtra] * 0x0100 + respBuffer[15 + xtra]);
+                objectID = (ushort)(respBuffer[16 + xtra] * 0x0100 + respBuffer[17 + xtra]);
 
                 // Object ID 0xFFFF carries no names, so both names are cleared.
                 if (respBuffer[16 + xtra] == 0xFF && respBuffer[17 + xtra] == 0xFF)
@@ -1120,7 +1120,7 @@ namespace NEO2_lcd
                 for (int x = 15; x < respBuffer.Length; x++)
                 {
                     // For example, bytes 00 02 'A' 00 give ID 2 with name "A".
-                    ushort id = (ushort)(((ushort)respBuffer[x++]) * 0x0100 + ((ushort)respBuffer[x++]));
+                    ushort id = (ushort)(respBuffer[x++] * 0x0100 + respBuffer[x++]);
                     int start = x;
                     for (; respBuffer[x] != 0x00 && x < respBuffer.Length; x++);
 
@@ -1185,7 +1185,7 @@ namespace NEO2_lcd
                 // zero-terminated name.
                 for (int x = 15; x < respBuffer.Length; x++)
                 {
-                    ushort id = (ushort)(((ushort)respBuffer[x++]) * 0x0100 + ((ushort)respBuffer[x++]));
+                    ushort id = (ushort)(respBuffer[x++] * 0x0100 + respBuffer[x++]);
                     int start = x;
                     for (; respBuffer[x] != 0x00 && x < respBuffer.Length; x++);
 
@@ -1616,7 +1616,7 @@ namespace NEO2_lcd
                 {
                     if (respBuffer[0] == (0x15))//NAK
                     {
-                        return (RETURN_CODE)((int)(respBuffer[1]) * 0x100 + (int)(respBuffer[2])); //error code
+                        return (RETURN_CODE)(respBuffer[1] * 0x100 + respBuffer[2]); //error code
                     }
                 }
 
@@ -1646,7 +1646,7 @@ namespace NEO2_lcd
                 {
                     if (respBuffer[0] == (0x15))//NAK
                     {
-                        return (RETURN_CODE)((int)(respBuffer[1]) * 0x100 + (int)(respBuffer[2])); //error code
+                        return (RETURN_CODE)(respBuffer[1] * 0x100 + respBuffer[2]); //error code
                     }
                 }
 
@@ -1720,7 +1720,7 @@ namespace NEO2_lcd
                 {
                     if (respBuffer[0] == (0x15))//NAK
                     {
-                        return (RETURN_CODE)((int)(respBuffer[1]) * 0x100 + (int)(respBuffer[2])); //error code
+                        return (RETURN_CODE)(respBuffer[1] * 0x100 + respBuffer[2]); //error code
                     }
                 }
 
@@ -1750,7 +1750,7 @@ namespace NEO2_lcd
                 {
                     if (respBuffer[0] == (0x15))//NAK
                     {
-                        return (RETURN_CODE)((int)(respBuffer[1]) * 0x100 + (int)(respBuffer[2])); //error code
+                        return (RETURN_CODE)(respBuffer[1] * 0x100 + respBuffer[2]); //error code
                     }
                 }
 
