@@ -17,7 +17,6 @@ namespace SpectrumPro_emv
     /// </summary>
     public class IDTech_emv
     {
-        private static int tempCounter = 0;
         /// <summary>
         /// Set to DateTime.Now only after a start, activate, authenticate or complete command has
         /// been sent successfully. It is never reset on cancel or on failure.
@@ -79,7 +78,6 @@ namespace SpectrumPro_emv
             Array.Copy(res, 9, resultTlv, 0, resultTlv.Length);
             // The ID bytes are read as UTF-8 text.
             response = Encoding.UTF8.GetString(resultTlv);
-            response = Encoding.UTF8.GetString(resultTlv);
 
             return err;
         }
@@ -112,8 +110,7 @@ namespace SpectrumPro_emv
                 }
                 return RETURN_CODE.RETURN_CODE_FAILED;
             }
-            int ofs = 0;
-            ofs = 8;
+            int ofs = 8;
             // Everything after the 9-byte header is returned as hex, with no length byte checked.
             byte[] resultTlv = new byte[res.Length - 1 - ofs];
             for (int i = 0; i < res.Length - 1 - ofs; i++)
@@ -152,8 +149,7 @@ namespace SpectrumPro_emv
                 }
                 return RETURN_CODE.RETURN_CODE_FAILED;
             }
-            int ofs = 0;
-            ofs = 8;
+            int ofs = 8;
             byte[] resultTlv = new byte[res.Length - 1 - ofs];
             for (int i = 0; i < res.Length - 1 - ofs; i++)
                 resultTlv[i] = res[i + ofs + 1];
@@ -239,9 +235,7 @@ namespace SpectrumPro_emv
             // command byte at 9. Replies of 12 bytes or fewer skip this check.
             if (res != null && res.Length > 12 && res[11 + ofsIDG] != 0)
             {
-                RETURN_CODE IDGerr = Common.getIDGError(res[9], res[11 + ofsIDG]);
-
-                return IDGerr;
+                return Common.getIDGError(res[9], res[11 + ofsIDG]);
             }
 
             return err;
@@ -659,23 +653,23 @@ namespace SpectrumPro_emv
                 int j = 0;
                 foreach (Dictionary<string, Dictionary<string, string>> aid in aids)
                 {
-                    Dictionary<string, string> consumer = null;
-                    if (aid.TryGetValue("unencrypted", out consumer))
+                    Dictionary<string, string> unencryptedTags = null;
+                    if (aid.TryGetValue("unencrypted", out unencryptedTags))
                     {
-                        String fbi = null;
-                        if (consumer.TryGetValue("FFE7", out fbi))
+                        String groupID = null;
+                        if (unencryptedTags.TryGetValue("FFE7", out groupID))
                         {
-                            if (fbi == null)
-                                fbi = "00";
+                            if (groupID == null)
+                                groupID = "00";
                             // Only entries whose FFE7 value is 2 are kept. A missing FFE7 value
                             // reads as "00" and is skipped.
-                            if (Convert.ToInt32(fbi, 16) == 2)
+                            if (Convert.ToInt32(groupID, 16) == 2)
                             {
                                 String AID = null;
-                                if (consumer.TryGetValue("9F06", out AID))
+                                if (unencryptedTags.TryGetValue("9F06", out AID))
                                 {
                                     String FFE4 = null;
-                                    consumer.TryGetValue("FFE4", out FFE4);
+                                    unencryptedTags.TryGetValue("FFE4", out FFE4);
                                     // The entry is rebuilt as FF E4 01, the FFE4 value, 9F 06, a
                                     // length byte and the AID. Index 6 is the length byte only
                                     // when the FFE4 value is one byte long.
@@ -738,13 +732,13 @@ namespace SpectrumPro_emv
             // Byte 9 is the entry count and entries start at byte 11. Each entry is a length byte,
             // one byte that is skipped, then the data. A truncated reply returns FAILED, and
             // response may already be partly filled.
-            response = new byte[(int)res[9]][];
+            response = new byte[res[9]][];
             int ofs = 11;
             for (int i = 0; i < res[9]; i++)
             {
                 if (ofs + 2 > res.Length)
                     return RETURN_CODE.RETURN_CODE_FAILED;
-                response[i] = new byte[(int)res[ofs++]];
+                response[i] = new byte[res[ofs++]];
                 ofs++; //skip unknown
                 if (ofs + response[i].Length > res.Length)
                     return RETURN_CODE.RETURN_CODE_FAILED;
@@ -799,8 +793,7 @@ namespace SpectrumPro_emv
                 return RETURN_CODE.RETURN_CODE_FAILED;
             }
 
-            int ofs = 0;
-            ofs = 8;
+            int ofs = 8;
             // The payload is everything after the 9-byte header.
             data = new byte[res.Length - 1 - ofs];
             Array.Copy(res, 1 + ofs, data, 0, data.Length);
@@ -1654,10 +1647,10 @@ namespace SpectrumPro_emv
             int iSize = list.Length;
             // This list length is sent as two bytes, low byte first. Example: 300 bytes becomes 2C
             // 01.
-            int iSize1 = iSize & 0xFF;
-            int iSize2 = (iSize >> 8) & 0xFF;
+            int iSizeLow = iSize & 0xFF;
+            int iSizeHigh = (iSize >> 8) & 0xFF;
             byte[] cmdPart = Common.getByteArray("72468503");
-            byte[] ccdPart = Common.getByteArray(iSize1.ToString("X2") + iSize2.ToString("X2") + Common.getHexStringFromBytes(list));
+            byte[] ccdPart = Common.getByteArray(iSizeLow.ToString("X2") + iSizeHigh.ToString("X2") + Common.getHexStringFromBytes(list));
             IDT_Device.sharedController.commandLength(cmdPart, ccdPart, ref command);
             if (command.Length < 2)
             {
@@ -1766,10 +1759,10 @@ namespace SpectrumPro_emv
 
             // The data length is two bytes at 7 and 8, low byte first, and the data starts at byte
             // 9. Example: 10 01 gives 272.
-            if (res.Length < 9 || res.Length - 9 < (int)res[7] + (int)res[8] * 256)
+            if (res.Length < 9 || res.Length - 9 < res[7] + res[8] * 256)
                 return RETURN_CODE.RETURN_CODE_FAILED;
 
-            tlv = new byte[(int)res[7] + (int)res[8] * 256];
+            tlv = new byte[res[7] + res[8] * 256];
             Array.Copy(res, 9, tlv, 0, tlv.Length);
 
             return err;
@@ -1861,10 +1854,10 @@ namespace SpectrumPro_emv
 
             // The key length is two bytes at 7 and 8, low byte first, and the key starts at byte
             // 9.
-            if (res.Length < 9 || res.Length - 9 < (int)res[7] + (int)res[8] * 256)
+            if (res.Length < 9 || res.Length - 9 < res[7] + res[8] * 256)
                 return RETURN_CODE.RETURN_CODE_FAILED;
 
-            key = new byte[(int)res[7] + (int)res[8] * 256];
+            key = new byte[res[7] + res[8] * 256];
             Array.Copy(res, 9, key, 0, key.Length);
 
             return err;
@@ -1995,11 +1988,11 @@ namespace SpectrumPro_emv
                 return RETURN_CODE.RETURN_CODE_FAILED;
             }
 
-            if (res.Length < 9 || res.Length - 9 < (int)res[7] + (int)res[8] * 256)
+            if (res.Length < 9 || res.Length - 9 < res[7] + res[8] * 256)
                 return RETURN_CODE.RETURN_CODE_FAILED;
 
             // The list length is two bytes at 7 and 8, low byte first.
-            keys = new byte[(int)res[7] + (int)res[8] * 256];
+            keys = new byte[res[7] + res[8] * 256];
             Array.Copy(res, 9, keys, 0, keys.Length);
 
             return err;
@@ -2034,8 +2027,7 @@ namespace SpectrumPro_emv
                 }
                 return RETURN_CODE.RETURN_CODE_FAILED;
             }
-            int ofs = 3;
-            ofs = 9;
+            int ofs = 9;
             // Data is taken from byte 9 to the end of the reply.
             list = new byte[res.Length - ofs];
             for (int i = 0; i < list.Length; i++)
@@ -2073,8 +2065,7 @@ namespace SpectrumPro_emv
                 }
                 return RETURN_CODE.RETURN_CODE_FAILED;
             }
-            int ofs = 3;
-            ofs = 9;
+            int ofs = 9;
             // The terminal TLV is everything after the 9-byte header.
             tlv = new byte[res.Length - ofs];
             for (int i = 0; i < tlv.Length; i++)
@@ -2273,18 +2264,18 @@ namespace SpectrumPro_emv
             if (comm != null)
                 comm.processingEMV = true;
 
-            string tempInsertTimeout = Common.getTimeout(timeout);
-            string tempTransationTimeout = Common.getTimeout(timeout);
+            string insertTimeoutHex = Common.getTimeout(timeout);
+            string transactionTimeoutHex = Common.getTimeout(timeout);
 
             // Null tags are treated as an empty list. The amount, type and auto-authenticate tags
             // are then added by this method.
             if (tags == null)
                 tags = new byte[0];
-            Dictionary<string, string> temp = Common.processTLVUnencrypted(tags, false);
+            Dictionary<string, string> tagDescriptors = Common.processTLVUnencrypted(tags, false);
             string testTag;
             // A 9F02 the caller supplies in tags takes precedence; the amount argument is then
             // only range-checked and passed on to startKIII.
-            if (!temp.TryGetValue("9F02", out testTag))
+            if (!tagDescriptors.TryGetValue("9F02", out testTag))
             {
                 char[] delimiters = { '.' };
                 // The amount goes into tag 9F02 as 12 decimal digits with no point. Example:
@@ -2300,7 +2291,7 @@ namespace SpectrumPro_emv
                 // write throws. The upper limit 9999999999 has ten integer digits, which with
                 // exponent 2 fills the field exactly.
                 char[] dataPart = new char[exponent];
-                char[] temp2 = amt[0].ToCharArray();
+                char[] integerPart = amt[0].ToCharArray();
                 for (int i = 0; i < exponent; i++)
                     dataPart[i] = '0';
                 int length = dataPart.Length;
@@ -2308,81 +2299,81 @@ namespace SpectrumPro_emv
                     length = expPart.Length;
                 for (int i = 0; i < length; i++)
                     dataPart[i] = expPart[i];
-                char[] x = new char[12];
-                for (int i = 0; i < x.Length; i++)
-                    x[i] = '0';
+                char[] digits = new char[12];
+                for (int i = 0; i < digits.Length; i++)
+                    digits[i] = '0';
                 // Integer digits are right-aligned so they end just before the fraction digits.
                 // The fraction digits fill the last "exponent" positions, and the leading
                 // positions stay '0'.
-                int ctr = 0, j = 12 - temp2.Length - dataPart.Length;
-                while (ctr < temp2.Length)
-                    x[j++] = temp2[ctr++];
+                int ctr = 0, j = 12 - integerPart.Length - dataPart.Length;
+                while (ctr < integerPart.Length)
+                    digits[j++] = integerPart[ctr++];
                 ctr = 0;
                 j = 12 - dataPart.Length;
                 while (ctr < dataPart.Length)
-                    x[j++] = dataPart[ctr++];
-                temp.Add("9F02", new string(x));
+                    digits[j++] = dataPart[ctr++];
+                tagDescriptors.Add("9F02", new string(digits));
             }
             // A caller-supplied 9F03 likewise wins over amtOther.
-            if (!temp.TryGetValue("9F03", out testTag))
+            if (!tagDescriptors.TryGetValue("9F03", out testTag))
             {
                 char[] delimiters = { '.' };
                 // This mirrors the 9F02 formatting for the other amount, tag 9F03, using the same
                 // exponent. Example: amtOther 0 with exponent 2 gives "000000000000".
-                string[] atm = amtOther.ToString(CultureInfo.InvariantCulture).Split(delimiters);
-                char[] atmExp = new char[0];
-                if (atm.Length == 2)
-                    atmExp = atm[1].ToCharArray();
-                char[] atmData = new char[exponent];
-                char[] atmDataPart = atm[0].ToCharArray();
+                string[] otherAmt = amtOther.ToString(CultureInfo.InvariantCulture).Split(delimiters);
+                char[] otherExpPart = new char[0];
+                if (otherAmt.Length == 2)
+                    otherExpPart = otherAmt[1].ToCharArray();
+                char[] otherDataPart = new char[exponent];
+                char[] otherIntegerPart = otherAmt[0].ToCharArray();
                 for (int i = 0; i < exponent; i++)
-                    atmData[i] = '0';
-                int length = atmData.Length;
-                if (atmExp.Length < length)
-                    length = atmExp.Length;
+                    otherDataPart[i] = '0';
+                int length = otherDataPart.Length;
+                if (otherExpPart.Length < length)
+                    length = otherExpPart.Length;
                 for (int i = 0; i < length; i++)
-                    atmData[i] = atmExp[i];
-                char[] x = new char[12];
-                for (int i = 0; i < x.Length; i++)
-                    x[i] = '0';
-                int ctr = 0, j = 12 - atmDataPart.Length - atmData.Length;
-                while (ctr < atmDataPart.Length)
-                    x[j++] = atmDataPart[ctr++];
+                    otherDataPart[i] = otherExpPart[i];
+                char[] digits = new char[12];
+                for (int i = 0; i < digits.Length; i++)
+                    digits[i] = '0';
+                int ctr = 0, j = 12 - otherIntegerPart.Length - otherDataPart.Length;
+                while (ctr < otherIntegerPart.Length)
+                    digits[j++] = otherIntegerPart[ctr++];
                 ctr = 0;
-                j = 12 - atmData.Length;
-                while (ctr < atmData.Length)
-                    x[j++] = atmData[ctr++];
-                temp.Add("9F03", new string(x));
+                j = 12 - otherDataPart.Length;
+                while (ctr < otherDataPart.Length)
+                    digits[j++] = otherDataPart[ctr++];
+                tagDescriptors.Add("9F03", new string(digits));
             }
             // The transaction type is written as one byte in hex. Example: type 32 becomes "20". A
             // caller-supplied 9C is kept instead.
-            if (!temp.TryGetValue("9C", out testTag))
+            if (!tagDescriptors.TryGetValue("9C", out testTag))
             {
-                temp.Add("9C", type.ToString("X2"));
+                tagDescriptors.Add("9C", type.ToString("X2"));
             }
 
             // When auto-authenticate is on, DFEF1F is added with "01" plus "01" if forceOnline is
             // set, or plus "00" otherwise. A caller-supplied DFEF1F is left unchanged.
             if (IDT_Device._autoAuthenticate)
             {
-                string search = "00";
+                string onlineFlag = "00";
                 if (forceOnline)
                 {
-                    search = "01";
+                    onlineFlag = "01";
                 }
-                if (!temp.TryGetValue("DFEF1F", out testTag))
+                if (!tagDescriptors.TryGetValue("DFEF1F", out testTag))
                 {
-                    temp.Add("DFEF1F", "01" + search);
+                    tagDescriptors.Add("DFEF1F", "01" + onlineFlag);
                 }
             }
 
-            byte[] temptags = Common.encodeTags(temp);
+            byte[] encodedTags = Common.encodeTags(tagDescriptors);
 
             IDTechComm.noResponse();
 
-            int iSize = temptags.Length;
-            int iSize1 = iSize & 0xFF;
-            int iSize2 = (iSize >> 8) & 0xFF;
+            int iSize = encodedTags.Length;
+            int iSizeLow = iSize & 0xFF;
+            int iSizeHigh = (iSize >> 8) & 0xFF;
 
             // The 7 covers the bytes between the length field and the tags: 1 fallback flag, 2
             // insert-timeout bytes, 2 transaction-timeout bytes and 2 tag-length bytes. Example:
@@ -2391,27 +2382,27 @@ namespace SpectrumPro_emv
 
             // Timeouts go out as two bytes, low byte first. Example: 300 becomes 2C 01. Values
             // above 65535 lose their high bits.
-            byte[] timeoutDemo = { (byte)(timeout & 0xFF), (byte)((timeout >> 8) & 0xFF) };
-            byte[] transTimout = { (byte)(timeout & 0xFF), (byte)((timeout >> 8) & 0xFF) };
+            byte[] insertTimeoutBytes = { (byte)(timeout & 0xFF), (byte)((timeout >> 8) & 0xFF) };
+            byte[] transactionTimeoutBytes = { (byte)(timeout & 0xFF), (byte)((timeout >> 8) & 0xFF) };
 
             // If any device-level timeout is set, the insert and transaction timeouts come from
             // IDT_Device and replace the timeout argument. The argument is still used for the
             // listen timeout above.
             if (IDT_Device.removalTimeout + IDT_Device.insertTimeout + IDT_Device.transactionTimeout > 0)
             {
-                timeoutDemo = new byte[] { (byte)(IDT_Device.insertTimeout & 0xFF), (byte)((IDT_Device.insertTimeout >> 8) & 0xFF) };
-                transTimout = new byte[] { (byte)(IDT_Device.transactionTimeout & 0xFF), (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF) };
+                insertTimeoutBytes = new byte[] { (byte)(IDT_Device.insertTimeout & 0xFF), (byte)((IDT_Device.insertTimeout >> 8) & 0xFF) };
+                transactionTimeoutBytes = new byte[] { (byte)(IDT_Device.transactionTimeout & 0xFF), (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF) };
             }
 
-            tempInsertTimeout = Common.getHexStringFromBytes(timeoutDemo);
-            tempTransationTimeout = Common.getHexStringFromBytes(transTimout);
+            insertTimeoutHex = Common.getHexStringFromBytes(insertTimeoutBytes);
+            transactionTimeoutHex = Common.getHexStringFromBytes(transactionTimeoutBytes);
 
-            int iSize3 = totalsize & 0xFF;
-            int iSize4 = (totalsize >> 8) & 0xFF;
+            int totalsizeLow = totalsize & 0xFF;
+            int totalsizeHigh = (totalsize >> 8) & 0xFF;
             // Frame order: sub-command, 2-byte total length (low byte first), fallback flag,
             // insert timeout, transaction timeout, 2-byte tag length (low byte first), then the
             // tags.
-            command = Common.getByteArray("72460501" + iSize3.ToString("X2") + iSize4.ToString("X2") + af + tempInsertTimeout + tempTransationTimeout + iSize1.ToString("X2") + iSize2.ToString("X2") + Common.getHexStringFromBytes(temptags));
+            command = Common.getByteArray("72460501" + totalsizeLow.ToString("X2") + totalsizeHigh.ToString("X2") + af + insertTimeoutHex + transactionTimeoutHex + iSizeLow.ToString("X2") + iSizeHigh.ToString("X2") + Common.getHexStringFromBytes(encodedTags));
             if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
@@ -2469,56 +2460,56 @@ namespace SpectrumPro_emv
             if (comm != null)
                 comm.processingEMV = true;
 
-            string tempInsertTimeout = Common.getTimeout(timeout);
-            string tempTransationTimeout = Common.getTimeout(timeout);
+            string insertTimeoutHex = Common.getTimeout(timeout);
+            string transactionTimeoutHex = Common.getTimeout(timeout);
 
             if (tags == null)
                 tags = new byte[0];
-            Dictionary<string, string> temp = Common.processTLVUnencrypted(tags, false);
+            Dictionary<string, string> tagDescriptors = Common.processTLVUnencrypted(tags, false);
             string testTag;
 
             if (IDT_Device._autoAuthenticate)
             {
-                string search = "00";
+                string onlineFlag = "00";
                 if (forceOnline)
                 {
-                    search = "01";
+                    onlineFlag = "01";
                 }
-                if (!temp.TryGetValue("DFEF1F", out testTag))
+                if (!tagDescriptors.TryGetValue("DFEF1F", out testTag))
                 {
-                    temp.Add("DFEF1F", "01" + search);
+                    tagDescriptors.Add("DFEF1F", "01" + onlineFlag);
                 }
             }
 
-            byte[] temptags = Common.encodeTags(temp);
+            byte[] encodedTags = Common.encodeTags(tagDescriptors);
 
             IDTechComm.noResponse();
 
-            int iSize = temptags.Length;
-            int iSize1 = iSize & 0xFF;
-            int iSize2 = (iSize >> 8) & 0xFF;
+            int iSize = encodedTags.Length;
+            int iSizeLow = iSize & 0xFF;
+            int iSizeHigh = (iSize >> 8) & 0xFF;
 
             // The 7 covers the fallback flag, the two 2-byte timeouts and the 2-byte tag length,
             // as in emv_startTransaction.
             int totalsize = iSize + 7;
 
-            byte[] timeoutDemo = { (byte)(timeout & 0xFF), (byte)((timeout >> 8) & 0xFF) };
-            byte[] transTimout = { (byte)(timeout & 0xFF), (byte)((timeout >> 8) & 0xFF) };
+            byte[] insertTimeoutBytes = { (byte)(timeout & 0xFF), (byte)((timeout >> 8) & 0xFF) };
+            byte[] transactionTimeoutBytes = { (byte)(timeout & 0xFF), (byte)((timeout >> 8) & 0xFF) };
 
             // The device-level insert and transaction timeouts replace the timeout argument when
             // any of the three is non-zero.
             if (IDT_Device.removalTimeout + IDT_Device.insertTimeout + IDT_Device.transactionTimeout > 0)
             {
-                timeoutDemo = new byte[] { (byte)(IDT_Device.insertTimeout & 0xFF), (byte)((IDT_Device.insertTimeout >> 8) & 0xFF) };
-                transTimout = new byte[] { (byte)(IDT_Device.transactionTimeout & 0xFF), (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF) };
+                insertTimeoutBytes = new byte[] { (byte)(IDT_Device.insertTimeout & 0xFF), (byte)((IDT_Device.insertTimeout >> 8) & 0xFF) };
+                transactionTimeoutBytes = new byte[] { (byte)(IDT_Device.transactionTimeout & 0xFF), (byte)((IDT_Device.transactionTimeout >> 8) & 0xFF) };
             }
 
-            tempInsertTimeout = Common.getHexStringFromBytes(timeoutDemo);
-            tempTransationTimeout = Common.getHexStringFromBytes(transTimout);
+            insertTimeoutHex = Common.getHexStringFromBytes(insertTimeoutBytes);
+            transactionTimeoutHex = Common.getHexStringFromBytes(transactionTimeoutBytes);
 
-            int iSize3 = totalsize & 0xFF;
-            int iSize4 = (totalsize >> 8) & 0xFF;
-            command = Common.getByteArray("72460501" + iSize3.ToString("X2") + iSize4.ToString("X2") + af + tempInsertTimeout + tempTransationTimeout + iSize1.ToString("X2") + iSize2.ToString("X2") + Common.getHexStringFromBytes(temptags));
+            int totalsizeLow = totalsize & 0xFF;
+            int totalsizeHigh = (totalsize >> 8) & 0xFF;
+            command = Common.getByteArray("72460501" + totalsizeLow.ToString("X2") + totalsizeHigh.ToString("X2") + af + insertTimeoutHex + transactionTimeoutHex + iSizeLow.ToString("X2") + iSizeHigh.ToString("X2") + Common.getHexStringFromBytes(encodedTags));
             if (command.Length < 2)
             {
                 return RETURN_CODE.RETURN_CODE_ERR_OTHER;
@@ -2554,15 +2545,14 @@ namespace SpectrumPro_emv
             byte[] command = new byte[1];
             StringBuilder value = new StringBuilder();
 
-            string sel = (selection).ToString("X2");
-            int ti = (int)type;
-            string tii = ti.ToString("X2");
+            string selectionHex = (selection).ToString("X2");
+            string typeHex = ((int)type).ToString("X2");
 
             //Send response
             if (type == EMV_LCD_DISPLAY_MODE.CANCEL)
-                value.Append("0100" + tii);
+                value.Append("0100" + typeHex);
             else //Response
-                value.Append("0400" + tii + "0100" + sel);
+                value.Append("0400" + typeHex + "0100" + selectionHex);
 
             //Send command
             command = Common.getByteArray("067246B0" + value.ToString());
@@ -2599,7 +2589,7 @@ namespace SpectrumPro_emv
             StringBuilder value = new StringBuilder();
 
             int l = 0;
-            int ti = (int)type;
+            int typeValue = (int)type;
             if (type == EMV_PIN_MODE.CANCEL)
             {
                 value.Append("010000");
@@ -2610,7 +2600,7 @@ namespace SpectrumPro_emv
                 // Example: a 4-byte PIN gives 9, sent as 09 00.
                 l = 5 + PIN.Length;
                 value.Append(l.ToString("X2") + "00");
-                value.Append(ti.ToString("X2"));
+                value.Append(typeValue.ToString("X2"));
                 value.Append("0000");
                 value.Append(PIN.Length.ToString("X2") + "00" + Common.getHexStringFromBytes(PIN));
             }
@@ -2622,7 +2612,7 @@ namespace SpectrumPro_emv
                 // 23.
                 l = 3 + KSN.Length + 2 + PIN.Length;
                 value.Append(l.ToString("X2") + "00");
-                value.Append(ti.ToString("X2"));
+                value.Append(typeValue.ToString("X2"));
                 value.Append(KSN.Length.ToString("X2") + "00" + Common.getHexStringFromBytes(KSN));
                 value.Append(PIN.Length.ToString("X2") + "00" + Common.getHexStringFromBytes(PIN));
             }
@@ -2654,11 +2644,11 @@ namespace SpectrumPro_emv
             // MSR must not be null. Its length is sent low byte first. Example: 300 bytes becomes
             // 2C 01.
             int iMSRsize = MSR.Length;
-            byte iSize2 = (byte)((iMSRsize >> 8) & 0xFF);
-            byte iSize1 = (byte)(iMSRsize & 0xFF);
+            byte iSizeHigh = (byte)((iMSRsize >> 8) & 0xFF);
+            byte iSizeLow = (byte)(iMSRsize & 0xFF);
 
-            value.Append(iSize1.ToString("X2"));
-            value.Append(iSize2.ToString("X2"));
+            value.Append(iSizeLow.ToString("X2"));
+            value.Append(iSizeHigh.ToString("X2"));
             value.Append(Common.getHexStringFromBytes(MSR));
 
             command = Common.getByteArray("72490306" + value.ToString());
@@ -2733,22 +2723,22 @@ namespace SpectrumPro_emv
             IDTechComm.waitForAdditionalData();
 
             // Unlike start, this flag byte reflects _forceOnline, not _allowFallback.
-            string af = IDT_Device._forceOnline ? "01" : "00";
+            string onlineFlag = IDT_Device._forceOnline ? "01" : "00";
             string timeAuth = Common.getTimeout(IDT_Device._timeout);
 
             IDTechComm.noResponse();
 
             int iSize = updatedTLV.Length;
-            int iSize1 = iSize & 0xFF;
-            int iSize2 = (iSize >> 8) & 0xFF;
+            int iSizeLow = iSize & 0xFF;
+            int iSizeHigh = (iSize >> 8) & 0xFF;
 
             // The 5 covers the force-online flag byte, the timeout field and the two tag-length
             // bytes that come before the TLV data.
             int totalsize = iSize + 5;
-            int iSize3 = totalsize & 0xFF;
-            int iSize4 = (totalsize >> 8) & 0xFF;
+            int totalsizeLow = totalsize & 0xFF;
+            int totalsizeHigh = (totalsize >> 8) & 0xFF;
 
-            command = Common.getByteArray("72460502" + iSize3.ToString("X2") + iSize4.ToString("X2") + af + timeAuth + iSize1.ToString("X2") + iSize2.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
+            command = Common.getByteArray("72460502" + totalsizeLow.ToString("X2") + totalsizeHigh.ToString("X2") + onlineFlag + timeAuth + iSizeLow.ToString("X2") + iSizeHigh.ToString("X2") + Common.getHexStringFromBytes(updatedTLV));
 
             if (command.Length < 2)
             {
@@ -2828,7 +2818,7 @@ namespace SpectrumPro_emv
                 tlvData = tlvData.Replace("DFEF510101", "");
             }
 
-            string nC = authCodeData +
+            string completionData = authCodeData +
                 IADData +
                 ScriptData +
                 tlvData;
@@ -2836,13 +2826,13 @@ namespace SpectrumPro_emv
             IDTechComm.noResponse();
 
 
-            // nC is hex, so half its length gives bytes, plus 1 for the flag byte. Example:
-            // "8A021234" is 4 bytes, so the length field is 5, sent as 05 00.
-            int iSize = nC.Length / 2 + 1;
-            int iSize1 = iSize & 0xFF;
-            int iSize2 = (iSize >> 8) & 0xFF;
+            // completionData is hex, so half its length gives bytes, plus 1 for the flag byte.
+            // Example: "8A021234" is 4 bytes, so the length field is 5, sent as 05 00.
+            int iSize = completionData.Length / 2 + 1;
+            int iSizeLow = iSize & 0xFF;
+            int iSizeHigh = (iSize >> 8) & 0xFF;
 
-            command = Common.getByteArray("72460503" + iSize1.ToString("X2") + iSize2.ToString("X2") + acc + nC);
+            command = Common.getByteArray("72460503" + iSizeLow.ToString("X2") + iSizeHigh.ToString("X2") + acc + completionData);
 
             if (command.Length < 2)
             {
