@@ -118,12 +118,6 @@ namespace SpectrumPro_msr
                 comm.msrDecodeErrorCallback = decb;
                 comm.msrTimeoutCallback = tcb;
             }
-            byte[] writebuf = new byte[1];
-
-            byte[] readbuf = new byte[1];
-
-            bool bufferLE = false;
-
             // The listen timeout is in milliseconds, while the timeout argument is in seconds. A
             // large timeout can overflow int when multiplied by 1000.
             comm._setListenTimeout(timeout * 1000);
@@ -148,7 +142,7 @@ namespace SpectrumPro_msr
                 // Clearing first keeps data left over from an earlier swipe from being reported to
                 // the new callbacks. The return code is not checked, so a failed clear does not
                 // stop the swipe.
-                RETURN_CODE rt = msr_clearMSRData();
+                msr_clearMSRData();
                 comm.listenForDataLoop();
             }
             else
@@ -270,7 +264,7 @@ namespace SpectrumPro_msr
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
             // The capture mode setting: '0' disabled, '1' auto, '2' buffered, '3' and '4' the same with
             // notification.
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == IDTECH_RESPONSE.IDTECH_RESPONSE_OK)
             {
                 enable = readbuf[5] != 0x30;
                 isBufferMode = readbuf[5] == 0x32 || readbuf[5] == 0x34;
@@ -383,12 +377,6 @@ namespace SpectrumPro_msr
             // stopped.
             Common.pause(200);
 
-            byte[] writebuf = new byte[1];
-
-            byte[] readbuf = new byte[1];
-
-            bool bufferLE = false;
-
             // The listen loop is stopped by setting a flag rather than by a blocking call, so the
             // loop stops on its next check.
             comm._cancelListenForDataLoop = true;
@@ -420,7 +408,7 @@ namespace SpectrumPro_msr
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf,ref readbuf, bufferLE,"");
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 1 && readbuf[0] == 0x06)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 1 && readbuf[0] == IDTECH_RESPONSE.IDTECH_RESPONSE_OK)
                 value = Common.SubArray(readbuf, 1, readbuf.Length - 1);
             return rt;
         }
@@ -491,7 +479,7 @@ namespace SpectrumPro_msr
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == IDTECH_RESPONSE.IDTECH_RESPONSE_OK)
                 value = readbuf[5];
             return rt;
         }
@@ -513,7 +501,7 @@ namespace SpectrumPro_msr
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == IDTECH_RESPONSE.IDTECH_RESPONSE_OK)
                 value = Common.SubArray(readbuf, 5, Math.Min(readbuf[4], readbuf.Length - 5));
             return rt;
         }
@@ -530,7 +518,7 @@ namespace SpectrumPro_msr
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == IDTECH_RESPONSE.IDTECH_RESPONSE_OK)
                 value = readbuf[5];
             return rt;
         }
@@ -551,7 +539,7 @@ namespace SpectrumPro_msr
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == IDTECH_RESPONSE.IDTECH_RESPONSE_OK)
                 value = readbuf[5];
             return rt;
         }
@@ -568,7 +556,7 @@ namespace SpectrumPro_msr
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == IDTECH_RESPONSE.IDTECH_RESPONSE_OK)
                 encryption = readbuf[5];
             return rt;
         }
@@ -596,7 +584,7 @@ namespace SpectrumPro_msr
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == IDTECH_RESPONSE.IDTECH_RESPONSE_OK)
                 option = readbuf[5];
             return rt;
         }
@@ -623,7 +611,7 @@ namespace SpectrumPro_msr
                 return RETURN_CODE.RESPONSE_BUFFERLEN_ERRORS;
             }
             RETURN_CODE rt = IDTechSDK.IDTechComm.sendCommand(writebuf, ref readbuf, bufferLE, "");
-            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == 0x06)
+            if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS && readbuf.Length > 5 && readbuf[0] == IDTECH_RESPONSE.IDTECH_RESPONSE_OK)
                 option = readbuf[5];
             return rt;
         }
