@@ -118,7 +118,7 @@ namespace UniPayI_V_msr
 
             // The host listens one second longer than the device timeout, so 30 s gives 31000 ms.
             // This lets the device's own timeout report arrive before the host gives up.
-            comm._setListenTimeout(((int)timeout + 1) * 1000);
+            comm._setListenTimeout((timeout + 1) * 1000);
             comm.c_waitForAdditionalData(false);
             comm.c_possibleResponse();
 
@@ -256,7 +256,7 @@ namespace UniPayI_V_msr
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
             // The capture mode setting: '0' disabled, '1' auto, '2' buffered, '3' and '4' the same with
             // notification.
-            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == (byte)DEV_STATUS.ACK)
             {
                 enable = retData[5] != 0x30;
                 isBufferMode = retData[5] == 0x32 || retData[5] == 0x34;
@@ -466,7 +466,7 @@ namespace UniPayI_V_msr
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
-            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 1 && retData[0] == 0x06)
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 1 && retData[0] == (byte)DEV_STATUS.ACK)
                 value = Common.SubArray(retData, 1, retData.Length - 1);
 
             return rc;
@@ -570,7 +570,7 @@ namespace UniPayI_V_msr
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
-            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == (byte)DEV_STATUS.ACK)
                 value = retData[5];
 
             return rc;
@@ -587,7 +587,7 @@ namespace UniPayI_V_msr
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
-            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == (byte)DEV_STATUS.ACK)
                 value = Common.SubArray(retData, 5, Math.Min(retData[4], retData.Length - 5));
 
             return rc;
@@ -606,7 +606,7 @@ namespace UniPayI_V_msr
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
-            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == (byte)DEV_STATUS.ACK)
                 value = retData[5];
 
             return rc;
@@ -625,7 +625,7 @@ namespace UniPayI_V_msr
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
-            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == (byte)DEV_STATUS.ACK)
                 value = retData[5];
 
             return rc;
@@ -642,7 +642,7 @@ namespace UniPayI_V_msr
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
-            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == (byte)DEV_STATUS.ACK)
                 encryption = retData[5];
 
             return rc;
@@ -659,7 +659,7 @@ namespace UniPayI_V_msr
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
-            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == (byte)DEV_STATUS.ACK)
                 option = retData[5];
 
             return rc;
@@ -676,7 +676,7 @@ namespace UniPayI_V_msr
                 return IDTechSDK.RETURN_CODE.INT_DLL_COMMAND_GENERATE_FAIL;
             }
             RETURN_CODE rc = IDTechComm.sendCommand(cmd, ref retData, usbResponse);
-            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == 0x06)
+            if (rc == RETURN_CODE.RETURN_CODE_DO_SUCCESS && retData.Length > 5 && retData[0] == (byte)DEV_STATUS.ACK)
                 option = retData[5];
 
             return rc;
