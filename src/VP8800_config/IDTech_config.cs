@@ -90,17 +90,17 @@ namespace VP8800_config
         /// Slot must be 0..9, and it is sent as a single parameter byte.
         /// </summary>
         public static RETURN_CODE config_setPINKeySlot(int slot) {
-            byte[] response = new byte[1];
+            byte[] commandBytes = new byte[1];
             if (slot < 0 || slot > 9)
                 return RETURN_CODE.BAD_INPUT_ERROR;
             byte[] param = { (byte)slot };
 
-            response = Common.grsiP2Command((byte)0x81, (byte)0x05, param);
-            if (response.Length < 2)
+            commandBytes = Common.grsiP2Command((byte)0x81, (byte)0x05, param);
+            if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
             // The parameter array is passed as the response buffer. After this call, param holds
             // the device reply, not the slot.
-            RETURN_CODE ret = IDTechComm.sendCommand(response, ref param, true, 2000);
+            RETURN_CODE ret = IDTechComm.sendCommand(commandBytes, ref param, true, 2000);
             if (ret != RETURN_CODE.SUCCESS)
                 return ret;
             // When byte 8 is 0x33 or 0x34, the status byte and the fields after it sit one
@@ -144,15 +144,15 @@ namespace VP8800_config
             return ret;
         }
         public static RETURN_CODE config_setDataKeySlot(int slot) {
-            byte[] response = new byte[1];
+            byte[] commandBytes = new byte[1];
             if (slot < 0 || slot > 9)
                 return RETURN_CODE.BAD_INPUT_ERROR;
             byte[] param = { (byte)slot };
 
-            response = Common.grsiP2Command((byte)0x81, (byte)0x09, param);
-            if (response.Length < 2)
+            commandBytes = Common.grsiP2Command((byte)0x81, (byte)0x09, param);
+            if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
-            RETURN_CODE ret = IDTechComm.sendCommand(response, ref param, true, 2000);
+            RETURN_CODE ret = IDTechComm.sendCommand(commandBytes, ref param, true, 2000);
             if (ret != RETURN_CODE.SUCCESS)
                 return ret;
             int offset = 0;
@@ -238,14 +238,14 @@ namespace VP8800_config
 
             // The middle byte is always 0x00. Param is reused below as the response buffer.
             byte[] param = { (byte)index, 0x00, (byte)slot };
-            byte[] response = new byte[1];
+            byte[] commandBytes = new byte[1];
 
-            response = Common.grsiP2Command((byte)0x81, (byte)0x0D, param);
+            commandBytes = Common.grsiP2Command((byte)0x81, (byte)0x0D, param);
 
-            if (response.Length < 2)
+            if (commandBytes.Length < 2)
                 return RETURN_CODE.LENGTH_ERROR;
 
-            RETURN_CODE ret = IDTechComm.sendCommand(response, ref param, true, 2000);
+            RETURN_CODE ret = IDTechComm.sendCommand(commandBytes, ref param, true, 2000);
             if (ret != RETURN_CODE.SUCCESS)
                 return ret;
 
@@ -277,10 +277,10 @@ namespace VP8800_config
 
             // Twelve upper-case hex digits. For example, 00 1a 2b 3c 4d 5e becomes "001A2B3C4D5E",
             // and the next line turns that into "00:1A:2B:3C:4D:5E".
-            String makAddressString = Common.getHexStringFromBytes(address).ToUpper();
+            String macAddressString = Common.getHexStringFromBytes(address).ToUpper();
 
-            String stringWithColon = makAddressString.Substring(0, 2) + ":" + makAddressString.Substring(2, 2) + ":" + makAddressString.Substring(4, 2) + ":"
-                    + makAddressString.Substring(6, 2) + ":" + makAddressString.Substring(8, 2) + ":" + makAddressString.Substring(10, 2);
+            String stringWithColon = macAddressString.Substring(0, 2) + ":" + macAddressString.Substring(2, 2) + ":" + macAddressString.Substring(4, 2) + ":"
+                    + macAddressString.Substring(6, 2) + ":" + macAddressString.Substring(8, 2) + ":" + macAddressString.Substring(10, 2);
 
             commandBytes = Common.grsiP2Command((byte)0xD1, (byte)0x16, 
                 Encoding.UTF8.GetBytes(stringWithColon));
@@ -1046,7 +1046,7 @@ namespace VP8800_config
             byte[] commandBytes = new byte[1];
             commandBytes = new byte[] { 0x70, 0x53, 0x01, 0x41, 0x01, (byte)(0x30 + baud) };
 
-            IDT_DEVICE_Types mode = IDT_Device.getDeviceType();
+            IDT_DEVICE_Types deviceType = IDT_Device.getDeviceType();
             DEVICE_PROTOCOL_Types prot = IDT_Device.getProtocolType();
             DEVICE_INTERFACE_Types conn = IDT_Device.getConnectionType();
 
@@ -1073,7 +1073,7 @@ namespace VP8800_config
             // reopened at the matching speed, so the host keeps talking to the device.
             if (conn == DEVICE_INTERFACE_Types.COMM)
             {
-                Profile.closeDevice(mode, DEVICE_INTERFACE_Types.COMM);
+                Profile.closeDevice(deviceType, DEVICE_INTERFACE_Types.COMM);
 
                 int profileBaud = 0;
                 // Maps the setting code to bits per second. Codes 1, 5 and 8, and any code outside
@@ -1091,7 +1091,7 @@ namespace VP8800_config
                     case 9: profileBaud = 115200; break;
                 }
 
-                IDT_Device.useSerialPort(mode, prot, port, profileBaud);
+                IDT_Device.useSerialPort(deviceType, prot, port, profileBaud);
             }
             return ret;
         }
