@@ -48,26 +48,26 @@ namespace VP8800_device
                 // A single 0x00 byte is what the transport returns when nothing arrived in time.
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
-            int startIndex = 0;
+            int indexAdj = 0;
             // Some frames carry one extra byte before the status field, which is signalled by 0x33
             // or 0x34 at offset 8. Every later offset shifts by one.
             if (data.Length > 8)
             {
                 if (data[8] == 0x33 || data[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
             // The status byte sits at 11, or 12 when the extra byte is present. A nonzero status
             // is mapped together with the command byte at offset 9 into a library error code.
-            if (data != null && data.Length > 12 && data[(11 + startIndex)] != 0x00)
-                return Common.getIDGError(data[9], data[(11 + startIndex)]);
+            if (data != null && data.Length > 12 && data[(11 + indexAdj)] != 0x00)
+                return Common.getIDGError(data[9], data[(11 + indexAdj)]);
             else
             {
                 // The payload starts after a 14-byte header, or 15 with the extra byte. For a
                 // 20-byte frame without the extra byte, the response is 6 bytes.
-                response = new byte[data.Length - (14 + startIndex)];
-                Array.Copy(data, (14 + startIndex), response, 0, response.Length);
+                response = new byte[data.Length - (14 + indexAdj)];
+                Array.Copy(data, (14 + indexAdj), response, 0, response.Length);
             }
             return rc;
         }
@@ -127,22 +127,22 @@ namespace VP8800_device
             {
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
-            int startIndex = 0;
+            int indexAdj = 0;
             if (data.Length > 8)
             {
                 if (data[8] == 0x33 || data[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
-            if (data != null && data.Length > 12 && data[(11 + startIndex)] != 0x00)
-                return Common.getIDGError(data[9], data[(11 + startIndex)]);
+            if (data != null && data.Length > 12 && data[(11 + indexAdj)] != 0x00)
+                return Common.getIDGError(data[9], data[(11 + indexAdj)]);
             else
             {
                 // Same layout as the P4 path: the status is at offset 11 or 12, and the payload
                 // starts at 14 or 15.
-                response = new byte[data.Length - (14 + startIndex)];
-                Array.Copy(data, (14 + startIndex), response, 0, response.Length);
+                response = new byte[data.Length - (14 + indexAdj)];
+                Array.Copy(data, (14 + indexAdj), response, 0, response.Length);
             }
             return rc;
         }
@@ -311,10 +311,9 @@ namespace VP8800_device
             status = new byte[response.Length - 1];
             Array.Copy(response, 1, status, 0, response.Length - 1);
 
-            short numOfkeys = status[1];
             // The key count is little-endian: status[0] is the low byte and status[1] the high
             // byte. For example, 0x03 0x00 gives 3 records.
-            numOfkeys = (short)((((status[1] << 8) & 0xFF00) | status[0]));
+            short numOfkeys = (short)((((status[1] << 8) & 0xFF00) | status[0]));
 
             for (int i = 0; i < numOfkeys; i++)
             {
@@ -412,16 +411,16 @@ namespace VP8800_device
             {
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
-            int startIndex = 0;
+            int indexAdj = 0;
             if (response.Length > 8)
             {
                 if (response[8] == 0x33 || response[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
-            if (response != null && response.Length > 12 && response[(11 + startIndex)] != 0x00)
-                return Common.getIDGError(response[9], response[(11 + startIndex)]);
+            if (response != null && response.Length > 12 && response[(11 + indexAdj)] != 0x00)
+                return Common.getIDGError(response[9], response[(11 + indexAdj)]);
 
             // After a reboot the old connections no longer work. All devices are closed, and after
             // a 3 second pause discovery runs again, so the reader has time to come back.
@@ -457,9 +456,6 @@ namespace VP8800_device
             RETURN_CODE rc = 0;
             byte[] rbytes = new byte[] { 0x00 };   //command response
             byte[] command = new byte[] { 0x00 };
-            bool lrc = true;
-
-            lrc = calcLRC;
 
             // A null or empty command string is reported as a bad response rather than a parameter
             // error.
@@ -474,9 +470,9 @@ namespace VP8800_device
             if (noResponse)
                 IDTechComm.noResponse();
             if (timeout > 0)
-                rc = IDTechComm.sendCommand(command, ref rbytes, lrc, timeout);
+                rc = IDTechComm.sendCommand(command, ref rbytes, calcLRC, timeout);
             else
-                rc = IDTechComm.sendCommand(command, ref rbytes, lrc);
+                rc = IDTechComm.sendCommand(command, ref rbytes, calcLRC);
             if (noResponse)
                 return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -503,16 +499,16 @@ namespace VP8800_device
             }
             else if (rbytes[0] == 0x56)
             {
-                int startIndex = 0;
+                int indexAdj = 0;
                 if (rbytes.Length > 8)
                 {
                     if (rbytes[8] == 0x33 || rbytes[8] == 0x34)
                     {
-                        startIndex = 1;
+                        indexAdj = 1;
                     }
                 }
-                if (rbytes != null && rbytes.Length > 12 && rbytes[(11 + startIndex)] != 0x00)
-                    return Common.getIDGError(rbytes[9], rbytes[(11 + startIndex)]);
+                if (rbytes != null && rbytes.Length > 12 && rbytes[(11 + indexAdj)] != 0x00)
+                    return Common.getIDGError(rbytes[9], rbytes[(11 + indexAdj)]);
                 rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
             else if (rbytes[0] != 0x06 && rbytes[0] != 0x02)
@@ -646,19 +642,19 @@ namespace VP8800_device
             if (rc == RETURN_CODE.RETURN_CODE_EMV_TIMEOUT)
                 rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
 
-            int startIndex = 0;
+            int indexAdj = 0;
             if (rbytes.Length > 8)
             {
                 if (rbytes[8] == 0x33 || rbytes[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
             // Only checked when no extra header byte was detected, and a status of 0x63 is passed
             // through rather than treated as an error. On any other nonzero status the pending
             // wait for more data is cancelled first, so no listener stays armed for a transaction
             // that never started.
-            if (startIndex == 0 && rbytes.Length > 11 + startIndex && rbytes[(11 + startIndex)] != 0x00 && rbytes[(11 + startIndex)] != 0x63) //EMV Cancelled
+            if (indexAdj == 0 && rbytes.Length > 11 + indexAdj && rbytes[(11 + indexAdj)] != 0x00 && rbytes[(11 + indexAdj)] != 0x63) //EMV Cancelled
             {
                 IDTechComm.cancelWaitForAdditionalData();
                 return Common.getIDGError(rbytes[9], rbytes[11]);
@@ -692,19 +688,19 @@ namespace VP8800_device
             {
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
-            int startIndex = 0;
+            int indexAdj = 0;
             if (response.Length > 8)
             {
                 if (response[8] == 0x33 || response[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
 
             // The status index is read with no length check, so a reply shorter than the status
             // field throws instead of returning a code.
-            if (response[(11 + startIndex)] != 0x00)
-                return Common.getIDGError(response[9], response[(11 + startIndex)]);
+            if (response[(11 + indexAdj)] != 0x00)
+                return Common.getIDGError(response[9], response[(11 + indexAdj)]);
 
             // The caller must pass a type array that is already allocated. The array's own length
             // decides how many bytes are copied from offset 17.
@@ -728,17 +724,17 @@ namespace VP8800_device
             {
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
-            int startIndex = 0;
+            int indexAdj = 0;
             if (response.Length > 8)
             {
                 if (response[8] == 0x33 || response[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
 
-            if (response[(11 + startIndex)] != 0x00)
-                return Common.getIDGError(response[9], response[(11 + startIndex)]);
+            if (response[(11 + indexAdj)] != 0x00)
+                return Common.getIDGError(response[9], response[(11 + indexAdj)]);
 
             Array.Copy(response, 17, type, 0, type.Length);
             return rc;
@@ -760,17 +756,17 @@ namespace VP8800_device
             {
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
-            int startIndex = 0;
+            int indexAdj = 0;
             if (response.Length > 8)
             {
                 if (response[8] == 0x33 || response[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
 
-            if (response[(11 + startIndex)] != 0x00)
-                return Common.getIDGError(response[9], response[(11 + startIndex)]);
+            if (response[(11 + indexAdj)] != 0x00)
+                return Common.getIDGError(response[9], response[(11 + indexAdj)]);
 
             // The payload length is big-endian at offsets 12 and 13. For example, 0x00 0x0A gives
             // 10 bytes starting at offset 14.
@@ -810,17 +806,17 @@ namespace VP8800_device
             {
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
-            int startIndex = 0;
+            int indexAdj = 0;
             if (response.Length > 8)
             {
                 if (response[8] == 0x33 || response[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
 
-            if (response[(11 + startIndex)] != 0x00)
-                return Common.getIDGError(response[9], response[(11 + startIndex)]);
+            if (response[(11 + indexAdj)] != 0x00)
+                return Common.getIDGError(response[9], response[(11 + indexAdj)]);
 
             byte[] ba = new byte[response[13] + response[12] * 256];
 
@@ -854,17 +850,17 @@ namespace VP8800_device
             {
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
-            int startIndex = 0;
+            int indexAdj = 0;
             if (response.Length > 8)
             {
                 if (response[8] == 0x33 || response[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
 
-            if (response[(11 + startIndex)] != 0x00)
-                return Common.getIDGError(response[9], response[(11 + startIndex)]);
+            if (response[(11 + indexAdj)] != 0x00)
+                return Common.getIDGError(response[9], response[(11 + indexAdj)]);
 
             byte[] ba = new byte[response[13] + response[12] * 256];
 
@@ -900,17 +896,17 @@ namespace VP8800_device
             {
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
-            int startIndex = 0;
+            int indexAdj = 0;
             if (response.Length > 8)
             {
                 if (response[8] == 0x33 || response[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
 
-            if (response[(11 + startIndex)] != 0x00)
-                return Common.getIDGError(response[9], response[(11 + startIndex)]);
+            if (response[(11 + indexAdj)] != 0x00)
+                return Common.getIDGError(response[9], response[(11 + indexAdj)]);
 
             byte[] ba = new byte[response[13] + response[12] * 256];
 
@@ -966,17 +962,17 @@ namespace VP8800_device
             {
                 return RETURN_CODE.RETURN_CODE_EMV_TIMEOUT;
             }
-            int startIndex = 0;
+            int indexAdj = 0;
             if (response.Length > 8)
             {
                 if (response[8] == 0x33 || response[8] == 0x34)
                 {
-                    startIndex = 1;
+                    indexAdj = 1;
                 }
             }
 
-            if (response[(11 + startIndex)] != 0x00)
-                return Common.getIDGError(response[9], response[(11 + startIndex)]);
+            if (response[(11 + indexAdj)] != 0x00)
+                return Common.getIDGError(response[9], response[(11 + indexAdj)]);
 
             // The TLV length is big-endian at offsets 12 and 13, and the data starts at offset 14.
             tlv = new byte[response[13] + response[12] * 256];

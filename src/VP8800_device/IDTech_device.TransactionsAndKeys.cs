@@ -29,26 +29,25 @@ namespace VP8800_device
             }
             else
             {
-                int iFlag = 0;
+                int indexAdj = 0;
                 if (dataRead.Length > 8)
                 {
-                    int a = dataRead[8];
-                    if (a == 0x33 || a == 0x34)
+                    if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                     {
-                        iFlag = 1;
+                        indexAdj = 1;
                     }
                 }
 
                 // Response frames carry an optional extra byte. When byte 8 is 0x33 or 0x34, the
                 // status byte moves from index 11 to index 12. A status of 0x00 means success, and
                 // any other value is mapped through getIDGError together with byte 9.
-                if (dataRead.Length < 14 + iFlag)
+                if (dataRead.Length < 14 + indexAdj)
                 {
                     recode = RETURN_CODE.RETURN_CODE_BAD_RESPONSE;
                 }
-                else if (dataRead[11 + iFlag] != 0x00)
+                else if (dataRead[11 + indexAdj] != 0x00)
                 {
-                    recode = Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
+                    recode = Common.getIDGError(dataRead[9], dataRead[11 + indexAdj]);
                 }
                 else
                 {
@@ -98,23 +97,22 @@ namespace VP8800_device
             }
             else
             {
-                int iFlag = 0;
+                int indexAdj = 0;
                 if (dataRead.Length > 8)
                 {
-                    int a = dataRead[8];
-                    if (a == 0x33 || a == 0x34)
+                    if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                     {
-                        iFlag = 1;
+                        indexAdj = 1;
                     }
                 }
 
-                if (dataRead.Length < 14 + iFlag)
+                if (dataRead.Length < 14 + indexAdj)
                 {
                     recode = RETURN_CODE.RETURN_CODE_BAD_RESPONSE;
                 }
-                else if (dataRead[11 + iFlag] != 0x00)
+                else if (dataRead[11 + indexAdj] != 0x00)
                 {
-                    recode = Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
+                    recode = Common.getIDGError(dataRead[9], dataRead[11 + indexAdj]);
                 }
                 else
                 {
@@ -322,7 +320,6 @@ namespace VP8800_device
             bool waitForCardInsert = false;
             byte[] cmdIo = new byte[1];
             byte[] dataRead = new byte[1];
-            bool extendedResponseTimeout = false;
 
             // The fast-EMV and set-EMV flags are set on the SDK before the options are checked.
             // They stay set even when the call later returns INVALID_PARAMETER.
@@ -361,10 +358,6 @@ namespace VP8800_device
             // The listen timeout is in milliseconds, so a timeout of 30 gives 30000.
             IDTechSDK.IDTechComm.setListenTimeout(timeout * 1000, "");
             IDT_Device._timeout = timeout;
-
-            byte tmpti = (byte)(timeout + 1);
-            string s = tmpti.ToString("X4");
-            int rcvlength = Common.getDataLength(timeout + 1);
 
             if (tags == null)
             {
@@ -438,7 +431,7 @@ namespace VP8800_device
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_PARAM_SIZE_ERR;
             }
-            recode = IDTechSDK.IDTechComm.sendCommand(cmdIo, ref dataRead, extendedResponseTimeout, 500, "");
+            recode = IDTechSDK.IDTechComm.sendCommand(cmdIo, ref dataRead, false, 500, "");
 
             // The command waits only 500 ms. The transaction result arrives later, so a timeout
             // here still counts as a successful start.
@@ -447,18 +440,17 @@ namespace VP8800_device
                 recode = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             }
 
-            int iFlag = 0;
+            int indexAdj = 0;
             if (dataRead.Length > 8)
             {
-                int a = dataRead[8];
-                if (a == 0x33 || a == 0x34)
+                if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                 {
-                    iFlag = 1;
+                    indexAdj = 1;
                 }
             }
             // An error is raised only for frames without the extra byte, and only when the status
             // is neither 0x00 nor 0x63. A status of 0x63 is let through as a normal start.
-            if (iFlag == 0 && dataRead.Length > (11 + iFlag) && dataRead[11 + iFlag] != 0x00 && dataRead[11 + iFlag] != (byte)0x63)
+            if (indexAdj == 0 && dataRead.Length > (11 + indexAdj) && dataRead[11 + indexAdj] != 0x00 && dataRead[11 + indexAdj] != (byte)0x63)
             {
                 // The pending wait for additional data is dropped on error, and also when waiting
                 // for a card insert.
@@ -506,7 +498,6 @@ namespace VP8800_device
             byte[] p2 = { delta };
 
             // This isn't a long running process. Response is immediate. So use 20 second timeout
-            bool extendedResponseTimeout = false;
 
             // The delta is sent as the single data byte of the command.
             cmdIo = Common.grsiP2Command(0x86, 0x01, p2);
@@ -515,24 +506,21 @@ namespace VP8800_device
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_PARAM_SIZE_ERR;
             }
-            // The response wait is fixed at 20000 ms, whatever the value of
-            // extendedResponseTimeout.
-            recode = IDTechSDK.IDTechComm.sendCommand(cmdIo, ref dataRead, extendedResponseTimeout, 20000, "");
+            recode = IDTechSDK.IDTechComm.sendCommand(cmdIo, ref dataRead, false, 20000, "");
 
-            int iFlag = 0;
+            int indexAdj = 0;
             if (dataRead.Length > 8)
             {
-                int a = dataRead[8];
-                if (a == 0x33 || a == 0x34)
+                if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                 {
-                    iFlag = 1;
+                    indexAdj = 1;
                 }
             }
             // The error check runs whatever sendCommand returned, so a status error in the frame
             // replaces the transport code.
-            if (dataRead.Length > (11 + iFlag) && dataRead[11 + iFlag] != 0x00)
+            if (dataRead.Length > (11 + indexAdj) && dataRead[11 + indexAdj] != 0x00)
             {
-                recode = Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
+                recode = Common.getIDGError(dataRead[9], dataRead[11 + indexAdj]);
             }
 
             return recode;
@@ -550,18 +538,17 @@ namespace VP8800_device
             }
 
             IDTechSDK.RETURN_CODE recode = IDTechSDK.IDTechComm.sendCommand(cmdIo, ref dataRead, true, "");
-            int iFlag = 0;
+            int indexAdj = 0;
             if (dataRead.Length > 8)
             {
-                int a = dataRead[8];
-                if (a == 0x33 || a == 0x34)
+                if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                 {
-                    iFlag = 1;
+                    indexAdj = 1;
                 }
             }
-            if (dataRead.Length > (11 + iFlag) && dataRead[11 + iFlag] != 0x00)
+            if (dataRead.Length > (11 + indexAdj) && dataRead[11 + indexAdj] != 0x00)
             {
-                recode = Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
+                recode = Common.getIDGError(dataRead[9], dataRead[11 + indexAdj]);
             }
 
             return recode;
@@ -580,18 +567,17 @@ namespace VP8800_device
 
             IDTechSDK.RETURN_CODE recode = IDTechSDK.IDTechComm.sendCommand(cmdIo, ref dataRead, true, "");
 
-            int iFlag = 0;
+            int indexAdj = 0;
             if (dataRead.Length > 8)
             {
-                int a = dataRead[8];
-                if (a == 0x33 || a == 0x34)
+                if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                 {
-                    iFlag = 1;
+                    indexAdj = 1;
                 }
             }
-            if (dataRead.Length > (11 + iFlag) && dataRead[11 + iFlag] != 0x00)
+            if (dataRead.Length > (11 + indexAdj) && dataRead[11 + indexAdj] != 0x00)
             {
-                recode = Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
+                recode = Common.getIDGError(dataRead[9], dataRead[11 + indexAdj]);
             }
 
             return recode;
@@ -609,18 +595,17 @@ namespace VP8800_device
             }
 
             IDTechSDK.RETURN_CODE recode = IDTechSDK.IDTechComm.sendCommand(cmdIo, ref dataRead, true, "");
-            int iFlag = 0;
+            int indexAdj = 0;
             if (dataRead.Length > 8)
             {
-                int a = dataRead[8];
-                if (a == 0x33 || a == 0x34)
+                if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                 {
-                    iFlag = 1;
+                    indexAdj = 1;
                 }
             }
-            if (dataRead.Length > (11 + iFlag) && dataRead[11 + iFlag] != 0x00)
+            if (dataRead.Length > (11 + indexAdj) && dataRead[11 + indexAdj] != 0x00)
             {
-                recode = Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
+                recode = Common.getIDGError(dataRead[9], dataRead[11 + indexAdj]);
             }
 
             return recode;
@@ -638,18 +623,17 @@ namespace VP8800_device
             }
 
             IDTechSDK.RETURN_CODE recode = IDTechSDK.IDTechComm.sendCommand(cmdIo, ref dataRead, true, "");
-            int iFlag = 0;
+            int indexAdj = 0;
             if (dataRead.Length > 8)
             {
-                int a = dataRead[8];
-                if (a == 0x33 || a == 0x34)
+                if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                 {
-                    iFlag = 1;
+                    indexAdj = 1;
                 }
             }
-            if (dataRead.Length > (11 + iFlag) && dataRead[11 + iFlag] != 0x00)
+            if (dataRead.Length > (11 + indexAdj) && dataRead[11 + indexAdj] != 0x00)
             {
-                recode = Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
+                recode = Common.getIDGError(dataRead[9], dataRead[11 + indexAdj]);
             }
 
             return recode;
@@ -667,18 +651,17 @@ namespace VP8800_device
             }
 
             IDTechSDK.RETURN_CODE recode = IDTechSDK.IDTechComm.sendCommand(cmdIo, ref dataRead, true, "");
-            int iFlag = 0;
+            int indexAdj = 0;
             if (dataRead.Length > 8)
             {
-                int a = dataRead[8];
-                if (a == 0x33 || a == 0x34)
+                if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                 {
-                    iFlag = 1;
+                    indexAdj = 1;
                 }
             }
-            if (dataRead.Length > (11 + iFlag) && dataRead[11 + iFlag] != 0x00)
+            if (dataRead.Length > (11 + indexAdj) && dataRead[11 + indexAdj] != 0x00)
             {
-                recode = Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
+                recode = Common.getIDGError(dataRead[9], dataRead[11 + indexAdj]);
             }
 
             return recode;
@@ -700,9 +683,7 @@ namespace VP8800_device
             }
             // The static entry point finds the per-ip instance and runs the command on it, using
             // the connection already resolved for that ip.
-            var classDictionary = classDict(ip);
-            var ret = classDictionary.device_getLightSensorVal(ref lightVal, ip, comm);
-            return ret;
+            return classDict(ip).device_getLightSensorVal(ref lightVal, ip, comm);
         }
 
         private IDTechSDK.RETURN_CODE device_getLightSensorVal(ref ushort lightVal, string ip, IDTechComm comm)
@@ -718,19 +699,18 @@ namespace VP8800_device
 
             IDTechSDK.RETURN_CODE recode = comm.executeCommand(cmdIo, ref dataRead, true, 3000);
 
-            int iFlag = 0;
+            int indexAdj = 0;
             if (dataRead.Length > 8)
             {
-                int a = dataRead[8];
-                if (a == 0x33 || a == 0x34)
+                if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                 {
-                    iFlag = 1;
+                    indexAdj = 1;
                 }
             }
             // A status error returns at once and leaves lightVal untouched.
-            if (dataRead.Length > (11 + iFlag) && dataRead[11 + iFlag] != 0x00)
+            if (dataRead.Length > (11 + indexAdj) && dataRead[11 + indexAdj] != 0x00)
             {
-                return Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
+                return Common.getIDGError(dataRead[9], dataRead[11 + indexAdj]);
             }
             // If the frame has 15 bytes or fewer, lightVal keeps its previous value while the
             // transport code is still returned.
@@ -755,9 +735,7 @@ namespace VP8800_device
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_ERR_DISCONNECT;
             }
-            var classDictionary = classDict(ip);
-            var ret = classDictionary._device_setSelfCheckTime(hours, minutes, ip, comm);
-            return ret;
+            return classDict(ip)._device_setSelfCheckTime(hours, minutes, ip, comm);
         }
 
         private IDTechSDK.RETURN_CODE _device_setSelfCheckTime(byte hours, byte minutes, string ip, IDTechSDK.IDTechComm comm)
@@ -792,19 +770,18 @@ namespace VP8800_device
 
             recode = comm.executeCommand(cmdIo, ref dataRead, true, 3000);
 
-            int iFlag = 0;
+            int indexAdj = 0;
             if (dataRead.Length > 8)
             {
-                int a = dataRead[8];
-                if (a == 0x33 || a == 0x34)
+                if (dataRead[8] == 0x33 || dataRead[8] == 0x34)
                 {
-                    iFlag = 1;
+                    indexAdj = 1;
                 }
             }
 
-            if (dataRead.Length > (11 + iFlag) && dataRead[11 + iFlag] != 0x00)
+            if (dataRead.Length > (11 + indexAdj) && dataRead[11 + indexAdj] != 0x00)
             {
-                return Common.getIDGError(dataRead[9], dataRead[11 + iFlag]);
+                return Common.getIDGError(dataRead[9], dataRead[11 + indexAdj]);
             }
             // After a successful set, the socket is closed, the code waits 10 seconds, and then it
             // reconnects. This call therefore blocks for at least 10 seconds. On a device error it
@@ -831,7 +808,6 @@ namespace VP8800_device
 
         public static RETURN_CODE GetDeviceCert(ref byte[] certCSK)
         {
-            byte[] dataRead = new byte[1];
             byte[] dataCmd = null;
             int timeout = 30000;
             RETURN_CODE recode;
@@ -845,9 +821,7 @@ namespace VP8800_device
             else
             {
                 recode = RETURN_CODE.RETURN_CODE_TRANSMIT_ERR;
-                byte[] sendData = new byte[1];
-                byte[] dataRawRead;
-                byte[] emptyData;
+                byte[] reply = new byte[1];
 
                 RKIUtility.RKI rkiKey = new RKIUtility.RKI();
                 string commandstring = "";
@@ -856,18 +830,18 @@ namespace VP8800_device
 
                 rkiKey.createCommandString(InputData, "0x76", "0x32", ref commandstring);
 
-                recode = IDTechComm.sendCommand(Common.getByteArray(commandstring), ref sendData, true, 10000, "");
+                recode = IDTechComm.sendCommand(Common.getByteArray(commandstring), ref reply, true, 10000, "");
                 if (recode != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                     return recode;
                 // A NAK of 3, 6 or 7 bytes yields its embedded two-byte error code; any reply
                 // other than an ACK ends the request without a certificate.
-                if (sendData[0] != 0x06 || sendData.Length < 2)
+                if (reply[0] != 0x06 || reply.Length < 2)
                 {
-                    if (sendData.Length == 3 || sendData.Length == 6 || sendData.Length == 7)
+                    if (reply.Length == 3 || reply.Length == 6 || reply.Length == 7)
                     {
-                        if (sendData[0] == 0x15)
+                        if (reply[0] == 0x15)
                         {
-                            return (RETURN_CODE)(sendData[1] << 8) + sendData[2];
+                            return (RETURN_CODE)(reply[1] << 8) + reply[2];
                         }
                     }
                     return RETURN_CODE.RETURN_CODE_BAD_RESPONSE;
@@ -875,8 +849,8 @@ namespace VP8800_device
                 // Here the length is little-endian at indexes 4 and 5, low byte first, which is
                 // the opposite byte order from the IDG frames above. The data starts at index 6.
                 // For example, [4]=0x00 and [5]=0x01 give 256 bytes.
-                certCSK = new byte[sendData[4] + sendData[5] * 256];
-                Array.Copy(sendData, 6, certCSK, 0, certCSK.Length);
+                certCSK = new byte[reply[4] + reply[5] * 256];
+                Array.Copy(reply, 6, certCSK, 0, certCSK.Length);
             }
             return recode;
         }
@@ -1090,8 +1064,6 @@ namespace VP8800_device
         public static RETURN_CODE EndSecureTask(ref string strResponse)
         {
             byte[] dataResponse = new byte[1];
-
-            DEVICE_PROTOCOL_Types protocol = IDT_Device.getProtocolType();
 
             /*END SECURE TASKS WHEN REQUIRED SERVICES COMPLETE
              * EXECUTE WHILE PAYMENT ENABLED

@@ -585,7 +585,7 @@ namespace VP8800_device
             // Bytes 3..5 hold this total big-endian, and bytes 0..2 hold the running block
             // counter.
             byte[] status = new byte[] { 0x00, 0x00, 0x00, (byte)((packetCount >> 16) & 0xff), (byte)((packetCount >> 8) & 0xff), (byte)(packetCount & 0xff) };
-            int commPPacketNumber = 0;
+            int packetNumber = 0;
 
             // The first block carries flag "3" when the whole file fits in it and "2" when more
             // blocks follow. Later blocks use "0" for more to come and "1" for the last.
@@ -665,7 +665,7 @@ namespace VP8800_device
                 return;
 	        }
 
-	        commPPacketNumber++;
+	        packetNumber++;
 	        // After the first block the counter is 1. Only the low byte is set, because it cannot
 	        // exceed 255 yet.
 	        status[2] = 1;
@@ -733,19 +733,19 @@ namespace VP8800_device
                         return;
                     }
 
-                    commPPacketNumber++;
-                    status[0] = (byte)((commPPacketNumber >> 16) & 0xff);
-                    status[1] = (byte)((commPPacketNumber >> 8) & 0xff);
-                    status[2] = (byte)(commPPacketNumber & 0xff);
+                    packetNumber++;
+                    status[0] = (byte)((packetNumber >> 16) & 0xff);
+                    status[1] = (byte)((packetNumber >> 8) & 0xff);
+                    status[2] = (byte)(packetNumber & 0xff);
 
                     IDT_Device.sendFileTransferCallback(currentComm.getDeviceType(), status, RETURN_CODE.RETURN_CODE_FILE_TRANSFER_BLOCK_PARTIAL, currentComm.getIP());
 
                 } while (lastBlock == false);
 	        }
 
-            status[0] = (byte)((commPPacketNumber >> 16) & 0xff);
-            status[1] = (byte)((commPPacketNumber >> 8) & 0xff);
-            status[2] = (byte)(commPPacketNumber & 0xff);
+            status[0] = (byte)((packetNumber >> 16) & 0xff);
+            status[1] = (byte)((packetNumber >> 8) & 0xff);
+            status[2] = (byte)(packetNumber & 0xff);
 
             IDT_Device.sendFileTransferCallback(currentComm.getDeviceType(), status, RETURN_CODE.RETURN_CODE_FILE_TRANSFER_BLOCK_COMPLETE_FINAL, currentComm.getIP());
             if (currentComm != null)
