@@ -9,7 +9,7 @@ namespace VP8800_device
     {
         public static RETURN_CODE device_sendVivoCommandP4_ext(byte command, byte subCommand, byte[] data, ref byte[] response, int timeout, bool noResponse)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] commandBytes = new byte[] { 0x00 };
             commandBytes = Common.grsiP4Command(command, subCommand, data);
             if (commandBytes == null || commandBytes.Length < 2)
@@ -83,7 +83,7 @@ namespace VP8800_device
         }
         public static RETURN_CODE device_sendVivoCommandP3_ext(byte command, byte subCommand, byte[] data, ref byte[] response, int timeout, bool noResponse)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] commandBytes = new byte[] { 0x00 };
 
             // An empty data array is treated the same as null, and the command is built without a
@@ -149,7 +149,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_controlBeeperEnable(bool turnOn)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = new byte[] { 0x75, 0x46, 0x01, 0x01, (byte)(turnOn ? 0x01 : 0x00) };
@@ -180,7 +180,7 @@ namespace VP8800_device
             if (duration < 1 || duration > 65525)
                 return RETURN_CODE.RETURN_CODE_PARAMETERS;
 
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.getByteArray("75460102" + index.ToString("X2") + Common.getHexStringFromBytes(Common.EncodeStringToBytes(frequency.ToString("X4") + duration.ToString("X4"))));
@@ -207,7 +207,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_controlLED_ICC(int controlMode, int interval)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.getByteArray("75460103" + controlMode.ToString("X2") + interval.ToString("X4"));
@@ -234,7 +234,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_terminalInfo(ref byte[] tlv)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.getByteArray("78460A");
@@ -258,7 +258,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_getKeyStatus(ref byte[] status)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };   
             byte[] command = new byte[] { 0x00 };
             command = Common.getByteArray("78460B");
@@ -288,7 +288,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_getKeyStatus_new(ref byte[] status)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.getByteArray("784625");
@@ -341,7 +341,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_enterStopMode()
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.getByteArray("78467201");
@@ -362,7 +362,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_setSleepModeTime(int time)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.getByteArray("784671" + time.ToString("X4"));
@@ -453,7 +453,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_sendDataCommand_ext(string cmd, bool calcLRC, ref byte[] response, int timeout, bool noResponse)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] rbytes = new byte[] { 0x00 };   //command response
             byte[] command = new byte[] { 0x00 };
 
@@ -530,7 +530,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_sendMacDataCommand(byte taskID, byte[] functionID, byte[] data, bool macData, ref byte[] response)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] rbytes = new byte[] { 0x00 };  //command response
             byte[] command = new byte[] { 0x00 };
 
@@ -576,7 +576,7 @@ namespace VP8800_device
             if (timeout < 1 || timeout > 255)
                 return RETURN_CODE.RETURN_CODE_ERR_INVALID_PARAMETER;
 
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] rbytes = new byte[] { 0x00 };   //command response
             byte[] command = new byte[] { 0x00 };
             bool lrc = false;
@@ -676,7 +676,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_getProductType(ref byte[] type)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.grsiP2Command(0x09, 0x01);
@@ -712,7 +712,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_getProcessorType(ref byte[] type)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.grsiP2Command(0x09, 0x02);
@@ -743,7 +743,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_getHardwareInfor(ref String ascii)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.grsiP2Command(0x09, 0x14);
@@ -794,7 +794,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_getUIDofMCU(ref String uid)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.grsiP2Command(0x29, 0x17);
@@ -837,7 +837,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_getModuleVer(ref String moduleVer)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.grsiP2Command(0x09, 0x20);
@@ -883,7 +883,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_getUsbBootLoader(ref String bootLoader)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.grsiP2Command(0x29, 0x04);
@@ -923,7 +923,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_getRemoteKeyInjectionTO(ref int timeout)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.getByteArray("78520101");
@@ -950,7 +950,7 @@ namespace VP8800_device
 
         public static RETURN_CODE device_getCashTranRiskPara(ref byte[] tlv)
         {
-            RETURN_CODE rc = 0;
+            RETURN_CODE rc = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
             byte[] response = new byte[] { 0x00 };
             byte[] command = new byte[] { 0x00 };
             command = Common.grsiP2Command(0x03, 0x10);

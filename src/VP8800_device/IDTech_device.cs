@@ -202,7 +202,7 @@ namespace VP8800_device
                     IDT_Device._ledStatus = 0;
                     IDTTransactionData transData = new IDTTransactionData();
                     transData.Notification = EVENT_NOTIFICATION_Types.CARD_DETECTION;
-                    IDT_Device.sendCallback(DeviceState.DETECTION_STATE, null, transData, null, 0, "");
+                    IDT_Device.sendCallback(DeviceState.DETECTION_STATE, null, transData, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
                     Common.pause(50);
                 }
                 Common.pause(500);
