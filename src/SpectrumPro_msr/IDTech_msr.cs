@@ -364,7 +364,7 @@ namespace SpectrumPro_msr
         {
             // The cancel notification is sent before the flags are cleared, so listeners hear
             // about it even if the swipe is still running.
-            IDT_Device.sendCallback(DeviceState.DEVICE_CANCEL_SWIPE, null, null, null, 0, ip);
+            IDT_Device.sendCallback(DeviceState.DEVICE_CANCEL_SWIPE, null, null, null, RETURN_CODE.IDTECH_SUCCESS, ip);
             if (comm != null)
             {
                 // Clearing timeoutValid keeps the timeout callback from firing for a swipe that
