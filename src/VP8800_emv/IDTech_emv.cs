@@ -50,7 +50,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if ((returnValue[0] != 0x06) || returnValue.Length < 2)
             {
@@ -60,7 +60,7 @@ namespace VP8800_emv
                     {
                         // The error code combines bytes 1 and 2, high byte first. For example, 15
                         // F0 01 yields (RETURN_CODE)0xF001.
-                        return (RETURN_CODE)((Int32)((returnValue[1] << 8) + (returnValue[2])));
+                        return (RETURN_CODE)((returnValue[1] << 8) + returnValue[2]);
                     }
                 }
                 return RETURN_CODE.ICC_DEAD;    //bad read. the length of the response is expected at least 2. ACK (6) and error code why?
@@ -88,7 +88,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -135,7 +135,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -178,7 +178,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -227,7 +227,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -277,7 +277,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -345,7 +345,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -379,7 +379,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -415,7 +415,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -462,7 +462,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
 
             if (returnValue[0] != 0x06)
@@ -471,7 +471,7 @@ namespace VP8800_emv
                 {
                     if (returnValue[0] == 0x15)
                     {
-                        return (RETURN_CODE)((Int32)((returnValue[1] << 8) + (returnValue[2])));
+                        return (RETURN_CODE)((returnValue[1] << 8) + returnValue[2]);
                     }
                 }
                 return RETURN_CODE.ICC_DEAD;    //bad read. the length of the response is expected at least 2. ACK (6) and error code why?
@@ -493,7 +493,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, 2000, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
@@ -518,20 +518,20 @@ namespace VP8800_emv
             byte[] subresponse = new byte[returnValue.Length - (14 + check_offset)];
             Array.Copy(returnValue, 14 + check_offset, subresponse, 0, subresponse.Length);
 
-            Dictionary<string, Dictionary<string, string>>[] dictKernelFur2a = Common.processTLVByFFE4(subresponse);
+            Dictionary<string, Dictionary<string, string>>[] tagGroups = Common.processTLVByFFE4(subresponse);
 
             // An empty parse result leaves response exactly as the caller passed it.
-            if (dictKernelFur2a.Count() > 0)
+            if (tagGroups.Count() > 0)
             {
-                response = new byte[dictKernelFur2a.Count()][];
+                response = new byte[tagGroups.Count()][];
                 int AID_count = 0;
-                foreach (Dictionary<string, Dictionary<string, string>> dictKernel in dictKernelFur2a)
+                foreach (Dictionary<string, Dictionary<string, string>> tags in tagGroups)
                 {
-                    Dictionary<string, string> subDict = null;
-                    if (dictKernel.TryGetValue("unencrypted", out subDict))
+                    Dictionary<string, string> unencryptedTags = null;
+                    if (tags.TryGetValue("unencrypted", out unencryptedTags))
                     {
                         string applicationKernelType = null;
-                        if (subDict.TryGetValue("DFEE4F", out applicationKernelType))
+                        if (unencryptedTags.TryGetValue("DFEE4F", out applicationKernelType))
                         {
                             // A DFEE4F entry that is present but null is read as 00, so the filter
                             // below drops it.
@@ -540,9 +540,9 @@ namespace VP8800_emv
                             if (Convert.ToInt32(applicationKernelType, 16) == 0x02)     //only applications meant for VP800 to allow contactless routing based on AID
                             {
                                 string AIDValue = null;
-                                if (subDict.TryGetValue("9F06", out AIDValue))
+                                if (unencryptedTags.TryGetValue("9F06", out AIDValue))
                                 {
-                                    subDict.TryGetValue("DFEE2D", out applicationKernelType);
+                                    unencryptedTags.TryGetValue("DFEE2D", out applicationKernelType);
 
                                     // Each entry is laid out as DF EE 2D 01 <kernel> 9F 06 <len>
                                     // <AID> DF EE 4F 01 02. The 00 placeholder lands at index 7
@@ -606,7 +606,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
 
             byte[] subresponse = null;
@@ -681,7 +681,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if ((returnValue[0] != 0x06))
             {
@@ -689,7 +689,7 @@ namespace VP8800_emv
                 {
                     if (returnValue[0] == 0x15)
                     {
-                        return (RETURN_CODE)((Int32)((returnValue[1] << 8) + (returnValue[2])));
+                        return (RETURN_CODE)((returnValue[1] << 8) + returnValue[2]);
                     }
                 }
                 return RETURN_CODE.ICC_DEAD;    //bad read. the length of the response is expected at least 2. ACK (6) and error code why?
@@ -711,7 +711,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue[0] != 0x06 || returnValue.Length < 8)
             {
@@ -719,7 +719,7 @@ namespace VP8800_emv
                 {
                     if (returnValue[0] == 0x15)
                     {
-                        return (RETURN_CODE)((Int32)((returnValue[1] << 8) + (returnValue[2])));
+                        return (RETURN_CODE)((returnValue[1] << 8) + returnValue[2]);
                     }
                 }
                 return RETURN_CODE.ICC_DEAD;
@@ -740,16 +740,14 @@ namespace VP8800_emv
             // The accepted configuration range is 1..23 inclusive.
             if (configuration < 1 || configuration > 23) return RETURN_CODE.VALUE_ERR;
 
-            byte[] command_val = new byte[] { (byte)configuration };
-
-            byte[] returnValue = command_val;
+            byte[] returnValue = new byte[] { (byte)configuration };
             byte[] command = new byte[1];
             IDT_Device.sharedController.commandLength(Common.getByteArray("72468803"), new byte[] { 0x01, 0x00, (byte)(0x30 + configuration) }, ref command);
 
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue[0] != 0x06)
             {
@@ -757,7 +755,7 @@ namespace VP8800_emv
                 {
                     if (returnValue[0] == 0x15)
                     {
-                        return (RETURN_CODE)((Int32)((returnValue[1] << 8) + (returnValue[2])));
+                        return (RETURN_CODE)((returnValue[1] << 8) + returnValue[2]);
                     }
                 }
                 return RETURN_CODE.ICC_DEAD;    //bad read. the length of the response is expected at least 2. ACK (6) and error code why?
@@ -780,7 +778,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -822,7 +820,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -859,7 +857,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -897,7 +895,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -932,7 +930,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -969,7 +967,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1007,7 +1005,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1056,7 +1054,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1103,7 +1101,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1150,7 +1148,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1187,7 +1185,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
@@ -1223,7 +1221,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1259,7 +1257,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1311,7 +1309,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1359,7 +1357,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1428,7 +1426,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, 2000, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1475,7 +1473,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1539,7 +1537,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1595,7 +1593,7 @@ namespace VP8800_emv
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
                 return RETURN_CODE.COMMAND_ERR;
@@ -1630,9 +1628,9 @@ namespace VP8800_emv
         static RETURN_CODE emv_retrieveCAPKListIDG(ref byte[] keys)
         {
 
-            byte[] RIDS = null;
+            byte[] ridList = null;
 
-            RETURN_CODE rt = ctls_retrieveCAPKRIDList(ref RIDS);
+            RETURN_CODE rt = ctls_retrieveCAPKRIDList(ref ridList);
 
             if (rt != RETURN_CODE.SUCCESS)
                 return rt;
@@ -1640,11 +1638,11 @@ namespace VP8800_emv
 
             // This is a fixed 1000-byte buffer with room for 166 six-byte RID + index entries (996
             // bytes). A 167th entry throws IndexOutOfRangeException.
-            byte[] tempList = new byte[1000];
-            int off = 0;
-            for (int i = 0; i < RIDS.Length; i += 5)
+            byte[] records = new byte[1000];
+            int recordOffset = 0;
+            for (int i = 0; i < ridList.Length; i += 5)
             {
-                byte[] rid = new byte[] { RIDS[i], RIDS[i + 1], RIDS[i + 2], RIDS[i + 3], RIDS[i + 4] };
+                byte[] rid = new byte[] { ridList[i], ridList[i + 1], ridList[i + 2], ridList[i + 3], ridList[i + 4] };
                 byte[] indexes = null;
                 // Every per-RID query is preceded by Common.pause(700), so the call takes longer
                 // for each RID the device reports.
@@ -1659,21 +1657,21 @@ namespace VP8800_emv
 
                 for (int j = 0; j < indexes.Length; j++)
                 {
-                    tempList[off++] = rid[0];
-                    tempList[off++] = rid[1];
-                    tempList[off++] = rid[2];
-                    tempList[off++] = rid[3];
-                    tempList[off++] = rid[4];
-                    tempList[off++] = indexes[j];
+                    records[recordOffset++] = rid[0];
+                    records[recordOffset++] = rid[1];
+                    records[recordOffset++] = rid[2];
+                    records[recordOffset++] = rid[3];
+                    records[recordOffset++] = rid[4];
+                    records[recordOffset++] = indexes[j];
                 }
             }
 
             // Output is RID(5) + index(1) per key. For example, one RID with indexes 01 and 02
             // yields 12 bytes.
-            keys = new byte[off];
+            keys = new byte[recordOffset];
             for (int i = 0; i < keys.Length; i++)
             {
-                keys[i] = tempList[i];
+                keys[i] = records[i];
             }
 
             return RETURN_CODE.SUCCESS;
@@ -1716,7 +1714,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
 
             if (returnValue.Length == 1 && returnValue[0] == 0x00)
@@ -1771,7 +1769,7 @@ namespace VP8800_emv
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
 
 
-            if (rt != 0)
+            if (rt != RETURN_CODE.SUCCESS)
             {
                 Common.pause(200);
                 rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
@@ -1779,7 +1777,7 @@ namespace VP8800_emv
 
 
 
-            if (rt != 0)
+            if (rt != RETURN_CODE.SUCCESS)
             {
                 // On transport failure the listener paused above is resumed before returning.
                 Profile.resumeListen(comPort);
@@ -2003,18 +2001,17 @@ namespace VP8800_emv
         {
             byte[] command = new byte[1];
 
-            string result = selection.ToString("X2");
-            int utype = (int)type;
-            string lType = utype.ToString("X2");
+            string selectionHex = selection.ToString("X2");
+            string typeHex = ((int)type).ToString("X2");
 
             if (type == EMV_LCD_DISPLAY_MODE.CANCEL) //cancel carries no selection
                 command = Common.grsiP2Command(0x61, 0x01,
-                    Common.getByteArray(lType
+                    Common.getByteArray(typeHex
                     ));
             else
                 command = Common.grsiP2Command(0x61, 0x01,
-                    Common.getByteArray(lType +
-                    "0100" + result
+                    Common.getByteArray(typeHex +
+                    "0100" + selectionHex
                     ));
 
             if (command.Length < 2) return RETURN_CODE.INCORRECT_COMMAND_ERR;
@@ -2064,7 +2061,7 @@ namespace VP8800_emv
 
 
             int dataLength = 0;
-            int dOut = (int)type;
+            int typeValue = (int)type;
             if (type == EMV_PIN_MODE.NOT_NEEDED)
             {
                 str.Append("0100" + "00");//mode
@@ -2074,7 +2071,7 @@ namespace VP8800_emv
 
                 dataLength = 5 + PIN.Length;
                 str.Append(dataLength.ToString("X2") + "00");
-                str.Append(dOut.ToString("X2"));//mode
+                str.Append(typeValue.ToString("X2"));//mode
                 str.Append("00" + "00");//KSN
                 str.Append(PIN.Length.ToString("X2") + "00" + Common.getHexStringFromBytes(PIN));
             }
@@ -2084,7 +2081,7 @@ namespace VP8800_emv
                 // sent below carries an empty KSN.
                 dataLength = 3 + KSN.Length + 2 + PIN.Length;
                 str.Append(dataLength.ToString("X2") + "00");
-                str.Append(dOut.ToString("X2"));//mode
+                str.Append(typeValue.ToString("X2"));//mode
                 str.Append(KSN.Length.ToString("X2") + "00" + Common.getHexStringFromBytes(KSN));
                 str.Append(PIN.Length.ToString("X2") + "00" + Common.getHexStringFromBytes(PIN));
             }
@@ -2095,7 +2092,7 @@ namespace VP8800_emv
             // Sent payload is the mode byte, then KSN as length, 00, data (just 00 00 when KSN is
             // null or empty), then PIN as length, 00, data. For example, a 10-byte KSN and an
             // 8-byte PIN give 1 + 2 + 10 + 2 + 8 = 23 bytes. NOT_NEEDED sends the mode byte alone.
-            str.Append(dOut.ToString("X2"));
+            str.Append(typeValue.ToString("X2"));
             if (type != EMV_PIN_MODE.NOT_NEEDED)
             {
                 if (KSN == null)
@@ -2156,7 +2153,7 @@ namespace VP8800_emv
 
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0) return rt;
+            if (rt != RETURN_CODE.SUCCESS) return rt;
 
             rt = RETURN_CODE.SUCCESS;
 
@@ -2238,7 +2235,7 @@ namespace VP8800_emv
             IDTechComm.waitForAdditionalData(false, "");
 
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
-            if (rt != 0)
+            if (rt != RETURN_CODE.SUCCESS)
             {
                 if (comPort != null)
                     comPort.processingEMV = false;
@@ -2323,7 +2320,7 @@ namespace VP8800_emv
 
             string commErrorStr = (commError == true ? ("00") : ("01"));//success
 
-            string tlvScriptszString = "";
+            string tlvScriptsString = "";
             string authRespCodeString = "";
             string iadString = "";
 
@@ -2342,7 +2339,7 @@ namespace VP8800_emv
 
 
                 if (tlvScripts != null)
-                    tlvScriptszString = Common.getHexStringFromBytes(tlvScripts);
+                    tlvScriptsString = Common.getHexStringFromBytes(tlvScripts);
             }
 
             string tlvStr = "";
@@ -2368,7 +2365,7 @@ namespace VP8800_emv
                        commErrorStr +
                        authRespCodeString +
                        iadString +
-                       tlvScriptszString +
+                       tlvScriptsString +
                        tlvStr
 
                        );
@@ -2382,7 +2379,7 @@ namespace VP8800_emv
             RETURN_CODE rt = IDTechComm.sendCommand(command, ref returnValue, true, "");
             IDTechComm comPort = IDTechComm.currentComm("");
 
-            if (rt != 0)
+            if (rt != RETURN_CODE.SUCCESS)
             {
                 if (com != null)
                     com.processingEMV = false;
