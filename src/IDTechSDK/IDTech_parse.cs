@@ -174,10 +174,10 @@ namespace IDTechSDK
             char trackData = (char)resData[9];
             char trackEncrypt = (char)resData[10];
 
-            int checksumLen = 8;
+            int blockLen = 8;
             if (cData.captureEncryptType == CAPTURE_ENCRYPT_TYPE.Encrypt_2Byte)
             {
-                checksumLen = 16;
+                blockLen = 16;
             }
             
             // Bit 0x20 of the track-data flags signals a chip card. The same downgrade from "not
@@ -252,8 +252,8 @@ namespace IDTechSDK
                 // Encrypted tracks are padded up to a whole block. With 8-byte blocks, a 37-byte
                 // track gives 8 - (37 % 8) = 3 bytes of padding, so 40 bytes are read. A 40-byte
                 // track gives 8, which is reset to 0, so no extra block is added.
-                int length = checksumLen - (track1Len % checksumLen);
-                if (length == checksumLen)
+                int length = blockLen - (track1Len % blockLen);
+                if (length == blockLen)
                 {
                     length = 0;
                 }
@@ -275,8 +275,8 @@ namespace IDTechSDK
 
             if ((trackEncrypt & (byte)TRACK_ENCRYPT._2_ANSITrack2Encrypt) == (byte)TRACK_ENCRYPT._2_ANSITrack2Encrypt)
             {
-                int length = checksumLen - (track2Len % checksumLen);
-                if (length == checksumLen)
+                int length = blockLen - (track2Len % blockLen);
+                if (length == blockLen)
                 {
                     length = 0;
                 }
@@ -299,8 +299,8 @@ namespace IDTechSDK
             if ((trackEncrypt & (byte)TRACK_ENCRYPT._4_ANSITrack3Encrypt) == (byte)TRACK_ENCRYPT._4_ANSITrack3Encrypt)
             {
 
-                int length = checksumLen - (track3Len % checksumLen);
-                if (length == checksumLen)
+                int length = blockLen - (track3Len % blockLen);
+                if (length == blockLen)
                 {
                     length = 0;
                 }
@@ -710,7 +710,6 @@ namespace IDTechSDK
 
             if (found)
             {
-                RETURN_CODE re = RETURN_CODE.RETURN_CODE_DO_SUCCESS;
                 IDTTransactionData data = new IDTTransactionData();
                 data.Notification = ev;
 
@@ -721,7 +720,7 @@ namespace IDTechSDK
                     case EVENT_NOTIFICATION_Types.Event_Notification_Card_Removed:
                         {
                             IDT_Device.resetSDKStatus(ip);
-                            IDT_Device.sendCallback(DeviceState.CALLBACK_INFO_NOTIFICATION_120, null, data, null, re, "");
+                            IDT_Device.sendCallback(DeviceState.CALLBACK_INFO_NOTIFICATION_120, null, data, null, RETURN_CODE.RETURN_CODE_DO_SUCCESS, "");
                         }
                         break;
                     default:
@@ -915,19 +914,19 @@ namespace IDTechSDK
                 }
             }
 
-            IDTechComm cs = null;
+            IDTechComm profileComm = null;
             // With a SecureMag link on the Augusta device, fast EMV may have been flagged on the
             // profile's comm rather than this one, so both are checked.
             if (IDT_Device.getDeviceType() == IDT_DEVICE_Types.IDT_DEVICE_SECUREKEY_AUGUSTA &&
                 comm.useSecureMag)
             {
-                cs = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType(), "");
+                profileComm = Profile.getComm(IDT_Device.getDeviceType(), IDT_Device.getConnectionType(), "");
             }
 
             bool isEMV = comm.isFastEMV;
-            if (cs != null)
+            if (profileComm != null)
             {
-                isEMV = isEMV || cs.isFastEMV;
+                isEMV = isEMV || profileComm.isFastEMV;
             }
             
             if (!isEMV) return false;
