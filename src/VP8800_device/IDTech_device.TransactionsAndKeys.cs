@@ -497,8 +497,6 @@ namespace VP8800_device
             byte[] cmdIo, dataRead = new byte[1];
             byte[] p2 = { delta };
 
-            // This isn't a long running process. Response is immediate. So use 20 second timeout
-
             // The delta is sent as the single data byte of the command.
             cmdIo = Common.grsiP2Command(0x86, 0x01, p2);
 
@@ -506,6 +504,7 @@ namespace VP8800_device
             {
                 return IDTechSDK.RETURN_CODE.RETURN_CODE_PARAM_SIZE_ERR;
             }
+            // This isn't a long running process. Response is immediate. So use 20 second timeout
             recode = IDTechSDK.IDTechComm.sendCommand(cmdIo, ref dataRead, false, 20000, "");
 
             int indexAdj = 0;
